@@ -1,0 +1,20 @@
+using DRADEREX.Eclipse.Models.Licensing;
+
+namespace DRADEREX.Eclipse.Services.Backup;
+
+/// <summary>
+/// Persists DRADEREX portal backup credentials so they survive Eclipse upgrades. Before each
+/// upgrade the portal fields are copied out here, and after the upgrade the cache is
+/// consulted before calling the bootstrap endpoint.
+/// </summary>
+public interface IDraderexBackupCredentialCache
+{
+    /// <summary>Current cache contents, or <c>null</c> when nothing has been cached.</summary>
+    DraderexBackupCredentials? Load();
+
+    /// <summary>Snapshot the portal fields from <paramref name="portalConfig"/> into the cache.</summary>
+    void Save(PortalBackupConfig portalConfig);
+
+    /// <summary>Drop the cached entry.</summary>
+    void Clear();
+}
