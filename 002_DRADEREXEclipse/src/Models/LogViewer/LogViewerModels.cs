@@ -1,5 +1,13 @@
 namespace DRADEREX.Eclipse.Models.LogViewer;
 
+public class LogSource
+{
+	public string Key { get; set; } = "";
+	public string DisplayName { get; set; } = "";
+	public int FileCount { get; set; }
+	public DateTime? LatestWriteUtc { get; set; }
+}
+
 public class LogFileInfo
 {
 	public string Name { get; set; } = "";
@@ -38,4 +46,11 @@ public class LogLinesMessage
 	public long StartOffset { get; set; }
 	public long EndOffset { get; set; }
 	public IReadOnlyList<string> Lines { get; set; } = Array.Empty<string>();
+}
+
+public class LogRolloverMessage
+{
+	public string SourceKey { get; set; } = "";
+	public string OldFileName { get; set; } = "";
+	public string NewFileName { get; set; } = "";
 }

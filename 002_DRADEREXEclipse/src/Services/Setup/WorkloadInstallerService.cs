@@ -8,15 +8,6 @@ public class WorkloadInstallProgress
     public string StatusMessage { get; set; } = string.Empty;
 }
 
-public enum WorkloadInstallPhase
-{
-    Idle,
-    Downloading,
-    Extracting,
-    Configuring,
-    Backing
-}
-
 public class WorkloadInstallResult
 {
     public bool Success { get; set; }

@@ -1,0 +1,7 @@
+namespace DRADEREX.Eclipse.Models.Licensing;
+
+public enum LicenseType
+{
+	Pro,
+	Classic
+}

@@ -1,0 +1,11 @@
+namespace DRADEREX.Eclipse.Models;
+
+/// <summary>
+/// The kind of program a workload runs; Custom covers everything without special handling.
+/// </summary>
+public enum WorkloadType
+{
+    Custom,
+    RavenDB,
+    EclipseClassic
+}

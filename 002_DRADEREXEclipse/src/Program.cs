@@ -1,0 +1,72 @@
+using DRADEREX.Eclipse.Authentication;
+using DRADEREX.Eclipse.Authorization;
+using DRADEREX.Eclipse.Components;
+using DRADEREX.Eclipse.Configuration;
+using DRADEREX.Eclipse.Services;
+using DRADEREX.Eclipse.Services.Licensing;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Options;
+using MudBlazor.Services;
+using NLog.Web;
+
+var builder = WebApplication.CreateBuilder(args);
+
+// Settings saved at run time (the update channel) override appsettings.json and are re-read when
+// the file changes.
+builder.Configuration.AddJsonFile(SupervisorPaths.ConfigOverridesPath, optional: true, reloadOnChange: true);
+builder.Services.Configure<SupervisorConfiguration>(builder.Configuration.GetSection("Supervisor"));
+
+// Serves the framework's and MudBlazor's files when started from the build output (dotnet run) too.
+builder.WebHost.UseStaticWebAssets();
+
+builder.Logging.ClearProviders();
+builder.Host.UseNLog();
+
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.AddMudServices();
+builder.Services.AddControllers();
+builder.Services.AddSignalR();
+builder.Services.AddHttpClient();
+builder.Services.AddHttpContextAccessor();
+
+// API authentication: Bearer keys checked by IAuthKeyService, and "SupervisorPolicy" built from
+// Supervisor:Authentication.
+builder.Services.AddAuthentication("Supervisor")
+    .AddScheme<SupervisorAuthenticationSchemeOptions, SupervisorAuthenticationHandler>("Supervisor", null);
+builder.Services.AddAuthorization();
+builder.Services.AddOptions<AuthorizationOptions>().Configure<IOptions<SupervisorConfiguration>>((options, config) =>
+    options.AddPolicy("SupervisorPolicy", policy =>
+    {
+        var authentication = config.Value.Authentication;
+        if (!authentication.Enabled)
+        {
+            policy.RequireAssertion(_ => true);
+            return;
+        }
+
+        policy.AddRequirements(new SupervisorAuthorizationRequirement
+        {
+            AllowGetWithoutAuth = authentication.AllowGetWithoutAuth,
+            AllowLocalhostWithoutAuth = authentication.AllowLocalhostWithoutAuth
+        });
+    }));
+builder.Services.AddSingleton<IAuthorizationHandler, SupervisorAuthorizationHandler>();
+builder.Services.AddSingleton<IAuthKeyService, AuthKeyService>();
+
+builder.Services.AddSingleton<EclipseClassicDetector>();
+builder.Services.AddSingleton<ILogSourceCatalog, LogSourceCatalog>();
+
+var app = builder.Build();
+
+// Makes the API key file at start, so a local user can read it before the first call.
+app.Services.GetRequiredService<IAuthKeyService>();
+
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseAntiforgery();
+
+app.MapStaticAssets();
+app.MapControllers();
+app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
+
+app.Run();
