@@ -3,8 +3,13 @@ using DRADEREX.Eclipse.Authorization;
 using DRADEREX.Eclipse.Components;
 using DRADEREX.Eclipse.Configuration;
 using DRADEREX.Eclipse.Services;
+using DRADEREX.Eclipse.Services.Execution;
 using DRADEREX.Eclipse.Services.Licensing;
+using DRADEREX.Eclipse.Services.Setup;
+using DRADEREX.Eclipse.Services.Telemetry;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.Options;
 using MudBlazor.Services;
 using NLog.Web;
@@ -26,7 +31,13 @@ builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddMudServices();
 builder.Services.AddControllers();
 builder.Services.AddSignalR();
-builder.Services.AddHttpClient();
+// The default client calls the Supervisor's own API: its first listening address, with its key.
+builder.Services.AddHttpClient(Options.DefaultName, (sp, client) =>
+{
+    var address = sp.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()?.Addresses.FirstOrDefault();
+    if (address != null) client.BaseAddress = new Uri(address.Replace("://+", "://localhost").Replace("://*", "://localhost"));
+    client.DefaultRequestHeaders.Authorization = new("Bearer", sp.GetRequiredService<AuthKeyService>().Key);
+});
 builder.Services.AddHttpContextAccessor();
 
 // API authentication: Bearer keys checked by IAuthKeyService, and "SupervisorPolicy" built from
@@ -51,10 +62,29 @@ builder.Services.AddOptions<AuthorizationOptions>().Configure<IOptions<Superviso
         });
     }));
 builder.Services.AddSingleton<IAuthorizationHandler, SupervisorAuthorizationHandler>();
-builder.Services.AddSingleton<IAuthKeyService, AuthKeyService>();
+builder.Services.AddSingleton<AuthKeyService>();
+builder.Services.AddSingleton<IAuthKeyService>(sp => sp.GetRequiredService<AuthKeyService>());
 
 builder.Services.AddSingleton<EclipseClassicDetector>();
 builder.Services.AddSingleton<ILogSourceCatalog, LogSourceCatalog>();
+
+// Workload supervision.
+builder.Services.AddHttpClient("HealthCheck");
+builder.Services.AddSingleton<IWorkloadDefaultsService, WorkloadDefaultsService>();
+builder.Services.AddSingleton<IWorkloadDefinitionService, WorkloadDefinitionService>();
+builder.Services.AddSingleton<IWorkloadRegistry, WorkloadRegistry>();
+builder.Services.AddSingleton<WorkloadStateNotificationService>();
+builder.Services.AddSingleton<IWorkloadStateNotificationService>(sp => sp.GetRequiredService<WorkloadStateNotificationService>());
+builder.Services.AddSingleton<IWorkloadEventBroadcaster>(sp => sp.GetRequiredService<WorkloadStateNotificationService>());
+builder.Services.AddSingleton<IProcessManager, ProcessManager>();
+builder.Services.AddSingleton<ITelemetryService, TelemetryService>();
+builder.Services.AddSingleton<IRecoveryPauseService, RecoveryPauseService>();
+builder.Services.AddSingleton<IUserActionRequiredTracker, UserActionRequiredTracker>();
+builder.Services.AddSingleton<IRavenDbVersionChecker, RavenDbVersionChecker>();
+builder.Services.AddSingleton<IExternalVersionDetector, ExternalVersionDetector>();
+builder.Services.AddSingleton<SupervisorService>();
+builder.Services.AddSingleton<ISupervisorService>(sp => sp.GetRequiredService<SupervisorService>());
+builder.Services.AddHostedService(sp => sp.GetRequiredService<SupervisorService>());
 
 var app = builder.Build();
 

@@ -1,4 +1,3 @@
-using DRADEREX.Eclipse.Services.Recovery;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;

@@ -15,6 +15,11 @@ public class WorkloadState
     public string? LastError { get; set; }
     public int? LastExitCode { get; set; }
     public string? Version { get; set; }
+    /// <summary>
+    /// Version read from a workload the Supervisor does not host, and when it was last read.
+    /// </summary>
+    public string? DetectedVersion { get; set; }
+    public DateTime? VersionDetectionLastChecked { get; set; }
     public bool IgnoreDependencies { get; set; }
 
     /// <summary>

@@ -23,6 +23,11 @@ public class AuthKeyService : IAuthKeyService
         _key = Encoding.UTF8.GetBytes(LoadOrCreateKey(directory, logger));
     }
 
+    /// <summary>
+    /// The key, for the Supervisor's own calls to its API.
+    /// </summary>
+    public string Key => Encoding.UTF8.GetString(_key);
+
     public bool ValidateKey(string key) =>
         CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(key), _key);
 

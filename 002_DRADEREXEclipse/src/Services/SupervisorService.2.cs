@@ -8,13 +8,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DRADEREX.Eclipse.Models;
-using DRADEREX.Eclipse.Services.Javascript;
 using DRADEREX.Eclipse.Services.Telemetry;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using CliWrap;
 using System.Text.Json;
-using DRADEREX.Eclipse.Helpers;
 
 namespace DRADEREX.Eclipse.Services;
 
@@ -131,7 +128,7 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
                         {
                             client.Timeout = TimeSpan.FromSeconds(healthCheck.TimeoutSeconds);
                         }
-                        else if (workload.UpdateMode != UpdateMode.Hosted)
+                        else if (workload.UpdateMode != WorkloadUpdateMode.Hosted)
                         {
                             client.Timeout = TimeSpan.FromSeconds(3);
                         }
@@ -259,7 +256,7 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
                         {
                             // Connection refused (errno 111 on Linux / error 10061 on Windows)
                             // This means the service is NOT running - not "unhealthy" but "stopped"
-                            if (workload.UpdateMode != UpdateMode.Hosted && string.IsNullOrEmpty(workload.ServiceName))
+                            if (workload.UpdateMode != WorkloadUpdateMode.Hosted && string.IsNullOrEmpty(workload.ServiceName))
                             {
                                 // For non-hosted mode workloads with no process management,
                                 // report as "Stopped" instead of "Unhealthy"
@@ -287,7 +284,7 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
                         catch (HttpRequestException ex)
                         {
                             // Other HTTP errors - service might be starting up or partially available
-                            if (workload.UpdateMode != UpdateMode.Hosted && string.IsNullOrEmpty(workload.ServiceName))
+                            if (workload.UpdateMode != WorkloadUpdateMode.Hosted && string.IsNullOrEmpty(workload.ServiceName))
                             {
                                 result.IsHealthy = false;
                                 result.HealthStatus = "Stopped";
@@ -359,7 +356,7 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
 
                     case HealthCheckType.None:
                         // For Monitor mode workloads with non-hosted backends, check if service exists
-                        if (workload.UpdateMode != UpdateMode.Hosted)
+                        if (workload.UpdateMode != WorkloadUpdateMode.Hosted)
                         {
                             // Monitor mode: try to determine if service is actually running
                             // Check Windows service if available
@@ -533,7 +530,7 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
                     // Restarts apply only to hosted workloads or those bound to a system service.
                     // This matches the "Stopped" rule above, which keeps unmanaged workloads from
                     // being restarted.
-                    bool isValidForRestart = workload.UpdateMode == UpdateMode.Hosted || !string.IsNullOrEmpty(workload.ServiceName);
+                    bool isValidForRestart = workload.UpdateMode == WorkloadUpdateMode.Hosted || !string.IsNullOrEmpty(workload.ServiceName);
                     
                     if (!result.IsHealthy && 
                         isValidForRestart &&

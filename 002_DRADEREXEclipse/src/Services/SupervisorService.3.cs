@@ -1,4 +1,3 @@
-using DRADEREX.Eclipse.Data;
 using DRADEREX.Eclipse.Models;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -12,12 +11,12 @@ namespace DRADEREX.Eclipse.Services
     public partial class SupervisorService : BackgroundService, ISupervisorService
     {
         /// <summary>
-        /// Brings one workload up. Non-Managed modes only observe or start an existing Windows
-        /// service; Managed mode checks dependencies, launches the process, marks it Running,
+        /// Brings one workload up. Monitor mode only observes, or starts an existing Windows
+        /// service; Hosted and Managed modes check dependencies, launch the process or service, mark it Running,
         /// starts health monitoring and then tries version detection. A failed launch leaves the
         /// workload Failed, an unmet dependency leaves it Stopped.
         /// </summary>
-        public async Task StartWorkloadAsync(ManagedWorkload workload, CancellationToken cancellationToken)
+        public async Task StartWorkloadAsync(WorkloadDefinition workload, CancellationToken cancellationToken)
         {
             // One semaphore per workload id, created on first use and kept, so two calls for the
             // same workload never run this body at once while different workloads proceed in
@@ -37,8 +36,8 @@ namespace DRADEREX.Eclipse.Services
             // finally block that releases it.
             try
             {
-                // For monitoring modes, we don't start processes unless a Windows service has to be started
-                if (workload.UpdateMode != UpdateMode.Managed)
+                // For Monitor mode, we don't start processes unless a Windows service has to be started
+                if (workload.UpdateMode == WorkloadUpdateMode.Monitor)
                 {
                     // If no service name is provided, we can only monitor - no status checking possible
                     if (string.IsNullOrEmpty(workload.ServiceName))
@@ -211,8 +210,8 @@ namespace DRADEREX.Eclipse.Services
                     }
                 }
 
-                // From here the workload is launched as a process, both for Managed mode and for a
-                // service that was not running.
+                // From here the workload is launched as a process or service, both for Hosted and
+                // Managed modes and for a monitored service that was not running.
                 _logger.LogInformation("Starting workload {WorkloadId}", workload.Id);
 
                 // Start telemetry tracking

@@ -15,6 +15,18 @@ namespace DRADEREX.Eclipse.Services
     }
 
     /// <summary>
+    /// The workloads that wait for a user action, one pending action each.
+    /// </summary>
+    public interface IUserActionRequiredTracker
+    {
+        void Set(PendingUserAction action);
+
+        void Clear(string workloadId);
+
+        IReadOnlyList<PendingUserAction> GetAll();
+    }
+
+    /// <summary>
     /// Tracks all workloads currently awaiting a user action.
     /// </summary>
     public class UserActionRequiredTracker : IUserActionRequiredTracker
