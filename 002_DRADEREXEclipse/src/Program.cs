@@ -7,6 +7,7 @@ using DRADEREX.Eclipse.Services.Execution;
 using DRADEREX.Eclipse.Services.Licensing;
 using DRADEREX.Eclipse.Services.Setup;
 using DRADEREX.Eclipse.Services.Telemetry;
+using DRADEREX.Eclipse.Updates;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -85,6 +86,18 @@ builder.Services.AddSingleton<IExternalVersionDetector, ExternalVersionDetector>
 builder.Services.AddSingleton<SupervisorService>();
 builder.Services.AddSingleton<ISupervisorService>(sp => sp.GetRequiredService<SupervisorService>());
 builder.Services.AddHostedService(sp => sp.GetRequiredService<SupervisorService>());
+
+// Workload updates.
+builder.Services.AddHttpClient("Download");
+builder.Services.AddSingleton<IPortalApiClient, PortalApiClient>();
+builder.Services.AddSingleton<INuGetClient, NuGetClient>();
+builder.Services.AddSingleton<IVersionedInstallationManager, VersionedInstallationManager>();
+builder.Services.AddSingleton<IWorkloadCompatibilityService, WorkloadCompatibilityService>();
+builder.Services.AddSingleton<IWorkloadStateRepository>(sp => (WorkloadRegistry)sp.GetRequiredService<IWorkloadRegistry>());
+builder.Services.AddSingleton<IActivityLogService, ActivityLogService>();
+builder.Services.AddSingleton<IUpdateAvailabilityState, UpdateAvailabilityState>();
+builder.Services.AddSingleton<IWorkloadUpdateService, WorkloadUpdateService>();
+builder.Services.AddHostedService<UpdateCheckService>();
 
 var app = builder.Build();
 

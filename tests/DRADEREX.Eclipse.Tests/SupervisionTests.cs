@@ -1,10 +1,9 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Services;
 using Microsoft.Extensions.DependencyInjection;
+using static DRADEREX.Eclipse.Tests.TestWorkloads;
 
 namespace DRADEREX.Eclipse.Tests;
 
@@ -95,20 +94,6 @@ public class SupervisionTests
         healthCheck = HttpCheck(port)
     };
 
-    private static object HttpCheck(int port) => new
-    {
-        type = "Http",
-        httpEndpoint = $"http://127.0.0.1:{port}/",
-        intervalSeconds = 1,
-        startupGracePeriodSeconds = 2
-    };
-
-    private static void WriteWorkloads(string root, params object[] workloads)
-    {
-        Directory.CreateDirectory(Path.Combine(root, "state"));
-        File.WriteAllText(Path.Combine(root, "state", "workloads.json"), JsonSerializer.Serialize(workloads));
-    }
-
     private static string RunServiceControl(params string[] args)
     {
         var script = Path.Combine(RepositoryRoot(), "stubs", "ServiceControl", "sc.exe");
@@ -127,13 +112,6 @@ public class SupervisionTests
         return directory.FullName;
     }
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
     private static bool HasExited(int pid)
     {
         try
@@ -144,16 +122,6 @@ public class SupervisionTests
         catch (ArgumentException)
         {
             return true;
-        }
-    }
-
-    private static async Task WaitUntil(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(40);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "timed out");
-            await Task.Delay(200);
         }
     }
 }

@@ -20,6 +20,13 @@ public class WorkloadState
     /// </summary>
     public string? DetectedVersion { get; set; }
     public DateTime? VersionDetectionLastChecked { get; set; }
+    public DateTime? LastUpdateCheck { get; set; }
+    public DateTimeOffset? LastUpdate { get; set; }
+    public DateTimeOffset? UpdatedAt { get; set; }
+    /// <summary>
+    /// Set when an update is held back until this version; cleared by a successful update.
+    /// </summary>
+    public string? ReservedUntilVersion { get; set; }
     public bool IgnoreDependencies { get; set; }
 
     /// <summary>

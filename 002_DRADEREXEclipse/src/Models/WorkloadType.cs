@@ -7,5 +7,7 @@ public enum WorkloadType
 {
     Custom,
     RavenDB,
+    EclipseServer,
+    EclipseAgent,
     EclipseClassic
 }

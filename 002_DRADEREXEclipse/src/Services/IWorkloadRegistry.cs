@@ -29,3 +29,13 @@ public interface IWorkloadRegistry
 
     Task UpdateWorkloadDefinitionAsync(string workloadId, Action<WorkloadDefinition> update);
 }
+
+/// <summary>
+/// Saved workload state, read and written by the update flows.
+/// </summary>
+public interface IWorkloadStateRepository
+{
+    Task<WorkloadState?> LoadWorkloadStateAsync(string workloadId);
+
+    Task SaveWorkloadStateAsync(WorkloadState state, CancellationToken cancellationToken = default);
+}

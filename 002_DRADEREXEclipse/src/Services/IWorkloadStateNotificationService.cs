@@ -1,4 +1,5 @@
 using DRADEREX.Eclipse.Models;
+using DRADEREX.Eclipse.Updates;
 
 namespace DRADEREX.Eclipse.Services;
 
@@ -15,6 +16,10 @@ public interface IWorkloadStateNotificationService
 
     event Action<WorkloadState>? WorkloadStateUpdated;
 
+    event Action<string, UpdateStatus>? UpdateStatusChanged;
+
+    event Action<string, int>? UpdateProgressChanged;
+
     void NotifyWorkloadStatusChanged(string workloadId, WorkloadStatus status);
 }
 
@@ -30,4 +35,8 @@ public interface IWorkloadEventBroadcaster
     Task BroadcastWorkloadRestarted(string workloadId, int restartCount);
 
     Task BroadcastWorkloadStateUpdate(WorkloadState state);
+
+    Task BroadcastUpdateStatusChanged(string workloadId, UpdateStatus status);
+
+    Task BroadcastUpdateProgress(string workloadId, int percentComplete);
 }

@@ -10,9 +10,10 @@ namespace DRADEREX.Eclipse.Services;
 /// <summary>
 /// Holds the workload definitions in memory and their states, saved to workload-state.json in the
 /// state directory. Each recorded health check sets the consecutive failure count, and moves an
-/// observed-only workload between Running and Stopped.
+/// observed-only workload between Running and Stopped. As the state repository it hands out and
+/// saves the same state objects, so saved and live state never differ.
 /// </summary>
-public class WorkloadRegistry : IWorkloadRegistry
+public class WorkloadRegistry : IWorkloadRegistry, IWorkloadStateRepository
 {
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -102,6 +103,19 @@ public class WorkloadRegistry : IWorkloadRegistry
         {
             _saveLock.Release();
         }
+    }
+
+    public Task<WorkloadState?> LoadWorkloadStateAsync(string workloadId) =>
+        Task.FromResult<WorkloadState?>(GetWorkloadState(workloadId));
+
+    public Task SaveWorkloadStateAsync(WorkloadState state, CancellationToken cancellationToken = default)
+    {
+        lock (_lock)
+        {
+            _states[state.WorkloadId] = state;
+        }
+
+        return SaveStateAsync();
     }
 
     public void RegisterWorkload(WorkloadDefinition definition)

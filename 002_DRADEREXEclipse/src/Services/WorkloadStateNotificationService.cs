@@ -1,4 +1,5 @@
 using DRADEREX.Eclipse.Models;
+using DRADEREX.Eclipse.Updates;
 
 namespace DRADEREX.Eclipse.Services;
 
@@ -22,6 +23,10 @@ public class WorkloadStateNotificationService : IWorkloadStateNotificationServic
     public event Action<string, int>? WorkloadRestarted;
 
     public event Action<WorkloadState>? WorkloadStateUpdated;
+
+    public event Action<string, UpdateStatus>? UpdateStatusChanged;
+
+    public event Action<string, int>? UpdateProgressChanged;
 
     public void NotifyWorkloadStatusChanged(string workloadId, WorkloadStatus status) =>
         Raise(WorkloadStatusChanged, handler => handler(workloadId, status));
@@ -47,6 +52,18 @@ public class WorkloadStateNotificationService : IWorkloadStateNotificationServic
     public Task BroadcastWorkloadStateUpdate(WorkloadState state)
     {
         Raise(WorkloadStateUpdated, handler => handler(state));
+        return Task.CompletedTask;
+    }
+
+    public Task BroadcastUpdateStatusChanged(string workloadId, UpdateStatus status)
+    {
+        Raise(UpdateStatusChanged, handler => handler(workloadId, status));
+        return Task.CompletedTask;
+    }
+
+    public Task BroadcastUpdateProgress(string workloadId, int percentComplete)
+    {
+        Raise(UpdateProgressChanged, handler => handler(workloadId, percentComplete));
         return Task.CompletedTask;
     }
 

@@ -6,7 +6,7 @@ namespace DRADEREX.Eclipse.Updates;
 
 public partial class WorkloadUpdateService : IWorkloadUpdateService
 {
-    public async Task<WorkloadUpdateResult> ForceRedeployAsync(string workloadId, IProgress<UpdateProgress>? progress = null, CancellationToken cancellationToken = default)
+    public async Task<WorkloadUpdateResult> ForceRedeployAsync(string workloadId, IProgress<WorkloadUpdateProgress>? progress = null, CancellationToken cancellationToken = default)
     {
         var result = new WorkloadUpdateResult { WorkloadId = workloadId };
 
@@ -25,7 +25,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         // caller's. The using disposes it when the method exits.
         cancellationToken = cts.Token;
 
-        WorkloadInfo? workload = null;
+        WorkloadDefinition? workload = null;
         string? serviceBinaryPathBeforeInstall = null;
         var skipAutoRollback = false;
         IReadOnlyList<string> dependentServices = Array.Empty<string>();
@@ -220,7 +220,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                 // The recorded version changes only after the workload passes its readiness check.
                 await _workloadRegistry.UpdateWorkloadStateAsync(workloadId, state =>
                 {
-                    state.CurrentVersion = versionToRedeploy;
+                    state.Version = versionToRedeploy;
                 }, cancellationToken);
 
                 await ReportProgressAsync(workloadId, UpdateStatus.Completed, progress);

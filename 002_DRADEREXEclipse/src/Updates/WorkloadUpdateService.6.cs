@@ -2,10 +2,7 @@ using System.ServiceProcess;
 using DRADEREX.Eclipse.Configuration;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Models.Telemetry;
-using DRADEREX.Eclipse.Packaging;
 using DRADEREX.Eclipse.Services.Telemetry;
-using DRADEREX.Eclipse.Supervisor;
-using DRADEREX.Eclipse.Workers;
 using Microsoft.Extensions.Logging;
 
 namespace DRADEREX.Eclipse.Updates;
@@ -20,7 +17,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     /// </summary>
     public async Task<WorkloadUpdateResult> UpdateManagedWorkloadAsync(
         WorkloadDefinition workload,
-        IProgress<UpdateProgressEventArgs>? progress,
+        IProgress<WorkloadUpdateProgress>? progress,
         CancellationToken cancellationToken)
     {
         // Runs the whole update for one Managed mode workload: check, download, install, stop,
@@ -31,8 +28,8 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         string? previousBinaryPath = null;
         string? newBinaryPath = null;
         IReadOnlyList<string> dependentsToRestart = Array.Empty<string>();
-        TelemetryContext? telemetryContext = null;
-        ActivityLogContext? activityLogContext = null;
+        System.Diagnostics.Activity? telemetryContext = null;
+        ActivityLog? activityLogContext = null;
         // The flag is set after the binary path update and before post-install steps, so a failure
         // in post-install, start or verification counts as past the point of no return. Moving the
         // assignment changes which failures roll back.
@@ -188,7 +185,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                 // Update workload registry
                 await _workloadRegistry.UpdateWorkloadStateAsync(workload.Id, state =>
                 {
-                    state.InstalledVersion = updateInfo.AvailableVersion;
+                    state.Version = updateInfo.AvailableVersion;
                     state.LastUpdateCheck = DateTime.UtcNow;
                     // A successful update clears any version reservation and the previous error.
                     state.ReservedUntilVersion = null;
@@ -299,7 +296,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     {
                         // The registry records the version rolled back to and keeps the error, so
                         // the workload shows as running the old build with the failure reason.
-                        state.InstalledVersion = rollbackResult.RolledBackToVersion;
+                        state.Version = rollbackResult.RolledBackToVersion;
                         state.LastError = ex.Message;
                     }, cancellationToken);
                 }

@@ -5,7 +5,6 @@ using DRADEREX.Eclipse.Services;
 using DRADEREX.Eclipse.Services.Telemetry;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Options;
-using DRADEREX.Eclipse.Models.WorkloadMonitoring;
 using DRADEREX.Eclipse.Models.Telemetry;
 using DRADEREX.Eclipse.Hubs;
 
@@ -26,7 +25,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     {
         var result = new WorkloadUpdateResult { WorkloadId = workloadId };
         ActivityLog? activity = null;
-        ITelemetryActivity telemetryActivity = null;
+        System.Diagnostics.Activity? telemetryActivity = null;
         // Marks the point after which rollback is refused; it is set just before the first start
         // of the new version, not after the start succeeds.
         var streamingStarted = false;
@@ -96,7 +95,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     result.ErrorMessage = "Managed mode workload has no ServiceName configured";
                     return result;
                 }
-                return await UpdateManagedServiceWorkloadAsync(workload, progress, cancellationToken);
+                return await UpdateManagedWorkloadAsync(workload, progress, cancellationToken);
             }
 
             // Regular service workload update (Managed-full path)

@@ -1,5 +1,13 @@
+using System.Collections.Concurrent;
+using System.ServiceProcess;
+using DRADEREX.Eclipse.Configuration;
 using DRADEREX.Eclipse.Models;
+using DRADEREX.Eclipse.Services;
+using DRADEREX.Eclipse.Services.Execution;
+using DRADEREX.Eclipse.Services.Licensing;
+using DRADEREX.Eclipse.Services.Telemetry;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace DRADEREX.Eclipse.Updates;
 
@@ -9,6 +17,622 @@ namespace DRADEREX.Eclipse.Updates;
 /// </summary>
 public partial class WorkloadUpdateService : IWorkloadUpdateService
 {
+    private readonly IWorkloadRegistry _workloadRegistry;
+    private readonly IExternalVersionDetector _externalVersionDetector;
+    private readonly INuGetClient _nuGetClient;
+    private readonly IVersionedInstallationManager _installationManager;
+    private readonly IWorkloadCompatibilityService _compatibilityService;
+    private readonly IWorkloadEventBroadcaster _eventBroadcaster;
+    private readonly ITelemetryService _telemetryService;
+    private readonly IWorkloadStateRepository _stateRepository;
+    private readonly IPortalApiClient _portalApiClient;
+    private readonly IHttpClientFactory _httpClientFactory;
+    private readonly IOptionsMonitor<SupervisorConfiguration> _configuration;
+
+    /// <summary>
+    /// The update slot held per workload id ("*" for a batch); see <see cref="TryBeginUpdate"/>.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, UpdateSlot> _updatesInProgress = new();
+
+    public WorkloadUpdateService(
+        ILogger<WorkloadUpdateService> logger,
+        IWorkloadRegistry workloadRegistry,
+        IExternalVersionDetector externalVersionDetector,
+        INuGetClient nuGetClient,
+        IVersionedInstallationManager installationManager,
+        IWorkloadCompatibilityService compatibilityService,
+        IWorkloadEventBroadcaster eventBroadcaster,
+        ITelemetryService telemetryService,
+        IWorkloadStateRepository stateRepository,
+        IPortalApiClient portalApiClient,
+        IHttpClientFactory httpClientFactory,
+        IOptionsMonitor<SupervisorConfiguration> configuration,
+        ISupervisorService supervisorService,
+        IProcessManager processManager,
+        IActivityLogService activityLogService)
+    {
+        _logger = logger;
+        _workloadRegistry = workloadRegistry;
+        _externalVersionDetector = externalVersionDetector;
+        _nuGetClient = nuGetClient;
+        _installationManager = installationManager;
+        _compatibilityService = compatibilityService;
+        _eventBroadcaster = eventBroadcaster;
+        _telemetryService = telemetryService;
+        _stateRepository = stateRepository;
+        _portalApiClient = portalApiClient;
+        _httpClientFactory = httpClientFactory;
+        _configuration = configuration;
+        SupervisorService = supervisorService;
+        ProcessManager = processManager;
+        ActivityLogService = activityLogService;
+    }
+
+    public ISupervisorService SupervisorService { get; }
+
+    public IProcessManager ProcessManager { get; }
+
+    public IActivityLogService? ActivityLogService { get; }
+
+    /// <summary>
+    /// The live settings, so a channel saved at run time applies to the next check.
+    /// </summary>
+    public SupervisorConfiguration Configuration => _configuration.CurrentValue;
+
+    public async Task<Dictionary<string, WorkloadUpdateInfo>> CheckForUpdatesAsync(CancellationToken cancellationToken = default)
+    {
+        var updates = new Dictionary<string, WorkloadUpdateInfo>();
+        foreach (var workload in _workloadRegistry.GetWorkloads())
+        {
+            var info = await CheckForUpdateAsync(workload.Id, cancellationToken);
+            if (info != null) updates[workload.Id] = info;
+        }
+
+        return updates;
+    }
+
+    /// <summary>
+    /// Compares the installed version (recorded, detected, or the active install; "0.0.0" when
+    /// nothing is installed) with the newest package of the workload's source that the channel
+    /// and CompatibleVersionPattern allow. The "production" channel takes releases only; another
+    /// channel also takes pre-releases whose tag starts with its name. A source that cannot be
+    /// read gives UpdateCheckFailed with the reason.
+    /// </summary>
+    public async Task<WorkloadUpdateInfo?> CheckForUpdateAsync(string workloadId, CancellationToken cancellationToken = default)
+    {
+        var workload = _workloadRegistry.GetWorkload(workloadId);
+        if (workload == null) return null;
+
+        var channel = Configuration.DefaultChannel;
+        var state = _workloadRegistry.GetWorkloadState(workloadId);
+        var info = new WorkloadUpdateInfo
+        {
+            WorkloadId = workloadId,
+            Channel = channel,
+            CurrentVersion = state.Version ?? state.DetectedVersion
+                ?? await _installationManager.GetCurrentVersionAsync(workloadId) ?? "0.0.0"
+        };
+
+        try
+        {
+            IEnumerable<NuGetPackageInfo> candidates;
+            if (workload.PackageSource?.Provider == PackageProvider.Portal)
+            {
+                var build = await _portalApiClient.GetLatestBuildAsync(workload.PackageSource.EffectivePortalPackage, channel, cancellationToken);
+                var package = PortalPackageSource.ToPackageInfo(build, workload.PackageSource.PackageId);
+                candidates = package == null ? [] : [package];
+            }
+            else
+            {
+                string packageId;
+                try
+                {
+                    packageId = !string.IsNullOrEmpty(workload.PackageSource?.PackageId)
+                        ? workload.PackageSource.PackageId
+                        : GetPackageIdForWorkloadType(workload.Type);
+                }
+                catch (ArgumentException)
+                {
+                    return null;
+                }
+
+                candidates = await _nuGetClient.GetPackageVersionsAsync(packageId, cancellationToken);
+            }
+
+            var compatible = VersionPattern.TryParse(Configuration.CompatibleVersionPattern ?? "", out var pattern) ? pattern : null;
+            var newest = candidates
+                .Where(p => IsOnChannel(p.SemanticVersion, channel) && (compatible == null || compatible.Matches(p.SemanticVersion)))
+                .OrderByDescending(p => p.SemanticVersion)
+                .FirstOrDefault();
+            if (newest != null)
+            {
+                info.AvailableVersion = newest.Version;
+                info.PackageInfo = newest;
+                info.PackageUrl = newest.DownloadUrl;
+            }
+            else
+            {
+                info.StatusDetail = "No package found for this workload";
+            }
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogWarning(ex, "Update check failed for workload {WorkloadId}", workloadId);
+            info.UpdateCheckFailed = true;
+            info.StatusDetail = $"Update check failed: {ex.Message}";
+        }
+
+        await _workloadRegistry.UpdateWorkloadStateAsync(workloadId, s => s.LastUpdateCheck = DateTime.UtcNow, cancellationToken);
+        return info;
+    }
+
+    private static bool IsOnChannel(SemanticVersion version, string channel) =>
+        string.IsNullOrEmpty(version.Prerelease)
+        || (!string.Equals(channel, "production", StringComparison.OrdinalIgnoreCase)
+            && version.Prerelease.StartsWith(channel, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Takes the update slot for <paramref name="key"/>: null while another update holds it. The
+    /// returned source is cancelled with the caller's token, and disposing it frees the slot.
+    /// </summary>
+    private UpdateSlot? TryBeginUpdate(string key, CancellationToken cancellationToken)
+    {
+        var slot = new UpdateSlot(this, key);
+        if (!_updatesInProgress.TryAdd(key, slot))
+        {
+            slot.Dispose();
+            return null;
+        }
+
+        slot.Link(cancellationToken);
+        return slot;
+    }
+
+    /// <summary>
+    /// A rollback is allowed until the new version has been started, and after that only when
+    /// UpdateVerification.RollbackAfterStart is on.
+    /// </summary>
+    private bool CanAutoRollback(bool newVersionStarted) =>
+        !newVersionStarted || Configuration.UpdateVerification.RollbackAfterStart;
+
+    private async Task ReportProgressAsync(string workloadId, UpdateStatus status, IProgress<WorkloadUpdateProgress>? progress)
+    {
+        var percent = GetProgressPercentage(status);
+        progress?.Report(new WorkloadUpdateProgress { WorkloadId = workloadId, Status = status, PercentComplete = percent, Message = status.ToString() });
+        await _eventBroadcaster.BroadcastUpdateStatusChanged(workloadId, status);
+        await _eventBroadcaster.BroadcastUpdateProgress(workloadId, percent);
+    }
+
+    private static int GetProgressPercentage(UpdateStatus status) => status switch
+    {
+        UpdateStatus.Checking => 5,
+        UpdateStatus.Downloading => 15,
+        UpdateStatus.Stopping => 40,
+        UpdateStatus.Installing => 55,
+        UpdateStatus.Starting => 75,
+        UpdateStatus.Verifying => 90,
+        UpdateStatus.RollingBack => 50,
+        _ => 100
+    };
+
+    private Task LogUpdateStepAsync(string workloadId, string message)
+    {
+        _logger.LogInformation("Update {WorkloadId}: {Step}", workloadId, message);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Download progress, broadcast as the share of the download step it covers (15 to 40).
+    /// </summary>
+    private IProgress<int> CreateDownloadProgress(string workloadId, string? message = null)
+    {
+        var lastLogged = -1;
+        return new Progress<int>(percent =>
+        {
+            _ = _eventBroadcaster.BroadcastUpdateProgress(workloadId, GetProgressPercentage(UpdateStatus.Downloading) + percent / 4);
+            if (percent / 25 > lastLogged)
+            {
+                lastLogged = percent / 25;
+                _logger.LogDebug("{Message}: {Percent}%", message ?? $"Downloading {workloadId}", percent);
+            }
+        });
+    }
+
+    private async Task WaitForServiceToStopAsync(string serviceName, CancellationToken cancellationToken)
+    {
+        using var service = new ServiceController(serviceName);
+        var deadline = DateTime.UtcNow.AddSeconds(Configuration.ServiceStartTimeoutSeconds);
+        while (service.Status != ServiceControllerStatus.Stopped)
+        {
+            if (DateTime.UtcNow > deadline) throw new System.TimeoutException($"Service {serviceName} did not stop");
+            await Task.Delay(500, cancellationToken);
+            service.Refresh();
+        }
+    }
+
+    private async Task WaitForProcessToStopAsync(string workloadId, CancellationToken cancellationToken)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (_workloadRegistry.GetWorkloadState(workloadId).ProcessId is int pid && ProcessManager.IsProcessRunning(pid))
+        {
+            if (DateTime.UtcNow > deadline) throw new System.TimeoutException($"Process of {workloadId} did not exit");
+            await Task.Delay(500, cancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// Runs the probe with the first timeout (StartVerificationTimeoutSeconds by default); on
+    /// failure restarts the workload up to StartRetryAttempts times, each probed with the retry
+    /// timeout (RetryVerificationTimeoutSeconds by default).
+    /// </summary>
+    private async Task<bool> WaitForStartWithRetriesAsync(
+        string workloadId,
+        Func<TimeSpan, CancellationToken, Task<bool>> probe,
+        CancellationToken cancellationToken,
+        TimeSpan? firstTimeout = null,
+        TimeSpan? retryTimeout = null)
+    {
+        var verification = Configuration.UpdateVerification;
+        if (await probe(firstTimeout ?? TimeSpan.FromSeconds(verification.StartVerificationTimeoutSeconds), cancellationToken))
+            return true;
+
+        for (var attempt = 1; attempt <= verification.StartRetryAttempts; attempt++)
+        {
+            await LogUpdateStepAsync(workloadId, $"Not ready yet, restarting (attempt {attempt} of {verification.StartRetryAttempts})");
+            await SupervisorService.StopWorkloadAsync(workloadId, false, cancellationToken);
+            await SupervisorService.StartWorkloadAsync(workloadId, cancellationToken);
+            if (await probe(retryTimeout ?? TimeSpan.FromSeconds(verification.RetryVerificationTimeoutSeconds), cancellationToken))
+                return true;
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Ready: Running, its process (if any) alive, and its HTTP health endpoint (if any) answering
+    /// with success.
+    /// </summary>
+    private async Task<bool> IsWorkloadReadyAsync(string workloadId, CancellationToken cancellationToken)
+    {
+        var workload = _workloadRegistry.GetWorkload(workloadId);
+        var state = _workloadRegistry.GetWorkloadState(workloadId);
+        if (workload == null || state.Status != WorkloadStatus.Running) return false;
+        if (state.ProcessId is int pid && !ProcessManager.IsProcessRunning(pid)) return false;
+        if (workload.HealthCheck?.Type != HealthCheckType.Http || string.IsNullOrEmpty(workload.HealthCheck.HttpEndpoint)) return true;
+
+        try
+        {
+            using var client = _httpClientFactory.CreateClient("HealthCheck");
+            client.Timeout = TimeSpan.FromSeconds(Math.Max(1, workload.HealthCheck.TimeoutSeconds));
+            using var response = await client.GetAsync(workload.HealthCheck.HttpEndpoint, cancellationToken);
+            return response.IsSuccessStatusCode;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            return false;
+        }
+    }
+
+    private async Task<bool> WaitForProcessHealthyAsync(string workloadId, TimeSpan timeout, CancellationToken cancellationToken)
+    {
+        var deadline = DateTime.UtcNow + timeout;
+        while (!await IsWorkloadReadyAsync(workloadId, cancellationToken))
+        {
+            if (DateTime.UtcNow >= deadline) return false;
+            await Task.Delay(1000, cancellationToken);
+        }
+
+        return true;
+    }
+
+    private Task<bool> WaitForWorkloadReadyAsync(WorkloadDefinition? workload, TimeSpan timeout, CancellationToken cancellationToken) =>
+        workload == null ? Task.FromResult(false) : WaitForProcessHealthyAsync(workload.Id, timeout, cancellationToken);
+
+    private Task<bool> WaitForServiceToStartAsync(string workloadId, CancellationToken cancellationToken) =>
+        WaitForProcessHealthyAsync(workloadId, TimeSpan.FromSeconds(Configuration.ServiceStartTimeoutSeconds), cancellationToken);
+
+    private async Task LogRollbackSkippedAsync(string workloadId, string? newVersion, string error)
+    {
+        _logger.LogWarning("Not rolling back {WorkloadId}: version {Version} has already run ({Error})", workloadId, newVersion, error);
+        await LogUpdateStepAsync(workloadId, $"Rollback skipped: {newVersion} has already run");
+    }
+
+    /// <summary>
+    /// Records the version a failed batch left installed, so the state shows what is on disk.
+    /// </summary>
+    private async Task PersistLeftInstalledVersionAsync(string workloadId, string? version, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrEmpty(version)) return;
+        await _workloadRegistry.UpdateWorkloadStateAsync(workloadId, s => s.Version = version, cancellationToken);
+    }
+
+    private async Task TryStartAfterSkippedRollbackAsync(string workloadId)
+    {
+        if (_workloadRegistry.GetWorkloadState(workloadId).Status == WorkloadStatus.Running) return;
+        try
+        {
+            await SupervisorService.StartWorkloadAsync(workloadId);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to start {WorkloadId} after a skipped rollback", workloadId);
+        }
+    }
+
+    private async Task RestartStoppedDependentsAsync(IReadOnlyList<string> workloadIds)
+    {
+        foreach (var workloadId in workloadIds)
+        {
+            try
+            {
+                await SupervisorService.StartWorkloadAsync(workloadId);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to restart dependent {WorkloadId} after update", workloadId);
+            }
+        }
+    }
+
+    private static string GetPackageIdForWorkloadType(WorkloadType type) => type switch
+    {
+        WorkloadType.RavenDB => "DRADEREX.RavenDB",
+        WorkloadType.EclipseServer => "DRADEREX.Eclipse.Server",
+        WorkloadType.EclipseAgent => "DRADEREX.Eclipse.Agent",
+        _ => throw new ArgumentException($"No package for workload type {type}", nameof(type))
+    };
+
+    /// <summary>
+    /// The service executable inside an installed version folder.
+    /// </summary>
+    private static string GetExecutableNameForWorkloadType(WorkloadType type) => type switch
+    {
+        WorkloadType.RavenDB => Path.Combine("Server", "Raven.Server.exe"),
+        WorkloadType.EclipseServer => "DRADEREX.Eclipse.Server.exe",
+        WorkloadType.EclipseAgent => "DRADEREX.Eclipse.Agent.exe",
+        _ => throw new ArgumentException($"No executable for workload type {type}", nameof(type))
+    };
+
+    private string? GetCurrentServiceBinaryPath(string? serviceName) =>
+        string.IsNullOrEmpty(serviceName) ? null : ProcessManager.GetServiceBinaryPath(serviceName);
+
+    private static IReadOnlyList<string> GetPostInstallSteps(WorkloadType type) =>
+        type == WorkloadType.RavenDB ? ["Disable RavenDB server garbage collection"] : [];
+
+    private async Task RunPostInstallStepsAsync(WorkloadType type, string installPath, string workloadId)
+    {
+        foreach (var step in GetPostInstallSteps(type))
+        {
+            await LogUpdateStepAsync(workloadId, step);
+        }
+
+        if (type == WorkloadType.RavenDB)
+        {
+            await RunRavenDbPostInstallAsync(installPath);
+        }
+    }
+
+    private async Task<string?> ResolveVersionForRedeployAsync(WorkloadDefinition workload, string workloadId, CancellationToken cancellationToken) =>
+        _workloadRegistry.GetWorkloadState(workloadId).Version
+        ?? await _installationManager.GetCurrentVersionAsync(workloadId)
+        ?? await _externalVersionDetector.DetectVersionAsync(workload, cancellationToken);
+
+    private async Task DownloadFileAsync(string url, string destinationPath, IProgress<int>? progress, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(destinationPath)!);
+        using var client = _httpClientFactory.CreateClient("Download");
+        using var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var length = response.Content.Headers.ContentLength;
+        await using var source = await response.Content.ReadAsStreamAsync(cancellationToken);
+        await using var target = File.Create(destinationPath);
+        var buffer = new byte[81920];
+        long total = 0;
+        int read;
+        while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+        {
+            await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+            total += read;
+            if (length > 0) progress?.Report((int)(total * 100 / length.Value));
+        }
+    }
+
+    /// <summary>
+    /// Brings a workload installed in place (FixedInstallPath) that this update depends on up to
+    /// the manifest's minimum: downloads its bundle, checks the hash, stops it, installs over it
+    /// and starts it again. Nothing is done when it is already recent enough.
+    /// </summary>
+    private async Task<bool> UpdateDirectDownloadDependencyAsync(string dependencyId, DependencyRequirement requirement, IProgress<WorkloadUpdateProgress>? progress, CancellationToken cancellationToken)
+    {
+        var dependency = _workloadRegistry.GetWorkload(dependencyId);
+        if (dependency == null || string.IsNullOrEmpty(dependency.FixedInstallPath) || string.IsNullOrEmpty(requirement.DownloadUrl))
+        {
+            _logger.LogError("Dependency {DependencyId} is not a workload installed in place", dependencyId);
+            return false;
+        }
+
+        var installed = _workloadRegistry.GetWorkloadState(dependencyId).Version;
+        if (SemanticVersion.TryParse(installed ?? "", out var current) && current != null
+            && SemanticVersion.TryParse(requirement.MinimumVersion ?? "", out var minimum) && minimum != null
+            && current.CompareTo(minimum) >= 0)
+        {
+            return true;
+        }
+
+        var version = PortalPackageSource.VersionFromBlobName(requirement.DownloadUrl, dependency.PackageSource?.PackageId ?? dependencyId)
+            ?? requirement.MinimumVersion ?? "0.0.0";
+        var packagePath = Path.Combine(Configuration.WorkloadsDirectory, ".downloads", $"{dependencyId}-{version}.zip");
+        try
+        {
+            await ReportProgressAsync(dependencyId, UpdateStatus.Downloading, progress);
+            await DownloadFileAsync(requirement.DownloadUrl, packagePath, CreateDownloadProgress(dependencyId), cancellationToken);
+            if (!string.IsNullOrEmpty(requirement.Sha256))
+            {
+                await using var file = File.OpenRead(packagePath);
+                var hash = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(file, cancellationToken));
+                if (!hash.Equals(requirement.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidOperationException($"Checksum mismatch for {dependencyId} bundle");
+            }
+
+            var stopped = await SupervisorService.StopWorkloadForUpdateAsync(dependencyId, cancellationToken);
+            await ReportProgressAsync(dependencyId, UpdateStatus.Installing, progress);
+            var install = await _installationManager.InstallInPlaceAsync(dependencyId, version, packagePath, dependency.FixedInstallPath, cancellationToken);
+            if (install.Success)
+            {
+                await RunPostInstallStepsAsync(dependency.Type, dependency.FixedInstallPath, dependencyId);
+                await _workloadRegistry.UpdateWorkloadStateAsync(dependencyId, s => s.Version = version, cancellationToken);
+            }
+
+            await SupervisorService.StartWorkloadAsync(dependencyId, cancellationToken);
+            await RestartStoppedDependentsAsync(stopped);
+            await ReportProgressAsync(dependencyId, install.Success ? UpdateStatus.Completed : UpdateStatus.Failed, progress);
+            return install.Success;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "Failed to update dependency {DependencyId}", dependencyId);
+            return false;
+        }
+        finally
+        {
+            try { File.Delete(packagePath); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>
+    /// Batch install of one versioned workload: installs the package (already downloaded, or
+    /// downloaded now), activates it and repoints a service at it. Returns the service's previous
+    /// binary path for a rollback.
+    /// </summary>
+    private async Task<(bool Success, string? PreviousVersionPath, string? InstalledVersion, string? ErrorMessage)> InstallWorkloadInPlaceAsync(
+        WorkloadDefinition workload,
+        NuGetPackageInfo package,
+        string version,
+        CancellationToken cancellationToken,
+        string? downloadedPackagePath)
+    {
+        try
+        {
+            var packagePath = downloadedPackagePath ?? await _nuGetClient.DownloadPackageAsync(
+                package, Path.Combine(Configuration.WorkloadsDirectory, ".downloads"), CreateDownloadProgress(workload.Id), cancellationToken);
+            var install = await _installationManager.InstallVersionAsync(workload.Id, version, packagePath, cancellationToken);
+            if (!install.Success) return (false, null, version, install.ErrorMessage);
+
+            var activation = await _installationManager.ActivateNextVersionAsync(workload.Id);
+            if (!activation.Success) return (false, null, version, activation.ErrorMessage);
+
+            string? previousPath = null;
+            if (!string.IsNullOrEmpty(workload.ServiceName))
+            {
+                previousPath = GetCurrentServiceBinaryPath(workload.ServiceName);
+                var newPath = Path.Combine(install.InstallationPath, GetExecutableNameForWorkloadType(workload.Type));
+                if (!await ProcessManager.UpdateServiceBinaryPathAsync(workload.ServiceName, newPath))
+                    return (false, previousPath, version, $"Could not point service {workload.ServiceName} at {newPath}");
+            }
+
+            await RunPostInstallStepsAsync(workload.Type, install.InstallationPath, workload.Id);
+            return (true, previousPath, version, null);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            return (false, null, version, ex.Message);
+        }
+    }
+
+    /// <summary>
+    /// Updates a Managed service installed in place (FixedInstallPath): stops it with its
+    /// dependents, installs the new bundle over it, starts it and verifies it. A bundle installed
+    /// over the old one cannot be rolled back.
+    /// </summary>
+    private async Task<WorkloadUpdateResult> UpdateDirectDownloadWorkloadAsync(WorkloadDefinition workload, IProgress<WorkloadUpdateProgress>? progress, CancellationToken cancellationToken)
+    {
+        var result = new WorkloadUpdateResult { WorkloadId = workload.Id };
+        await ReportProgressAsync(workload.Id, UpdateStatus.Checking, progress);
+        var update = await CheckForUpdateAsync(workload.Id, cancellationToken);
+        if (update == null || !update.UpdateAvailable || string.IsNullOrEmpty(update.PackageUrl))
+        {
+            result.ErrorMessage = update?.StatusDetail ?? "No update available";
+            return result;
+        }
+
+        result.PreviousVersion = update.CurrentVersion;
+        result.NewVersion = update.AvailableVersion;
+        var packagePath = Path.Combine(Configuration.WorkloadsDirectory, ".downloads", $"{workload.Id}-{update.AvailableVersion}.zip");
+        IReadOnlyList<string> stopped = [];
+        try
+        {
+            await ReportProgressAsync(workload.Id, UpdateStatus.Downloading, progress);
+            await DownloadFileAsync(update.PackageUrl, packagePath, CreateDownloadProgress(workload.Id), cancellationToken);
+
+            await ReportProgressAsync(workload.Id, UpdateStatus.Stopping, progress);
+            stopped = await SupervisorService.StopWorkloadForUpdateAsync(workload.Id, cancellationToken);
+            await WaitForServiceToStopAsync(workload.ServiceName!, cancellationToken);
+
+            await ReportProgressAsync(workload.Id, UpdateStatus.Installing, progress);
+            var install = await _installationManager.InstallInPlaceAsync(workload.Id, update.AvailableVersion, packagePath, workload.FixedInstallPath!, cancellationToken);
+            if (!install.Success) throw new InvalidOperationException($"Installation failed: {install.ErrorMessage}");
+            await RunPostInstallStepsAsync(workload.Type, workload.FixedInstallPath!, workload.Id);
+
+            await ReportProgressAsync(workload.Id, UpdateStatus.Starting, progress);
+            await SupervisorService.StartWorkloadAsync(workload.Id, cancellationToken);
+            await ReportProgressAsync(workload.Id, UpdateStatus.Verifying, progress);
+            if (!await WaitForStartWithRetriesAsync(workload.Id, (_, ct) => WaitForServiceToStartAsync(workload.Id, ct), cancellationToken))
+                throw new InvalidOperationException("Workload did not start after the update");
+
+            await _workloadRegistry.UpdateWorkloadStateAsync(workload.Id, s =>
+            {
+                s.Version = update.AvailableVersion;
+                s.LastUpdate = s.UpdatedAt = DateTimeOffset.UtcNow;
+            }, cancellationToken);
+            await ReportProgressAsync(workload.Id, UpdateStatus.Completed, progress);
+            result.Success = true;
+            result.CompletedAt = DateTime.UtcNow;
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _logger.LogError(ex, "Update of {WorkloadId} failed", workload.Id);
+            result.ErrorMessage = ex.Message;
+            await TryStartAfterSkippedRollbackAsync(workload.Id);
+            await ReportProgressAsync(workload.Id, UpdateStatus.Failed, progress);
+        }
+        finally
+        {
+            try { File.Delete(packagePath); } catch (IOException) { }
+            await RestartStoppedDependentsAsync(stopped);
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// A held update slot; disposing it frees the slot.
+    /// </summary>
+    private sealed class UpdateSlot : CancellationTokenSource
+    {
+        private readonly WorkloadUpdateService _owner;
+        private readonly string _key;
+        private CancellationTokenRegistration _link;
+
+        public UpdateSlot(WorkloadUpdateService owner, string key)
+        {
+            _owner = owner;
+            _key = key;
+        }
+
+        public void Link(CancellationToken cancellationToken) => _link = cancellationToken.Register(Cancel);
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _link.Dispose();
+                _owner._updatesInProgress.TryRemove(new KeyValuePair<string, UpdateSlot>(_key, this));
+            }
+
+            base.Dispose(disposing);
+        }
+    }
+
     /// <summary>
     /// Re-installs the version that is already running so the workload comes under managed updates.
     /// PreviousVersion and NewVersion are always equal. Returns a result instead of throwing. Only
@@ -16,7 +640,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     /// </summary>
     public async Task<WorkloadUpdateResult> AdoptCurrentVersionAsync(
         string workloadId,
-        IProgress<WorkloadUpdateProgressEvent>? progress = null,
+        IProgress<WorkloadUpdateProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
         var result = new WorkloadUpdateResult
@@ -212,7 +836,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
             var healthy = await WaitForStartWithRetriesAsync(
                 workloadId,
-                (timeout, ct) => WaitForWorkloadHealthyAsync(workloadId, timeout, ct),
+                (timeout, ct) => WaitForProcessHealthyAsync(workloadId, timeout, ct),
                 cancellationToken);
 
             if (!healthy)

@@ -19,6 +19,16 @@ public interface IProcessManager
     Task StopProcessAsync(WorkloadDefinition workload, CancellationToken cancellationToken = default);
 
     bool IsProcessRunning(int processId);
+
+    /// <summary>
+    /// The service's command line as "sc.exe qc" reports it; null when it cannot be read.
+    /// </summary>
+    string? GetServiceBinaryPath(string serviceName);
+
+    /// <summary>
+    /// Points the service at another command line through "sc.exe config ... binPath=".
+    /// </summary>
+    Task<bool> UpdateServiceBinaryPathAsync(string serviceName, string binaryPath);
 }
 
 public class ProcessStartResult

@@ -41,6 +41,11 @@ public class ProcessManager : IProcessManager
                     await Task.Run(() => service.WaitForStatus(ServiceControllerStatus.Running, timeout), cancellationToken);
                 }
             }
+            else if (_workloadRegistry.GetWorkloadState(workload.Id).ProcessId is int running && IsProcessRunning(running))
+            {
+                // Already running: a second copy would only fight the first for its port and files.
+                return new ProcessStartResult { Success = true, ProcessId = running };
+            }
             else
             {
                 var executablePath = ResolveExecutablePath(workload);
@@ -120,6 +125,42 @@ public class ProcessManager : IProcessManager
         catch (InvalidOperationException)
         {
             return false;
+        }
+    }
+
+    public string? GetServiceBinaryPath(string serviceName)
+    {
+        var (exitCode, output) = RunServiceControl("qc", serviceName);
+        return exitCode != 0 ? null : output.Split('\n').Select(l => l.Trim())
+            .FirstOrDefault(l => l.StartsWith("BINARY_PATH_NAME", StringComparison.Ordinal))?.Split(':', 2)[1].Trim();
+    }
+
+    public Task<bool> UpdateServiceBinaryPathAsync(string serviceName, string binaryPath)
+    {
+        var (exitCode, output) = RunServiceControl("config", serviceName, "binPath=", binaryPath);
+        if (exitCode != 0)
+        {
+            _logger.LogError("Failed to set the binary path of service {ServiceName}: {Output}", serviceName, output.Trim());
+        }
+
+        return Task.FromResult(exitCode == 0);
+    }
+
+    private (int ExitCode, string Output) RunServiceControl(params string[] arguments)
+    {
+        try
+        {
+            var startInfo = new ProcessStartInfo("sc.exe") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
+            using var sc = Process.Start(startInfo)!;
+            var output = sc.StandardOutput.ReadToEnd();
+            sc.WaitForExit();
+            return (sc.ExitCode, output);
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            _logger.LogWarning("sc.exe could not be run: {Message}", ex.Message);
+            return (-1, ex.Message);
         }
     }
 

@@ -1,0 +1,41 @@
+using DRADEREX.Eclipse.Models;
+using DRADEREX.Eclipse.Models.Licensing;
+
+namespace DRADEREX.Eclipse.Services.Licensing;
+
+/// <summary>
+/// Client for the vendor portal's HTTP API: the current software versions, release notes and the
+/// latest build of a package on a release channel. The portal's address is the setting
+/// <c>Supervisor:PortalBaseUrl</c>.
+/// </summary>
+public interface IPortalApiClient
+{
+    /// <summary>
+    /// Gets the versions the portal currently offers for each software package.
+    /// </summary>
+    /// <returns>The portal's version list, or null when it answered with an empty body.</returns>
+    /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
+    /// non-success status.</exception>
+    Task<ServiceVersions?> GetCurrentVersionsAsync();
+
+    /// <summary>
+    /// Gets the release notes for a software model published after a given version.
+    /// </summary>
+    /// <param name="swModel">Software model whose notes are wanted.</param>
+    /// <param name="sinceVersion">Only releases newer than this version are returned.</param>
+    /// <returns>The releases (never null; empty when the portal has none).</returns>
+    /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
+    /// non-success status.</exception>
+    Task<ReleaseNotesResponse> GetReleaseNotesAsync(string swModel, string sinceVersion);
+
+    /// <summary>
+    /// Gets the newest build of a package on a release channel.
+    /// </summary>
+    /// <param name="packageName">Package id, for example the nupkg name without version.</param>
+    /// <param name="channel">Release channel, for example "production".</param>
+    /// <param name="cancellationToken">Cancels the request.</param>
+    /// <returns>The build, or null when the portal has no build for the package and channel.</returns>
+    /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
+    /// non-success status other than 404.</exception>
+    Task<PortalBuildInfo?> GetLatestBuildAsync(string packageName, string channel, CancellationToken cancellationToken = default);
+}

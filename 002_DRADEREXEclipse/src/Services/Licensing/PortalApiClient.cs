@@ -1,0 +1,144 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using DRADEREX.Eclipse.Models;
+using DRADEREX.Eclipse.Models.Licensing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
+namespace DRADEREX.Eclipse.Services.Licensing;
+
+/// <summary>
+/// <see cref="IPortalApiClient"/> over HTTP. The portal's base URL is read from
+/// <c>Supervisor:PortalBaseUrl</c> at each call, so a changed setting applies without a restart.
+/// Answers are JSON with web defaults (camelCase, case-insensitive).
+/// </summary>
+public class PortalApiClient : IPortalApiClient
+{
+    /// <summary>
+    /// Name of the <see cref="HttpClient"/> taken from the factory. It is deliberately not the
+    /// default client, which is set up to call the Supervisor's own API with its key.
+    /// </summary>
+    public const string HttpClientName = "Portal";
+
+    /// <summary>
+    /// Configuration key holding the portal's base URL.
+    /// </summary>
+    public const string PortalBaseUrlKey = "Supervisor:PortalBaseUrl";
+
+    private static readonly JsonSerializerOptions _jsonOptions = new(JsonSerializerDefaults.Web);
+
+    private readonly IHttpClientFactory _httpClientFactory;
+    private readonly IConfiguration _configuration;
+    private readonly ILogger<PortalApiClient> _logger;
+
+    /// <summary>
+    /// Creates the client.
+    /// </summary>
+    public PortalApiClient(IHttpClientFactory httpClientFactory, IConfiguration configuration, ILogger<PortalApiClient> logger)
+    {
+        _httpClientFactory = httpClientFactory;
+        _configuration = configuration;
+        _logger = logger;
+    }
+
+    /// <inheritdoc />
+    public async Task<ServiceVersions?> GetCurrentVersionsAsync()
+    {
+        var uri = BuildUri("api/versions");
+        _logger.LogDebug("Fetching current versions from portal {Url}", uri);
+
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var response = await client.GetAsync(uri);
+        EnsureSuccess(response, uri);
+
+        var versions = await response.Content.ReadFromJsonAsync<ServiceVersions>(_jsonOptions);
+        if (versions == null)
+            _logger.LogWarning("Portal {Url} returned no version information", uri);
+
+        return versions;
+    }
+
+    /// <inheritdoc />
+    public async Task<ReleaseNotesResponse> GetReleaseNotesAsync(string swModel, string sinceVersion)
+    {
+        var uri = BuildUri(
+            $"api/release-notes?swModel={Uri.EscapeDataString(swModel ?? string.Empty)}" +
+            $"&sinceVersion={Uri.EscapeDataString(sinceVersion ?? string.Empty)}");
+        _logger.LogDebug("Fetching release notes for {SwModel} since {SinceVersion} from portal {Url}", swModel, sinceVersion, uri);
+
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var response = await client.GetAsync(uri);
+        EnsureSuccess(response, uri);
+
+        var notes = await response.Content.ReadFromJsonAsync<ReleaseNotesResponse>(_jsonOptions) ?? new ReleaseNotesResponse();
+        // A null list in the JSON would overwrite the initialiser; callers expect a list.
+        notes.Releases ??= new List<ReleaseNoteEntry>();
+        if (string.IsNullOrEmpty(notes.Model))
+            notes.Model = swModel ?? string.Empty;
+
+        _logger.LogDebug("Portal returned {Count} release notes for {SwModel} since {SinceVersion}", notes.Releases.Count, swModel, sinceVersion);
+        return notes;
+    }
+
+    /// <inheritdoc />
+    public async Task<PortalBuildInfo?> GetLatestBuildAsync(string packageName, string channel, CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(packageName);
+
+        var relative = $"api/builds/{Uri.EscapeDataString(packageName)}";
+        if (!string.IsNullOrWhiteSpace(channel))
+            relative += $"?channel={Uri.EscapeDataString(channel)}";
+        var uri = BuildUri(relative);
+        _logger.LogDebug("Fetching latest build of {PackageName} on channel {Channel} from portal {Url}", packageName, channel, uri);
+
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var response = await client.GetAsync(uri, cancellationToken);
+        if (response.StatusCode == HttpStatusCode.NotFound)
+        {
+            _logger.LogInformation("Portal has no build of {PackageName} on channel {Channel}", packageName, channel);
+            return null;
+        }
+
+        EnsureSuccess(response, uri);
+
+        var build = await response.Content.ReadFromJsonAsync<PortalBuildInfo>(_jsonOptions, cancellationToken);
+        if (build == null)
+        {
+            _logger.LogWarning("Portal {Url} returned an empty build for {PackageName} on channel {Channel}", uri, packageName, channel);
+            return null;
+        }
+
+        _logger.LogDebug("Portal's latest build of {PackageName} on channel {Channel} is {Version} (available: {Available})",
+            packageName, channel, build.Version, build.Available);
+        return build;
+    }
+
+    /// <summary>
+    /// Resolves a path (relative, without a leading slash) against the configured base URL. A
+    /// base URL with a path, such as "https://host/portal", keeps its path.
+    /// </summary>
+    private Uri BuildUri(string relative)
+    {
+        var baseUrl = _configuration[PortalBaseUrlKey];
+        if (string.IsNullOrWhiteSpace(baseUrl))
+            throw new InvalidOperationException($"{PortalBaseUrlKey} is not set");
+
+        if (!Uri.TryCreate(baseUrl.Trim().TrimEnd('/') + "/", UriKind.Absolute, out var baseUri) ||
+            (baseUri.Scheme != Uri.UriSchemeHttp && baseUri.Scheme != Uri.UriSchemeHttps))
+            throw new InvalidOperationException($"{PortalBaseUrlKey} is not an absolute http(s) URL: {baseUrl}");
+
+        return new Uri(baseUri, relative);
+    }
+
+    /// <summary>
+    /// Logs a non-success answer, then throws it as <see cref="HttpRequestException"/>.
+    /// </summary>
+    private void EnsureSuccess(HttpResponseMessage response, Uri uri)
+    {
+        if (!response.IsSuccessStatusCode)
+            _logger.LogWarning("Portal {Url} answered {StatusCode}", uri, (int)response.StatusCode);
+
+        response.EnsureSuccessStatusCode();
+    }
+}

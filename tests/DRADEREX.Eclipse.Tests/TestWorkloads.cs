@@ -1,0 +1,70 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+
+namespace DRADEREX.Eclipse.Tests;
+
+/// <summary>
+/// Workloads for the tests: small Python HTTP servers, given as definitions or packed as .nupkg.
+/// </summary>
+public static class TestWorkloads
+{
+    public static object HttpCheck(int port) => new
+    {
+        type = "Http",
+        httpEndpoint = $"http://127.0.0.1:{port}/",
+        intervalSeconds = 1,
+        startupGracePeriodSeconds = 2
+    };
+
+    public static void WriteWorkloads(string root, params object[] workloads)
+    {
+        Directory.CreateDirectory(Path.Combine(root, "state"));
+        File.WriteAllText(Path.Combine(root, "state", "workloads.json"), JsonSerializer.Serialize(workloads));
+    }
+
+    /// <summary>
+    /// A package whose <paramref name="executable"/> serves HTTP on the port, or exits at once
+    /// when <paramref name="broken"/>; <paramref name="dependsOn"/> goes into its dependency
+    /// manifest.
+    /// </summary>
+    public static string Pack(string folder, string packageId, string version, int port, bool broken = false, string executable = "run.sh", string? dependsOn = null)
+    {
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, $"{packageId}.{version}.nupkg");
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        Write(zip, $"{packageId}.nuspec",
+            $"<?xml version=\"1.0\"?><package xmlns=\"http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd\"><metadata><id>{packageId}</id><version>{version}</version><authors>test</authors><description>test</description></metadata></package>");
+        Write(zip, executable, broken ? "#!/bin/sh\nexit 3\n" : $"#!/bin/sh\nexec python3 -m http.server {port} --bind 127.0.0.1\n");
+        if (dependsOn != null)
+        {
+            Write(zip, "dependency-manifest.json", $"{{\"dependencies\":{{\"{dependsOn}\":{{\"minimumVersion\":\"1.0.0\"}}}}}}");
+        }
+
+        return path;
+    }
+
+    public static int FreePort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    public static async Task WaitUntil(Func<bool> condition, int seconds = 40)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "timed out");
+            await Task.Delay(200);
+        }
+    }
+
+    private static void Write(ZipArchive zip, string name, string text)
+    {
+        using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+        writer.Write(text);
+    }
+}
