@@ -94,24 +94,6 @@ public class SupervisionTests
         healthCheck = HttpCheck(port)
     };
 
-    private static string RunServiceControl(params string[] args)
-    {
-        var script = Path.Combine(RepositoryRoot(), "stubs", "ServiceControl", "sc.exe");
-        var startInfo = new ProcessStartInfo(script) { RedirectStandardOutput = true };
-        foreach (var arg in args) startInfo.ArgumentList.Add(arg);
-        using var process = Process.Start(startInfo)!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return output;
-    }
-
-    private static string RepositoryRoot()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "DRADEREX.Eclipse.slnx"))) directory = directory.Parent!;
-        return directory.FullName;
-    }
-
     private static bool HasExited(int pid)
     {
         try

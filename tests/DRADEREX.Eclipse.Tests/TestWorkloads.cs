@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -60,6 +61,24 @@ public static class TestWorkloads
             Assert.True(DateTime.UtcNow < deadline, "timed out");
             await Task.Delay(200);
         }
+    }
+
+    public static string RunServiceControl(params string[] args)
+    {
+        var script = Path.Combine(RepositoryRoot(), "stubs", "ServiceControl", "sc.exe");
+        var startInfo = new ProcessStartInfo(script) { RedirectStandardOutput = true };
+        foreach (var arg in args) startInfo.ArgumentList.Add(arg);
+        using var process = Process.Start(startInfo)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return output;
+    }
+
+    public static string RepositoryRoot()
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(directory.FullName, "DRADEREX.Eclipse.slnx"))) directory = directory.Parent!;
+        return directory.FullName;
     }
 
     private static void Write(ZipArchive zip, string name, string text)

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Text.Json;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Services;
 using DRADEREX.Eclipse.Updates;
@@ -8,13 +10,14 @@ namespace DRADEREX.Eclipse.Tests;
 
 public class UpdateTests
 {
-    private static SupervisorFactory CreateFactory(out string feed)
+    private static SupervisorFactory CreateFactory(out string feed, string? portalUrl = null)
     {
         var root = Directory.CreateTempSubdirectory("supervisor-feed-").FullName;
         feed = root;
         return new SupervisorFactory(new()
         {
             ["Supervisor:NuGetFeedUrl"] = root,
+            ["Supervisor:PortalBaseUrl"] = portalUrl,
             ["Supervisor:UpdateVerification:RollbackAfterStart"] = "true",
             ["Supervisor:UpdateVerification:StartVerificationTimeoutSeconds"] = "10",
             ["Supervisor:UpdateVerification:StartRetryAttempts"] = "0",
@@ -83,6 +86,84 @@ public class UpdateTests
         Assert.Equal(["web", "api"], order);
         Assert.Equal("1.1.0", registry.GetWorkloadState("api").Version);
         await WaitUntil(() => registry.GetWorkloadState("api").Status == WorkloadStatus.Running);
+    }
+
+    [Fact]
+    public async Task Updates_a_service_and_points_it_at_the_new_version()
+    {
+        var port = FreePort();
+        var serviceName = "test-server-" + Guid.NewGuid().ToString("N")[..8];
+        using var factory = CreateFactory(out var feed);
+        Environment.SetEnvironmentVariable("SERVICE_CONTROL_DIR", Directory.CreateTempSubdirectory("services-").FullName);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepositoryRoot(), "stubs", "ServiceControl") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Pack(feed, "demo.server", "1.1.0", port, executable: "DRADEREX.Eclipse.Server.exe");
+        var installed = Path.Combine(factory.Root, "server-1.0.0.sh");
+        File.WriteAllText(installed, $"#!/bin/sh\nexec python3 -m http.server {port} --bind 127.0.0.1\n");
+        File.SetUnixFileMode(installed, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        RunServiceControl("create", serviceName, "binPath=", installed);
+        WriteWorkloads(factory.Root, new
+        {
+            id = "server", type = "EclipseServer", updateMode = "Managed", serviceName,
+            packageSource = new { packageId = "demo.server" }, healthCheck = HttpCheck(port)
+        });
+        var registry = factory.Services.GetRequiredService<IWorkloadRegistry>();
+        await WaitUntil(() => registry.GetWorkloadState("server").LastHealthCheck.IsHealthy);
+
+        var result = await factory.Services.GetRequiredService<IWorkloadUpdateService>().UpdateWorkloadAsync("server");
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Contains(Path.Combine("versions", "1.1.0", "DRADEREX.Eclipse.Server.exe"), RunServiceControl("qc", serviceName));
+        Assert.Contains("RUNNING", RunServiceControl("query", serviceName));
+    }
+
+    [Fact]
+    public async Task Installs_a_portal_package_and_shows_its_release_notes()
+    {
+        var (port, portalPort) = (FreePort(), FreePort());
+        var portalData = Directory.CreateTempSubdirectory("portal-").FullName;
+        Pack(Path.Combine(portalData, "packages", "demo-sim"), "demo-sim", "1.1.0", port);
+        Directory.CreateDirectory(Path.Combine(portalData, "release-notes"));
+        File.WriteAllText(Path.Combine(portalData, "release-notes", "demo-sim.json"), JsonSerializer.Serialize(new[]
+        {
+            new { releaseDate = "2026-12-01", softwareVersion = "1.1.0", releaseNotesMarkdown = "Faster **replay**" }
+        }));
+        using var portal = StartPortal(portalData, portalPort);
+        using var factory = CreateFactory(out _, $"http://127.0.0.1:{portalPort}");
+        WriteWorkloads(factory.Root, new
+        {
+            id = "sim", updateMode = "Hosted", executablePath = "run.sh",
+            packageSource = new { provider = "Portal", packageId = "demo-sim" }, healthCheck = HttpCheck(port)
+        });
+        var registry = factory.Services.GetRequiredService<IWorkloadRegistry>();
+        await WaitUntil(() => registry.GetWorkload("sim") != null);
+
+        var result = await factory.Services.GetRequiredService<IWorkloadUpdateService>().UpdateWorkloadAsync("sim");
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal("1.1.0", registry.GetWorkloadState("sim").Version);
+
+        await factory.Services.GetRequiredService<IWorkloadRegistry>().UpdateWorkloadStateAsync("sim", s => s.Version = "1.0.0");
+        var page = await factory.CreateClient().GetStringAsync("workloads");
+        Assert.Contains("Faster <strong>replay</strong>", page);
+    }
+
+    private static IDisposable StartPortal(string dataDirectory, int port)
+    {
+        // Started in its data folder, so it does not read the Supervisor's appsettings.json here.
+        var startInfo = new ProcessStartInfo("dotnet") { WorkingDirectory = dataDirectory, ArgumentList = { Path.Combine(RepositoryRoot(), "stubs", "Portal", "bin", "Debug", "net10.0", "Portal.dll"), "--urls", $"http://127.0.0.1:{port}" } };
+        startInfo.Environment["PORTAL_DATA_DIR"] = dataDirectory;
+        var portal = Process.Start(startInfo)!;
+        using var client = new HttpClient();
+        WaitUntil(() => { try { return client.GetAsync($"http://127.0.0.1:{port}/api/versions").Result.IsSuccessStatusCode; } catch (AggregateException) { return false; } }).Wait();
+        return new PortalProcess(portal);
+    }
+
+    private sealed class PortalProcess(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill(entireProcessTree: true);
+            process.Dispose();
+        }
     }
 
     private sealed class SyncProgress(Action<(string WorkloadId, UpdateStatus Status)> report) : IProgress<(string WorkloadId, UpdateStatus Status)>

@@ -456,14 +456,14 @@ public class VersionedInstallationManager : IVersionedInstallationManager
         name.StartsWith("_rels/", StringComparison.OrdinalIgnoreCase) ||
         name.StartsWith("package/", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Files without an extension or ending in .sh may be the program itself; on Unix they get execute bits.</summary>
+    /// <summary>Files without an extension or ending in .sh or .exe may be the program itself; on Unix they get execute bits.</summary>
     private static void MakeExecutableIfProgram(string path)
     {
         if (OperatingSystem.IsWindows())
             return;
 
         var extension = Path.GetExtension(path);
-        if (extension.Length == 0 || extension.Equals(".sh", StringComparison.OrdinalIgnoreCase))
+        if (extension.Length == 0 || extension.Equals(".sh", StringComparison.OrdinalIgnoreCase) || extension.Equals(".exe", StringComparison.OrdinalIgnoreCase))
         {
             File.SetUnixFileMode(path, File.GetUnixFileMode(path) |
                 UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
