@@ -117,6 +117,55 @@ public class UpdateTests
     }
 
     [Fact]
+    public async Task Redeploys_the_installed_version()
+    {
+        var port = FreePort();
+        using var factory = CreateFactory(out var feed);
+        Pack(feed, "DRADEREX.Eclipse.Agent", "1.0.0", port, executable: "DRADEREX.Eclipse.Agent.exe");
+        WriteWorkloads(factory.Root, new { id = "agent", type = "EclipseAgent", updateMode = "Hosted", executablePath = "DRADEREX.Eclipse.Agent.exe", healthCheck = HttpCheck(port) });
+        var updates = factory.Services.GetRequiredService<IWorkloadUpdateService>();
+        var registry = factory.Services.GetRequiredService<IWorkloadRegistry>();
+        await WaitUntil(() => registry.GetWorkload("agent") != null);
+        Assert.True((await updates.UpdateWorkloadAsync("agent")).Success);
+        var pid = registry.GetWorkloadState("agent").ProcessId;
+
+        var result = await updates.ForceRedeployAsync("agent");
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal("1.0.0", result.NewVersion);
+        Assert.NotEqual(pid, registry.GetWorkloadState("agent").ProcessId);
+    }
+
+    [Fact]
+    public async Task Adopts_the_version_a_monitored_service_runs()
+    {
+        var port = FreePort();
+        var serviceName = "test-adopt-" + Guid.NewGuid().ToString("N")[..8];
+        using var factory = CreateFactory(out var feed);
+        Environment.SetEnvironmentVariable("SERVICE_CONTROL_DIR", Directory.CreateTempSubdirectory("services-").FullName);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepositoryRoot(), "stubs", "ServiceControl") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Pack(feed, "DRADEREX.Eclipse.Server", "2.0.0", port, executable: "DRADEREX.Eclipse.Server.exe");
+        var installed = Path.Combine(factory.Root, "server.sh");
+        File.WriteAllText(installed, $"#!/bin/sh\nexec python3 -m http.server {port} --bind 127.0.0.1\n");
+        File.SetUnixFileMode(installed, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        File.WriteAllText(Path.Combine(factory.Root, "version.txt"), "2.0.0");
+        RunServiceControl("create", serviceName, "binPath=", installed);
+        WriteWorkloads(factory.Root, new
+        {
+            id = "server", type = "EclipseServer", updateMode = "Monitor", serviceName, healthCheck = HttpCheck(port),
+            versionDetection = new { type = "File", filePath = Path.Combine(factory.Root, "version.txt") }
+        });
+        var registry = factory.Services.GetRequiredService<IWorkloadRegistry>();
+        await WaitUntil(() => registry.GetWorkload("server") != null);
+
+        var result = await factory.Services.GetRequiredService<IWorkloadUpdateService>().AdoptCurrentVersionAsync("server");
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Contains(Path.Combine("versions", "2.0.0", "DRADEREX.Eclipse.Server.exe"), RunServiceControl("qc", serviceName));
+        Assert.Equal("2.0.0", registry.GetWorkloadState("server").Version);
+    }
+
+    [Fact]
     public async Task Installs_a_portal_package_and_shows_its_release_notes()
     {
         var (port, portalPort) = (FreePort(), FreePort());
