@@ -74,7 +74,8 @@ public class UpdateTests
             Pack(feed, "demo.api", version, apiPort, dependsOn: "web");
         }
 
-        WriteWorkloads(factory.Root, Hosted("api", apiPort, "web"), Hosted("web", webPort));
+        WriteWorkloads(factory.Root, Hosted("api", apiPort, "web"), Hosted("web", webPort),
+            new { id = "mon", updateMode = "Monitor", packageSource = new { packageId = "demo.web" } });
         var registry = factory.Services.GetRequiredService<IWorkloadRegistry>();
         await WaitUntil(() => registry.GetWorkload("web") != null);
         var order = new List<string>();
@@ -84,6 +85,7 @@ public class UpdateTests
 
         Assert.All(results.Values, r => Assert.True(r.Success, r.ErrorMessage));
         Assert.Equal(["web", "api"], order);
+        Assert.DoesNotContain("mon", results.Keys);
         Assert.Equal("1.1.0", registry.GetWorkloadState("api").Version);
         await WaitUntil(() => registry.GetWorkloadState("api").Status == WorkloadStatus.Running);
     }

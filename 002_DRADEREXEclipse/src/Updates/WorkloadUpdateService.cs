@@ -96,7 +96,8 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     /// nothing is installed) with the newest package of the workload's source that the channel
     /// and CompatibleVersionPattern allow. The "production" channel takes releases only; another
     /// channel also takes pre-releases whose tag starts with its name. A source that cannot be
-    /// read gives UpdateCheckFailed with the reason.
+    /// read gives UpdateCheckFailed with the reason. A Monitor workload is updated elsewhere and
+    /// never has an update here.
     /// </summary>
     public async Task<WorkloadUpdateInfo?> CheckForUpdateAsync(string workloadId, CancellationToken cancellationToken = default)
     {
@@ -112,6 +113,12 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             CurrentVersion = state.Version ?? state.DetectedVersion
                 ?? await _installationManager.GetCurrentVersionAsync(workloadId) ?? "0.0.0"
         };
+
+        if (workload.UpdateMode == WorkloadUpdateMode.Monitor)
+        {
+            info.StatusDetail = "Externally updated (Monitor mode)";
+            return info;
+        }
 
         try
         {
