@@ -3,6 +3,7 @@ using DRADEREX.Eclipse.Authorization;
 using DRADEREX.Eclipse.Components;
 using DRADEREX.Eclipse.Configuration;
 using DRADEREX.Eclipse.Services;
+using DRADEREX.Eclipse.Services.Demo;
 using DRADEREX.Eclipse.Services.Execution;
 using DRADEREX.Eclipse.Services.Licensing;
 using DRADEREX.Eclipse.Services.Setup;
@@ -98,6 +99,14 @@ builder.Services.AddSingleton<IActivityLogService, ActivityLogService>();
 builder.Services.AddSingleton<IUpdateAvailabilityState, UpdateAvailabilityState>();
 builder.Services.AddSingleton<IWorkloadUpdateService, WorkloadUpdateService>();
 builder.Services.AddHostedService<UpdateCheckService>();
+
+// Supervisor API: settings saved at run time, and demo mode only when it is on.
+builder.Services.AddSingleton<IConfigurationPersistenceService, ConfigurationPersistenceService>();
+if (builder.Configuration.GetValue<bool>("Supervisor:Demo:Enabled"))
+{
+    builder.Services.AddSingleton<DemoModeService>();
+    builder.Services.AddHostedService(sp => sp.GetRequiredService<DemoModeService>());
+}
 
 var app = builder.Build();
 
