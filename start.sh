@@ -3,17 +3,35 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 data="$PWD/002_DRADEREXEclipse/src/data"
+programData="/usr/share/DRADEREX Controls"
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null' EXIT
 
 # Windows services: the service control stand-in's table, and its sc.exe on the PATH.
 export SERVICE_CONTROL_DIR="${SERVICE_CONTROL_DIR:-$data/services}"
 export PATH="$PWD/stubs/ServiceControl:$PATH"
 
-# The DRADEREX portal stand-in on loopback (Supervisor:PortalBaseUrl), stopped with the Supervisor.
-export PORTAL_DATA_DIR="${PORTAL_DATA_DIR:-$data/portal}"
 dotnet build -v q stubs/Portal/Portal.csproj >/dev/null
-dotnet stubs/Portal/bin/Debug/net10.0/Portal.dll --urls http://127.0.0.1:5090 &
-portal=$!
-trap 'kill $portal 2>/dev/null' EXIT
+dotnet build -v q stubs/RavenDB/Server/RavenServer.csproj >/dev/null
+
+# The DRADEREX portal stand-in (Supervisor:PortalBaseUrl).
+PORTAL_DATA_DIR="${PORTAL_DATA_DIR:-$data/portal}" \
+    dotnet stubs/Portal/bin/Debug/net10.0/Portal.dll --urls http://127.0.0.1:5090 &
+pids+=($!)
+
+# The RavenDB stand-in, named by Eclipse Server's ServerConfig.json as the backups read it.
+RAVEN_DATA_DIR="${RAVEN_DATA_DIR:-$data/ravendb}" \
+    dotnet stubs/RavenDB/Server/bin/Debug/net10.0/RavenServer.dll --urls http://127.0.0.1:58085 &
+pids+=($!)
+if [ ! -f "$programData/DRADEREX.Eclipse.Server/ServerConfig.json" ]; then
+    mkdir -p "$programData/DRADEREX.Eclipse.Server"
+    echo '{ "RavenUrl": "http://127.0.0.1:58085", "RavenDatabase": "Eclipse" }' > "$programData/DRADEREX.Eclipse.Server/ServerConfig.json"
+fi
+
+# Azurite for Azure Blob storage (Supervisor:Backup:BlobServiceUri).
+[ -d tools/azurite/node_modules ] || npm ci --prefix tools/azurite --no-audit --no-fund >/dev/null
+tools/azurite/node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$data/azurite" --silent --skipApiVersionCheck &
+pids+=($!)
 
 mkdir -p "$data/feed"
 dotnet run --project 002_DRADEREXEclipse/src "$@"

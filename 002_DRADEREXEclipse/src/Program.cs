@@ -3,6 +3,7 @@ using DRADEREX.Eclipse.Authorization;
 using DRADEREX.Eclipse.Components;
 using DRADEREX.Eclipse.Configuration;
 using DRADEREX.Eclipse.Services;
+using DRADEREX.Eclipse.Services.Backup;
 using DRADEREX.Eclipse.Services.Demo;
 using DRADEREX.Eclipse.Services.Execution;
 using DRADEREX.Eclipse.Services.Licensing;
@@ -99,6 +100,17 @@ builder.Services.AddSingleton<IActivityLogService, ActivityLogService>();
 builder.Services.AddSingleton<IUpdateAvailabilityState, UpdateAvailabilityState>();
 builder.Services.AddSingleton<IWorkloadUpdateService, WorkloadUpdateService>();
 builder.Services.AddHostedService<UpdateCheckService>();
+
+// Backup.
+builder.Services.AddSingleton<IServerConfigReader, ServerConfigReader>();
+builder.Services.AddSingleton<IBackupService, BackupService>();
+builder.Services.AddSingleton<IDraderexBackupCredentialCache, DraderexBackupCredentialCache>();
+builder.Services.AddSingleton<IRavenDbBackupManager, RavenDbBackupManager>();
+builder.Services.AddSingleton<IClassicBackupManager, ClassicBackupManager>();
+builder.Services.AddSingleton<ICloudUploadManager, CloudUploadManager>();
+builder.Services.AddSingleton<IBackupRetentionManager, BackupRetentionManager>();
+builder.Services.AddSingleton<BackupSchedulerService>();
+builder.Services.AddHostedService(sp => sp.GetRequiredService<BackupSchedulerService>());
 
 // Supervisor API: settings saved at run time, and demo mode only when it is on.
 builder.Services.AddSingleton<IConfigurationPersistenceService, ConfigurationPersistenceService>();

@@ -81,6 +81,37 @@ public static class TestWorkloads
         return directory.FullName;
     }
 
+    /// <summary>
+    /// Starts a stand-in server in <paramref name="workingDirectory"/> (so it reads no settings
+    /// of the Supervisor's) and waits until <paramref name="readyUrl"/> answers; disposing stops it.
+    /// </summary>
+    public static IDisposable StartServer(string fileName, string[] args, Dictionary<string, string> environment, string workingDirectory, string readyUrl)
+    {
+        var startInfo = new ProcessStartInfo(fileName) { WorkingDirectory = workingDirectory, RedirectStandardOutput = true };
+        foreach (var arg in args) startInfo.ArgumentList.Add(arg);
+        foreach (var (key, value) in environment) startInfo.Environment[key] = value;
+        var server = new ServerProcess(Process.Start(startInfo)!);
+        server.Process.BeginOutputReadLine();
+        using var client = new HttpClient();
+        WaitUntil(() =>
+        {
+            try { return client.GetAsync(readyUrl).Result is { } response; }
+            catch (AggregateException) { return false; }
+        }).Wait();
+        return server;
+    }
+
+    private sealed class ServerProcess(Process process) : IDisposable
+    {
+        public Process Process { get; } = process;
+
+        public void Dispose()
+        {
+            Process.Kill(entireProcessTree: true);
+            Process.Dispose();
+        }
+    }
+
     private static void Write(ZipArchive zip, string name, string text)
     {
         using var writer = new StreamWriter(zip.CreateEntry(name).Open());

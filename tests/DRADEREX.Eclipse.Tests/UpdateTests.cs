@@ -178,7 +178,8 @@ public class UpdateTests
         {
             new { releaseDate = "2026-12-01", softwareVersion = "1.1.0", releaseNotesMarkdown = "Faster **replay**" }
         }));
-        using var portal = StartPortal(portalData, portalPort);
+        using var portal = StartServer("dotnet", [Path.Combine(RepositoryRoot(), "stubs", "Portal", "bin", "Debug", "net10.0", "Portal.dll"), "--urls", $"http://127.0.0.1:{portalPort}"],
+            new() { ["PORTAL_DATA_DIR"] = portalData }, portalData, $"http://127.0.0.1:{portalPort}/api/versions");
         using var factory = CreateFactory(out _, $"http://127.0.0.1:{portalPort}");
         WriteWorkloads(factory.Root, new
         {
@@ -195,26 +196,6 @@ public class UpdateTests
         await factory.Services.GetRequiredService<IWorkloadRegistry>().UpdateWorkloadStateAsync("sim", s => s.Version = "1.0.0");
         var page = await factory.CreateClient().GetStringAsync("workloads");
         Assert.Contains("Faster <strong>replay</strong>", page);
-    }
-
-    private static IDisposable StartPortal(string dataDirectory, int port)
-    {
-        // Started in its data folder, so it does not read the Supervisor's appsettings.json here.
-        var startInfo = new ProcessStartInfo("dotnet") { WorkingDirectory = dataDirectory, ArgumentList = { Path.Combine(RepositoryRoot(), "stubs", "Portal", "bin", "Debug", "net10.0", "Portal.dll"), "--urls", $"http://127.0.0.1:{port}" } };
-        startInfo.Environment["PORTAL_DATA_DIR"] = dataDirectory;
-        var portal = Process.Start(startInfo)!;
-        using var client = new HttpClient();
-        WaitUntil(() => { try { return client.GetAsync($"http://127.0.0.1:{port}/api/versions").Result.IsSuccessStatusCode; } catch (AggregateException) { return false; } }).Wait();
-        return new PortalProcess(portal);
-    }
-
-    private sealed class PortalProcess(Process process) : IDisposable
-    {
-        public void Dispose()
-        {
-            process.Kill(entireProcessTree: true);
-            process.Dispose();
-        }
     }
 
     private sealed class SyncProgress(Action<(string WorkloadId, UpdateStatus Status)> report) : IProgress<(string WorkloadId, UpdateStatus Status)>

@@ -1,6 +1,18 @@
 namespace DRADEREX.Eclipse.Services.Backup;
 
 /// <summary>
+/// The schedules a backup can run on, most frequent first.
+/// </summary>
+public enum BackupSchedulePreset
+{
+    Hourly,
+    EverySixHours,
+    EveryTwelveHours,
+    DailyMidnight,
+    WeeklySunday
+}
+
+/// <summary>
 /// Common backup cadence presets, so the cron/interval math lives in one place.
 /// </summary>
 public static class BackupSchedulePresetExtensions

@@ -1,4 +1,30 @@
+using DRADEREX.Eclipse.Configuration;
+
 namespace DRADEREX.Eclipse.Services.Backup;
+
+/// <summary>
+/// The backup settings, saved in the state directory and edited on /backup and api/backup.
+/// </summary>
+public class BackupConfiguration
+{
+    public bool Enabled { get; set; }
+    public BackupSchedulePreset Schedule { get; set; } = BackupSchedulePreset.DailyMidnight;
+    public string LocalBackupPath { get; set; } = Path.Combine(SupervisorPaths.SupervisorDataDirectory, "Backups");
+    public int RetentionDays { get; set; } = 30;
+    public RavenDbBackupConfig RavenDb { get; set; } = new();
+    public ClassicBackupConfig Classic { get; set; } = new();
+    public CloudUploadConfig CloudUpload { get; set; } = new();
+}
+
+/// <summary>
+/// Where backups are uploaded: nowhere, to DRADEREX's storage, or to the customer's own account.
+/// </summary>
+public enum AzureStorageMode
+{
+    None,
+    DraderexManaged,
+    CustomerProvided
+}
 
 public class RavenDbBackupConfig
 {

@@ -1,5 +1,13 @@
 namespace DRADEREX.Eclipse.Services.Backup;
 
+public enum BackupHealth
+{
+    Unknown,
+    Healthy,
+    Warning,
+    Error
+}
+
 public class BackupStatus
 {
     /// <summary>

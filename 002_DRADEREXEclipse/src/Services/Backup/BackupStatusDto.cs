@@ -37,3 +37,27 @@ public class SchedulePresetDto
     public string Description { get; set; } = "";
     public string Cron { get; set; } = "";
 }
+
+/// <summary>
+/// Wire form of BackupConfiguration: presets and the storage mode as names; the customer key
+/// goes in plain text on the way in only, and comes back as HasCustomerAzureKey.
+/// </summary>
+public class BackupConfigDto
+{
+    public bool Enabled { get; set; }
+    public string Schedule { get; set; } = "";
+    public string LocalBackupPath { get; set; } = "";
+    public int RetentionDays { get; set; }
+    public bool RavenDbEnabled { get; set; }
+    public string? RavenDbIncrementalSchedule { get; set; }
+    public string? RavenDbUrl { get; set; }
+    public bool ClassicEnabled { get; set; }
+    public string? ClassicEclipsePath { get; set; }
+    public bool CloudEnabled { get; set; }
+    public string CloudStorageMode { get; set; } = "";
+    public string? CustomerAzureAccountName { get; set; }
+    public string? CustomerAzureAccountKey { get; set; }
+    public string? CustomerAzureContainerName { get; set; }
+    public bool HasCustomerAzureKey { get; set; }
+    public bool DraderexBackupAvailable { get; set; }
+}

@@ -1,5 +1,4 @@
 using DRADEREX.Eclipse.Models.Licensing;
-using DRADEREX.Eclipse.Models.Services;
 
 namespace DRADEREX.Eclipse.Services.Backup;
 

@@ -10,5 +10,5 @@ public interface ICloudUploadManager
     /// Reports failure through the tuple instead of throwing, so the caller can show Error to the
     /// user.
     /// </summary>
-    Task<(bool Success, string? Error)> TestAzureConnectionAsync(string accountName, string accountKey, string containerName, CancellationToken cancellationToken);
+    Task<(bool Success, string? Error)> TestAzureConnectionAsync(string accountName, string accountKey, string containerName, CancellationToken cancellationToken = default);
 }

@@ -18,3 +18,20 @@ public interface IDraderexBackupCredentialCache
     /// <summary>Drop the cached entry.</summary>
     void Clear();
 }
+
+/// <summary>
+/// DRADEREX's backup storage credentials as the licence gave them; the key is in plain text here.
+/// </summary>
+public class DraderexBackupCredentials
+{
+    public string AccountName { get; set; } = "";
+    public string AccountKey { get; set; } = "";
+    public string ContainerName { get; set; } = "";
+    public int Version { get; set; }
+    public DateTime? ExpiresOnUtc { get; set; }
+
+    /// <summary>
+    /// Expired, or expiring within a day.
+    /// </summary>
+    public bool IsExpiredOrNearExpiry() => ExpiresOnUtc is { } expires && expires <= DateTime.UtcNow.AddDays(1);
+}
