@@ -26,7 +26,7 @@ public class SupervisionTests
         var (portA, portB, portService) = (FreePort(), FreePort(), FreePort());
         var serviceName = "test-svc-" + Guid.NewGuid().ToString("N")[..8];
         using var factory = new SupervisorFactory(FastRestarts);
-        Environment.SetEnvironmentVariable("SERVICE_CONTROL_DIR", Directory.CreateTempSubdirectory("services-").FullName);
+        UseServiceControl();
         File.WriteAllText(Path.Combine(factory.Root, "version.txt"), "1.2.3\n");
         RunServiceControl("create", serviceName, "binPath=", $"/usr/bin/python3 -m http.server {portService} --bind 127.0.0.1");
         WriteWorkloads(factory.Root,

@@ -46,6 +46,19 @@ public static class TestWorkloads
         return path;
     }
 
+    private static readonly Lazy<bool> ServiceControl = new(() =>
+    {
+        Environment.SetEnvironmentVariable("SERVICE_CONTROL_DIR", Directory.CreateTempSubdirectory("services-").FullName);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepositoryRoot(), "stubs", "ServiceControl") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        return true;
+    });
+
+    /// <summary>
+    /// Points this test run, once, at one service table of the service control stand-in and puts
+    /// its sc.exe on the PATH; tests keep apart by their service names.
+    /// </summary>
+    public static void UseServiceControl() => _ = ServiceControl.Value;
+
     public static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -96,8 +96,7 @@ public class UpdateTests
         var port = FreePort();
         var serviceName = "test-server-" + Guid.NewGuid().ToString("N")[..8];
         using var factory = CreateFactory(out var feed);
-        Environment.SetEnvironmentVariable("SERVICE_CONTROL_DIR", Directory.CreateTempSubdirectory("services-").FullName);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepositoryRoot(), "stubs", "ServiceControl") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        UseServiceControl();
         Pack(feed, "demo.server", "1.1.0", port, executable: "DRADEREX.Eclipse.Server.exe");
         var installed = Path.Combine(factory.Root, "server-1.0.0.sh");
         File.WriteAllText(installed, $"#!/bin/sh\nexec python3 -m http.server {port} --bind 127.0.0.1\n");
@@ -144,8 +143,7 @@ public class UpdateTests
         var port = FreePort();
         var serviceName = "test-adopt-" + Guid.NewGuid().ToString("N")[..8];
         using var factory = CreateFactory(out var feed);
-        Environment.SetEnvironmentVariable("SERVICE_CONTROL_DIR", Directory.CreateTempSubdirectory("services-").FullName);
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepositoryRoot(), "stubs", "ServiceControl") + ":" + Environment.GetEnvironmentVariable("PATH"));
+        UseServiceControl();
         Pack(feed, "DRADEREX.Eclipse.Server", "2.0.0", port, executable: "DRADEREX.Eclipse.Server.exe");
         var installed = Path.Combine(factory.Root, "server.sh");
         File.WriteAllText(installed, $"#!/bin/sh\nexec python3 -m http.server {port} --bind 127.0.0.1\n");
