@@ -5,7 +5,9 @@ cd "$(dirname "$0")"
 data="$PWD/002_DRADEREXEclipse/src/data"
 programData="/usr/share/DRADEREX Controls"
 pids=()
-trap 'kill "${pids[@]}" 2>/dev/null' EXIT
+# Stops every stand-in with the Supervisor; Azurite may let the first TERM pass, so it is sent twice.
+trap 'kill "${pids[@]}" 2>/dev/null; sleep 2; kill "${pids[@]}" 2>/dev/null; wait' EXIT
+trap 'exit 130' INT TERM
 
 # Windows services: the service control stand-in's table, and its sc.exe on the PATH.
 export SERVICE_CONTROL_DIR="${SERVICE_CONTROL_DIR:-$data/services}"
@@ -34,4 +36,8 @@ tools/azurite/node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 100
 pids+=($!)
 
 mkdir -p "$data/feed"
-dotnet run --project 002_DRADEREXEclipse/src "$@"
+dotnet build -v q 002_DRADEREXEclipse/src/DRADEREX.Eclipse.csproj >/dev/null
+# Run from the project folder, where its settings and data/ live; stopping this script stops it.
+(cd 002_DRADEREXEclipse/src && exec dotnet bin/Debug/net10.0/DRADEREX.Eclipse.dll "$@") &
+pids+=($!)
+wait "${pids[-1]}"
