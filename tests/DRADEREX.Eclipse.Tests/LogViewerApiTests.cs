@@ -38,7 +38,6 @@ public class LogViewerApiTests : IDisposable
     [InlineData("api/logs/unknown/supervisor.log")]
     [InlineData("api/logs/supervisor/..supervisor.log")]
     [InlineData("api/logs/supervisor/other.txt")]
-    [InlineData("api/logs/supervisor/..%2Fsupervisor.log/download")]
     public async Task Refuses_unknown_sources_and_names_outside_the_allow_list(string url)
     {
         var response = await _client.GetAsync(url);

@@ -296,28 +296,14 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     }
 
     /// <summary>
-    /// Ready: Running, its process (if any) alive, and its HTTP health endpoint (if any) answering
-    /// with success.
+    /// Ready: Running, with a healthy check from the Supervisor's monitoring since it started.
     /// </summary>
-    private async Task<bool> IsWorkloadReadyAsync(string workloadId, CancellationToken cancellationToken)
+    private Task<bool> IsWorkloadReadyAsync(string workloadId, CancellationToken cancellationToken)
     {
-        var workload = _workloadRegistry.GetWorkload(workloadId);
         var state = _workloadRegistry.GetWorkloadState(workloadId);
-        if (workload == null || state.Status != WorkloadStatus.Running) return false;
-        if (state.ProcessId is int pid && !ProcessManager.IsProcessRunning(pid)) return false;
-        if (workload.HealthCheck?.Type != HealthCheckType.Http || string.IsNullOrEmpty(workload.HealthCheck.HttpEndpoint)) return true;
-
-        try
-        {
-            using var client = _httpClientFactory.CreateClient("HealthCheck");
-            client.Timeout = TimeSpan.FromSeconds(Math.Max(1, workload.HealthCheck.TimeoutSeconds));
-            using var response = await client.GetAsync(workload.HealthCheck.HttpEndpoint, cancellationToken);
-            return response.IsSuccessStatusCode;
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !cancellationToken.IsCancellationRequested)
-        {
-            return false;
-        }
+        return Task.FromResult(state.Status == WorkloadStatus.Running
+            && state.LastHealthCheck.IsHealthy
+            && state.LastHealthCheck.CheckTime >= state.StartTime);
     }
 
     private async Task<bool> WaitForProcessHealthyAsync(string workloadId, TimeSpan timeout, CancellationToken cancellationToken)
