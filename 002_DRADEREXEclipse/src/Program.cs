@@ -101,6 +101,12 @@ builder.Services.AddSingleton<IUpdateAvailabilityState, UpdateAvailabilityState>
 builder.Services.AddSingleton<IWorkloadUpdateService, WorkloadUpdateService>();
 builder.Services.AddHostedService<UpdateCheckService>();
 
+// Setup wizard and licensing.
+builder.Services.AddSingleton<ILicenseService, LicenseService>();
+builder.Services.AddSingleton<ISetupService, SetupService>();
+builder.Services.AddSingleton<WindowsServiceDetector>();
+builder.Services.AddSingleton<ISetupInstallationService, SetupInstallationService>();
+
 // Backup.
 builder.Services.AddSingleton<IServerConfigReader, ServerConfigReader>();
 builder.Services.AddSingleton<IBackupService, BackupService>();

@@ -378,7 +378,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     /// <summary>
     /// The service executable inside an installed version folder.
     /// </summary>
-    private static string GetExecutableNameForWorkloadType(WorkloadType type) => type switch
+    internal static string GetExecutableNameForWorkloadType(WorkloadType type) => type switch
     {
         WorkloadType.RavenDB => Path.Combine("Server", "Raven.Server.exe"),
         WorkloadType.EclipseServer => "DRADEREX.Eclipse.Server.exe",

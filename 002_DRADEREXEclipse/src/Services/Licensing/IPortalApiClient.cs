@@ -5,7 +5,7 @@ namespace DRADEREX.Eclipse.Services.Licensing;
 
 /// <summary>
 /// Client for the vendor portal's HTTP API: the current software versions, release notes and the
-/// latest build of a package on a release channel. The portal's address is the setting
+/// latest build of a package on a release channel, and the licence calls. The portal's address is the setting
 /// <c>Supervisor:PortalBaseUrl</c>.
 /// </summary>
 public interface IPortalApiClient
@@ -38,4 +38,23 @@ public interface IPortalApiClient
     /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
     /// non-success status other than 404.</exception>
     Task<PortalBuildInfo?> GetLatestBuildAsync(string packageName, string channel, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Asks the portal to validate a licence key.
+    /// </summary>
+    /// <param name="licenseKey">The key as the user gave it, or a detected Classic serial.</param>
+    /// <param name="cancellationToken">Cancels the request.</param>
+    /// <returns>The licence's details as the portal holds them.</returns>
+    /// <exception cref="HttpRequestException">The portal could not be reached or refused the key;
+    /// the message is the portal's reason where it gave one.</exception>
+    Task<LicenseInfoResponse> ValidateLicenseAsync(string licenseKey, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Gets the workloads that a licence may install.
+    /// </summary>
+    /// <param name="licenseKey">The licence's key.</param>
+    /// <param name="cancellationToken">Cancels the request.</param>
+    /// <exception cref="HttpRequestException">The portal could not be reached or refused the key;
+    /// the message is the portal's reason where it gave one.</exception>
+    Task<AvailableWorkloads> GetAvailableWorkloadsAsync(string licenseKey, CancellationToken cancellationToken = default);
 }

@@ -114,6 +114,33 @@ public class PortalApiClient : IPortalApiClient
         return build;
     }
 
+    /// <inheritdoc />
+    public async Task<LicenseInfoResponse> ValidateLicenseAsync(string licenseKey, CancellationToken cancellationToken = default)
+    {
+        var uri = BuildUri("api/license/validate");
+        _logger.LogDebug("Validating a licence key with portal {Url}", uri);
+
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var response = await client.PostAsJsonAsync(uri, new { licenseKey }, _jsonOptions, cancellationToken);
+        await EnsureAcceptedAsync(response, uri, cancellationToken);
+
+        return await response.Content.ReadFromJsonAsync<LicenseInfoResponse>(_jsonOptions, cancellationToken)
+            ?? throw new HttpRequestException($"Portal {uri} returned no licence details");
+    }
+
+    /// <inheritdoc />
+    public async Task<AvailableWorkloads> GetAvailableWorkloadsAsync(string licenseKey, CancellationToken cancellationToken = default)
+    {
+        var uri = BuildUri($"api/license/workloads?licenseKey={Uri.EscapeDataString(licenseKey)}");
+        _logger.LogDebug("Fetching the licence's workloads from portal {Url}", uri.GetLeftPart(UriPartial.Path));
+
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var response = await client.GetAsync(uri, cancellationToken);
+        await EnsureAcceptedAsync(response, uri, cancellationToken);
+
+        return await response.Content.ReadFromJsonAsync<AvailableWorkloads>(_jsonOptions, cancellationToken) ?? new AvailableWorkloads();
+    }
+
     /// <summary>
     /// Resolves a path (relative, without a leading slash) against the configured base URL. A
     /// base URL with a path, such as "https://host/portal", keeps its path.
@@ -140,5 +167,29 @@ public class PortalApiClient : IPortalApiClient
             _logger.LogWarning("Portal {Url} answered {StatusCode}", uri, (int)response.StatusCode);
 
         response.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>
+    /// Throws a refusal as <see cref="HttpRequestException"/> whose message is the portal's reason
+    /// (the "error" of its JSON answer), or its status when it gave none.
+    /// </summary>
+    private async Task EnsureAcceptedAsync(HttpResponseMessage response, Uri uri, CancellationToken cancellationToken)
+    {
+        if (response.IsSuccessStatusCode)
+            return;
+
+        string? reason = null;
+        try
+        {
+            using var body = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
+            if (body.RootElement.ValueKind == JsonValueKind.Object && body.RootElement.TryGetProperty("error", out var error))
+                reason = error.GetString();
+        }
+        catch (JsonException)
+        {
+        }
+
+        _logger.LogWarning("Portal {Url} answered {StatusCode}: {Reason}", uri.GetLeftPart(UriPartial.Path), (int)response.StatusCode, reason);
+        throw new HttpRequestException(reason ?? $"The portal answered {(int)response.StatusCode} ({response.ReasonPhrase})", null, response.StatusCode);
     }
 }

@@ -1,5 +1,4 @@
 using DRADEREX.Eclipse.Models.Licensing;
-using DRADEREX.Eclipse.Models.Setup;
 
 namespace DRADEREX.Eclipse.Services.Setup;
 
