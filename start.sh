@@ -15,6 +15,8 @@ export PATH="$PWD/stubs/ServiceControl:$PATH"
 
 dotnet build -v q stubs/Portal/Portal.csproj >/dev/null
 dotnet build -v q stubs/RavenDB/Server/RavenServer.csproj >/dev/null
+dotnet build -v q stubs/ClassicSupervisor/ClassicSupervisor.csproj >/dev/null
+dotnet build -v q 001_DRADEREXEclipseClassicUpdateHelp/src/DRADEREX.Eclipse.ClassicUpdateHelper.csproj >/dev/null
 
 # The DRADEREX portal stand-in (Supervisor:PortalBaseUrl).
 PORTAL_DATA_DIR="${PORTAL_DATA_DIR:-$data/portal}" \
@@ -29,6 +31,11 @@ if [ ! -f "$programData/DRADEREX.Eclipse.Server/ServerConfig.json" ]; then
     mkdir -p "$programData/DRADEREX.Eclipse.Server"
     echo '{ "RavenUrl": "http://127.0.0.1:58085", "RavenDatabase": "Eclipse" }' > "$programData/DRADEREX.Eclipse.Server/ServerConfig.json"
 fi
+
+# The Classic Supervisor stand-in: starts the Classic update helper when the Supervisor's signal
+# file appears in the Eclipse Classic folder (AgentConfig.json's EclipseDirectory).
+dotnet stubs/ClassicSupervisor/bin/Debug/net10.0/ClassicSupervisor.dll &
+pids+=($!)
 
 # Azurite for Azure Blob storage (Supervisor:Backup:BlobServiceUri).
 [ -d tools/azurite/node_modules ] || npm ci --prefix tools/azurite --no-audit --no-fund >/dev/null

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using DRADEREX.Eclipse.Models;
 namespace DRADEREX.Eclipse.ClassicUpdateHelper;
 
 public static class PipeMessageParser

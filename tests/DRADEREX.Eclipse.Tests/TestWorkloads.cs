@@ -96,15 +96,17 @@ public static class TestWorkloads
 
     /// <summary>
     /// Starts a stand-in server in <paramref name="workingDirectory"/> (so it reads no settings
-    /// of the Supervisor's) and waits until <paramref name="readyUrl"/> answers; disposing stops it.
+    /// of the Supervisor's) and waits until <paramref name="readyUrl"/>, when given, answers;
+    /// disposing stops it.
     /// </summary>
-    public static IDisposable StartServer(string fileName, string[] args, Dictionary<string, string> environment, string workingDirectory, string readyUrl)
+    public static IDisposable StartServer(string fileName, string[] args, Dictionary<string, string> environment, string workingDirectory, string? readyUrl)
     {
         var startInfo = new ProcessStartInfo(fileName) { WorkingDirectory = workingDirectory, RedirectStandardOutput = true };
         foreach (var arg in args) startInfo.ArgumentList.Add(arg);
         foreach (var (key, value) in environment) startInfo.Environment[key] = value;
         var server = new ServerProcess(Process.Start(startInfo)!);
         server.Process.BeginOutputReadLine();
+        if (readyUrl == null) return server;
         using var client = new HttpClient();
         WaitUntil(() =>
         {

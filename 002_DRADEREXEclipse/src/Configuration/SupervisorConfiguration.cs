@@ -54,6 +54,17 @@ namespace DRADEREX.Eclipse.Configuration
 
         public UpdateVerificationConfiguration UpdateVerification { get; set; } = new();
 
+        /// <summary>
+        /// The Classic update helper named in the signal file for the Classic Supervisor to start.
+        /// </summary>
+        public string ClassicUpdateHelperPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "DRADEREX.Eclipse.ClassicUpdateHelper.exe");
+
+        /// <summary>
+        /// How long an Eclipse Classic update waits for the helper's next message, or for the
+        /// user's answer to an intervention, before it fails.
+        /// </summary>
+        public int ClassicUpdateTimeoutSeconds { get; set; } = 600;
+
         public DemoConfiguration? Demo { get; set; }
 
         /// <summary>

@@ -29,6 +29,11 @@ public interface IWorkloadUpdateService
     Task<WorkloadUpdateResult> ForceRedeployAsync(string workloadId, IProgress<WorkloadUpdateProgress>? progress = null, CancellationToken cancellationToken = default);
 
     Task<WorkloadUpdateResult> AdoptCurrentVersionAsync(string workloadId, IProgress<WorkloadUpdateProgress>? progress = null, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// The user's answer to a workload's pending user action: retry, or take no action.
+    /// </summary>
+    void AnswerUserAction(string workloadId, bool retry);
 }
 
 /// <summary>

@@ -28,6 +28,8 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     private readonly IPortalApiClient _portalApiClient;
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly IOptionsMonitor<SupervisorConfiguration> _configuration;
+    private readonly EclipseClassicDetector _classicDetector;
+    private readonly IUserActionRequiredTracker _userActionTracker;
 
     /// <summary>
     /// The update slot held per workload id ("*" for a batch); see <see cref="TryBeginUpdate"/>.
@@ -49,7 +51,9 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         IOptionsMonitor<SupervisorConfiguration> configuration,
         ISupervisorService supervisorService,
         IProcessManager processManager,
-        IActivityLogService activityLogService)
+        IActivityLogService activityLogService,
+        EclipseClassicDetector classicDetector,
+        IUserActionRequiredTracker userActionTracker)
     {
         _logger = logger;
         _workloadRegistry = workloadRegistry;
@@ -63,6 +67,8 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         _portalApiClient = portalApiClient;
         _httpClientFactory = httpClientFactory;
         _configuration = configuration;
+        _classicDetector = classicDetector;
+        _userActionTracker = userActionTracker;
         SupervisorService = supervisorService;
         ProcessManager = processManager;
         ActivityLogService = activityLogService;
@@ -110,7 +116,8 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         {
             WorkloadId = workloadId,
             Channel = channel,
-            CurrentVersion = state.Version ?? state.DetectedVersion
+            CurrentVersion = (workload.Type == WorkloadType.EclipseClassic ? _classicDetector.GetInstalledVersion()?.ToString() : null)
+                ?? state.Version ?? state.DetectedVersion
                 ?? await _installationManager.GetCurrentVersionAsync(workloadId) ?? "0.0.0"
         };
 
@@ -123,7 +130,12 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         try
         {
             IEnumerable<NuGetPackageInfo> candidates;
-            if (workload.PackageSource?.Provider == PackageProvider.Portal)
+            if (workload.Type == WorkloadType.EclipseClassic)
+            {
+                var package = PortalPackageSource.ToPackageInfo(await FindClassicPackageAsync(), "EclipseClassic");
+                candidates = package == null ? [] : [package];
+            }
+            else if (workload.PackageSource?.Provider == PackageProvider.Portal)
             {
                 var build = await _portalApiClient.GetLatestBuildAsync(workload.PackageSource.EffectivePortalPackage, channel, cancellationToken);
                 var package = PortalPackageSource.ToPackageInfo(build, workload.PackageSource.PackageId);
@@ -202,10 +214,10 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     private bool CanAutoRollback(bool newVersionStarted) =>
         !newVersionStarted || Configuration.UpdateVerification.RollbackAfterStart;
 
-    private async Task ReportProgressAsync(string workloadId, UpdateStatus status, IProgress<WorkloadUpdateProgress>? progress)
+    private async Task ReportProgressAsync(string workloadId, UpdateStatus status, IProgress<WorkloadUpdateProgress>? progress, string? message = null)
     {
         var percent = GetProgressPercentage(status);
-        progress?.Report(new WorkloadUpdateProgress { WorkloadId = workloadId, Status = status, PercentComplete = percent, Message = status.ToString() });
+        progress?.Report(new WorkloadUpdateProgress { WorkloadId = workloadId, Status = status, PercentComplete = percent, Message = message ?? status.ToString() });
         await _eventBroadcaster.BroadcastUpdateStatusChanged(workloadId, status);
         await _eventBroadcaster.BroadcastUpdateProgress(workloadId, percent);
     }
