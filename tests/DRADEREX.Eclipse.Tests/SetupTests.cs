@@ -22,13 +22,13 @@ public class SetupTests
         var portalData = Directory.CreateTempSubdirectory("portal-").FullName;
         using var portal = StartServer("dotnet", [Path.Combine(RepositoryRoot(), "stubs", "Portal", "bin", "Debug", "net10.0", "Portal.dll"), "--urls", $"http://127.0.0.1:{portalPort}"],
             new() { ["PORTAL_DATA_DIR"] = portalData }, portalData, $"http://127.0.0.1:{portalPort}/api/versions");
-        using var classic = ClassicInstall.Use(folder =>
-        {
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-            File.WriteAllText(Path.Combine(folder, "cont.dat"),
-                VfpHelpers.Encrypt("V4NAME" + "Société Mills".PadRight(30) + "SERIALNBR" + "SN-1234".PadRight(18) + "MULTIUCODE" + "".PadRight(12)),
-                Encoding.GetEncoding(1252));
-        });
+        var folder = Directory.CreateTempSubdirectory("eclipse-").FullName;
+        File.WriteAllText(Path.Combine(folder, "xllink.exe"), "");
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        File.WriteAllText(Path.Combine(folder, "cont.dat"),
+            VfpHelpers.Encrypt("V4NAME" + "Société Mills".PadRight(30) + "SERIALNBR" + "SN-1234".PadRight(18) + "MULTIUCODE" + "".PadRight(12)),
+            Encoding.GetEncoding(1252));
+        using var classic = ClassicInstall.Use(folder);
         using var factory = new SupervisorFactory(new() { ["Supervisor:PortalBaseUrl"] = $"http://127.0.0.1:{portalPort}" });
         var client = factory.CreateClientWithKey();
 
@@ -91,14 +91,10 @@ public class ClassicInstall
         "DRADEREX Controls", "DRADEREX.Eclipse.Agent", "AgentConfig.json");
 
     /// <summary>
-    /// Points AgentConfig.json at a new folder holding xllink.exe, filled by <paramref name="fill"/>;
-    /// disposing restores the previous file.
+    /// Points AgentConfig.json at <paramref name="folder"/>; disposing restores the previous file.
     /// </summary>
-    public static IDisposable Use(Action<string> fill)
+    public static IDisposable Use(string folder)
     {
-        var folder = Directory.CreateTempSubdirectory("eclipse-").FullName;
-        File.WriteAllText(Path.Combine(folder, "xllink.exe"), "");
-        fill(folder);
         var previous = File.Exists(AgentConfigPath) ? File.ReadAllText(AgentConfigPath) : null;
         Directory.CreateDirectory(Path.GetDirectoryName(AgentConfigPath)!);
         File.WriteAllText(AgentConfigPath, JsonSerializer.Serialize(new { EclipseDirectory = folder }));
