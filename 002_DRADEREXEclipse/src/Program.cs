@@ -2,6 +2,7 @@ using DRADEREX.Eclipse.Authentication;
 using DRADEREX.Eclipse.Authorization;
 using DRADEREX.Eclipse.Components;
 using DRADEREX.Eclipse.Configuration;
+using DRADEREX.Eclipse.Hubs;
 using DRADEREX.Eclipse.Services;
 using DRADEREX.Eclipse.Services.Backup;
 using DRADEREX.Eclipse.Services.Demo;
@@ -112,6 +113,19 @@ builder.Services.AddSingleton<IBackupRetentionManager, BackupRetentionManager>()
 builder.Services.AddSingleton<BackupSchedulerService>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<BackupSchedulerService>());
 
+// Diagnostics (workload events recorded from the start), live log tail, portal status reports,
+// and Raygun error reports when the build's telemetry.config carries a key.
+builder.Services.AddSingleton<IDiagnosticsService, DiagnosticsService>();
+builder.Services.AddSingleton<LogTailSessionManager>();
+builder.Services.AddSingleton<PortalReportingService>();
+builder.Services.AddSingleton<IPortalReportingService>(sp => sp.GetRequiredService<PortalReportingService>());
+builder.Services.AddHostedService(sp => sp.GetRequiredService<PortalReportingService>());
+builder.Services.AddSingleton<ITelemetryConfigurationService, TelemetryConfigurationService>();
+builder.Services.AddSingleton(sp => new RaygunConfiguration
+{
+    IsEnabled = !string.IsNullOrEmpty(sp.GetRequiredService<ITelemetryConfigurationService>().GetRaygunApiKey())
+});
+
 // Supervisor API: settings saved at run time, and demo mode only when it is on.
 builder.Services.AddSingleton<IConfigurationPersistenceService, ConfigurationPersistenceService>();
 if (builder.Configuration.GetValue<bool>("Supervisor:Demo:Enabled"))
@@ -124,6 +138,20 @@ var app = builder.Build();
 
 // Makes the API key file at start, so a local user can read it before the first call.
 app.Services.GetRequiredService<IAuthKeyService>();
+// Records workload events from the first start on.
+app.Services.GetRequiredService<IDiagnosticsService>();
+// Errors (Error and Fatal) also go to the NLog target "raygun", only while Raygun is on.
+if (app.Services.GetRequiredService<RaygunConfiguration>().IsEnabled)
+{
+    var logging = NLog.LogManager.Configuration!;
+    logging.AddTarget(new NLog.Raygun.RaygunTarget
+    {
+        Name = "raygun",
+        ApiKey = app.Services.GetRequiredService<ITelemetryConfigurationService>().GetRaygunApiKey()
+    });
+    logging.AddRule(NLog.LogLevel.Error, NLog.LogLevel.Fatal, "raygun");
+    NLog.LogManager.Configuration = logging;
+}
 
 app.UseAuthentication();
 app.UseAuthorization();
@@ -131,6 +159,7 @@ app.UseAntiforgery();
 
 app.MapStaticAssets();
 app.MapControllers();
+app.MapHub<LogViewerHub>("/hubs/logs");
 app.MapRazorComponents<App>().AddInteractiveServerRenderMode();
 
 app.Run();

@@ -1,6 +1,8 @@
 // Stand-in for the DRADEREX vendor portal, for running the Supervisor where the real portal cannot
 // be reached. It serves versions, builds, package files and release notes from the folder named by
-// PORTAL_DATA_DIR (default: "data" under the working directory), and refuses every licence call.
+// PORTAL_DATA_DIR (default: "data" under the working directory), stores the Supervisor's status
+// reports and diagnostics packages there, checks emergency access codes against its list there,
+// and refuses every licence call.
 // Listens where --urls says, for example: dotnet run --project stubs/Portal -- --urls http://127.0.0.1:5090
 //
 // Data folder layout:
@@ -8,6 +10,9 @@
 //   packages/<name>/<name>.<version>.nupkg         builds served by GET /api/builds/<name>?channel=X
 //   packages/<name>/channels.json                  optional { "<version>": "<channel>" }; default "production"
 //   release-notes/<swModel>.json                   array of { releaseDate, softwareVersion, releaseNotesMarkdown }
+//   reports/<time>-<supervisorId>.json             status reports received (POST /api/supervisor/status-report)
+//   diagnostics/<fileName>                         diagnostics packages received (POST /api/supervisor/diagnostics)
+//   emergency-codes.txt                            valid emergency access codes, one a line
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -118,6 +123,39 @@ app.MapGet("/api/release-notes", async (string? swModel, string? sinceVersion) =
     return Results.Json(new { model = swModel, releases }, jsonOptions);
 });
 
+// Status reports, diagnostics uploads and emergency access codes.
+app.MapPost("/api/supervisor/status-report", async (HttpRequest request) =>
+{
+    using var report = await JsonDocument.ParseAsync(request.Body);
+    var supervisorId = report.RootElement.TryGetProperty("supervisorId", out var id) ? id.GetString() : null;
+    var fileName = $"{DateTime.UtcNow:yyyyMMddTHHmmssfffffff}-{(IsSafeName(supervisorId ?? "") ? supervisorId : "unknown")}.json";
+    Directory.CreateDirectory(Path.Combine(dataDir, "reports"));
+    await File.WriteAllTextAsync(Path.Combine(dataDir, "reports", fileName), report.RootElement.GetRawText());
+    return Results.Ok();
+});
+
+app.MapPost("/api/supervisor/diagnostics", async (string? fileName, HttpRequest request) =>
+{
+    if (string.IsNullOrWhiteSpace(fileName) || !IsSafeName(fileName))
+        return Results.BadRequest(new { error = "fileName is required and must be a plain name" });
+
+    Directory.CreateDirectory(Path.Combine(dataDir, "diagnostics"));
+    await using var file = File.Create(Path.Combine(dataDir, "diagnostics", fileName));
+    await request.Body.CopyToAsync(file);
+    return Results.Ok();
+});
+
+app.MapPost("/api/emergency-access/validate", async (EmergencyCode request) =>
+{
+    var path = Path.Combine(dataDir, "emergency-codes.txt");
+    var codes = File.Exists(path) ? await File.ReadAllLinesAsync(path) : [];
+    var valid = !string.IsNullOrWhiteSpace(request.Code)
+                && codes.Any(c => string.Equals(c.Trim(), request.Code.Trim(), StringComparison.OrdinalIgnoreCase));
+    return Results.Json(valid
+        ? new { success = true, error = (string?)null }
+        : new { success = false, error = (string?)"Invalid or expired emergency access code" }, jsonOptions);
+});
+
 // Licence calls: always refused. The stand-in grants no licence.
 app.MapPost("/api/license/validate", RefuseLicence);
 app.MapGet("/api/license/workloads", RefuseLicence);
@@ -197,6 +235,9 @@ async Task<Dictionary<string, string>> ReadChannelsAsync(string path)
         return new(StringComparer.OrdinalIgnoreCase);
     }
 }
+
+/// <summary>An emergency access code sent by the Supervisor.</summary>
+internal sealed record EmergencyCode(string? Code);
 
 /// <summary>A release-notes entry, shaped like the Supervisor's ReleaseNoteEntry.</summary>
 internal sealed record ReleaseNote(DateTime ReleaseDate, string SoftwareVersion, string ReleaseNotesMarkdown);

@@ -19,6 +19,8 @@ public class SupervisorFactory : WebApplicationFactory<Program>
             ["Supervisor:StateDirectory"] = Path.Combine(Root, "state"),
             ["Supervisor:WorkloadsDirectory"] = Path.Combine(Root, "workloads"),
             ["Supervisor:Authentication:KeyDirectory"] = Path.Combine(Root, "keys"),
+            // No portal unless a test starts the stand-in and names it.
+            ["Supervisor:PortalBaseUrl"] = null,
         };
         foreach (var (key, value) in settings ?? new())
         {

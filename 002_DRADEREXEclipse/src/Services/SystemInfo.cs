@@ -1,6 +1,4 @@
-using DRADEREX.Eclipse.Hosting;
 using DRADEREX.Eclipse.Models;
-using DRADEREX.Eclipse.Stores;
 
 namespace DRADEREX.Eclipse.Services;
 

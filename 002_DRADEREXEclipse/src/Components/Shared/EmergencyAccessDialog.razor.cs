@@ -56,10 +56,11 @@ public class EmergencyAccessDialog : ComponentBase
             // Locks the field while a check is in flight so the code sent cannot change under it.
             content.AddComponentParameter(17, "Disabled", _isValidating);
             content.AddComponentParameter(18, "Value", _accessCode);
-            // Value is stored on every change so the Submit button's enabled state tracks the
-            // current text.
+            // Value is stored on every keystroke (Immediate) so the Submit button's enabled state
+            // tracks the current text.
             content.AddComponentParameter(19, "ValueChanged",
                 EventCallback.Factory.Create<string>(this, value => { _accessCode = value; }));
+            content.AddComponentParameter(41, "Immediate", true);
             content.CloseComponent();
 
             // The alert is rendered only when an error is set; Submit clears it first so a retry

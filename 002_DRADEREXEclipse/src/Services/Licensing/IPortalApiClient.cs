@@ -1,5 +1,6 @@
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Models.Licensing;
+using DRADEREX.Eclipse.Models.Telemetry;
 
 namespace DRADEREX.Eclipse.Services.Licensing;
 
@@ -38,4 +39,28 @@ public interface IPortalApiClient
     /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
     /// non-success status other than 404.</exception>
     Task<PortalBuildInfo?> GetLatestBuildAsync(string packageName, string channel, CancellationToken cancellationToken = default);
+
+    // Status reports, diagnostics uploads and emergency access codes.
+
+    /// <summary>
+    /// Sends the Supervisor's status report.
+    /// </summary>
+    /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
+    /// non-success status.</exception>
+    Task SendStatusReportAsync(SupervisorStatusReport report, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Uploads a diagnostics package (a zip) under the given file name.
+    /// </summary>
+    /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
+    /// non-success status.</exception>
+    Task UploadDiagnosticsAsync(Stream package, string fileName, CancellationToken cancellationToken = default);
+
+    /// <summary>
+    /// Has the portal check an emergency access code.
+    /// </summary>
+    /// <returns>Whether the portal accepted the code, and its reason when it did not.</returns>
+    /// <exception cref="HttpRequestException">The portal could not be reached or answered with a
+    /// non-success status.</exception>
+    Task<EmergencyAccessResult> ValidateEmergencyAccessCodeAsync(string code, CancellationToken cancellationToken = default);
 }

@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Models.Licensing;
+using DRADEREX.Eclipse.Models.Telemetry;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -112,6 +113,39 @@ public class PortalApiClient : IPortalApiClient
         _logger.LogDebug("Portal's latest build of {PackageName} on channel {Channel} is {Version} (available: {Available})",
             packageName, channel, build.Version, build.Available);
         return build;
+    }
+
+    // Status reports, diagnostics uploads and emergency access codes.
+
+    /// <inheritdoc />
+    public async Task SendStatusReportAsync(SupervisorStatusReport report, CancellationToken cancellationToken = default)
+    {
+        var uri = BuildUri("api/supervisor/status-report");
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var response = await client.PostAsJsonAsync(uri, report, _jsonOptions, cancellationToken);
+        EnsureSuccess(response, uri);
+    }
+
+    /// <inheritdoc />
+    public async Task UploadDiagnosticsAsync(Stream package, string fileName, CancellationToken cancellationToken = default)
+    {
+        var uri = BuildUri($"api/supervisor/diagnostics?fileName={Uri.EscapeDataString(fileName)}");
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var content = new StreamContent(package);
+        content.Headers.ContentType = new("application/zip");
+        using var response = await client.PostAsync(uri, content, cancellationToken);
+        EnsureSuccess(response, uri);
+    }
+
+    /// <inheritdoc />
+    public async Task<EmergencyAccessResult> ValidateEmergencyAccessCodeAsync(string code, CancellationToken cancellationToken = default)
+    {
+        var uri = BuildUri("api/emergency-access/validate");
+        using var client = _httpClientFactory.CreateClient(HttpClientName);
+        using var response = await client.PostAsJsonAsync(uri, new { code, supervisorId = Environment.MachineName }, _jsonOptions, cancellationToken);
+        EnsureSuccess(response, uri);
+        return await response.Content.ReadFromJsonAsync<EmergencyAccessResult>(_jsonOptions, cancellationToken)
+            ?? new EmergencyAccessResult { Error = "The portal gave no answer" };
     }
 
     /// <summary>
