@@ -5,6 +5,7 @@ using System.Text.Json;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Models.Licensing;
 using DRADEREX.Eclipse.Services;
+using DRADEREX.Eclipse.Services.Backup;
 using DRADEREX.Eclipse.Services.Licensing;
 using DRADEREX.Eclipse.Utilities;
 using Microsoft.Extensions.DependencyInjection;
@@ -63,7 +64,12 @@ public class SetupTests
         };
         Assert.Equal(HttpStatusCode.Forbidden, (await client.PostAsJsonAsync("api/license/setup", setup)).StatusCode);
 
-        await factory.Services.GetRequiredService<ILicenseService>().StoreLicenseAsync("PRO-KEY", new LicenseInfo { SerialNumber = "SN-1", CompanyName = "Mills" });
+        await factory.Services.GetRequiredService<ILicenseService>().StoreLicenseAsync("PRO-KEY", new LicenseInfo
+        {
+            SerialNumber = "SN-1",
+            SupervisorConfig = new() { Backup = new() { DraderexBackupAvailable = true, DraderexAzureAccountName = "acct", DraderexAzureAccountKey = "a2V5" } }
+        });
+        Assert.Equal("acct", factory.Services.GetRequiredService<IDraderexBackupCredentialCache>().Load()?.AccountName);
         var response = await client.PostAsJsonAsync("api/license/setup", setup);
         var result = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("eclipse-server");
         Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
