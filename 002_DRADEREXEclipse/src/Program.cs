@@ -7,8 +7,10 @@ using DRADEREX.Eclipse.Services.Backup;
 using DRADEREX.Eclipse.Services.Demo;
 using DRADEREX.Eclipse.Services.Execution;
 using DRADEREX.Eclipse.Services.Licensing;
+using DRADEREX.Eclipse.Services.Migration;
 using DRADEREX.Eclipse.Services.Setup;
 using DRADEREX.Eclipse.Services.Telemetry;
+using DRADEREX.Eclipse.Services.Workloads;
 using DRADEREX.Eclipse.Updates;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Hosting.Server;
@@ -100,12 +102,21 @@ builder.Services.AddSingleton<IActivityLogService, ActivityLogService>();
 builder.Services.AddSingleton<IUpdateAvailabilityState, UpdateAvailabilityState>();
 builder.Services.AddSingleton<IWorkloadUpdateService, WorkloadUpdateService>();
 builder.Services.AddHostedService<UpdateCheckService>();
+builder.Services.AddSingleton<IAdditionalWorkloadService, AdditionalWorkloadService>();
 
 // Setup wizard and licensing.
 builder.Services.AddSingleton<ILicenseService, LicenseService>();
 builder.Services.AddSingleton<ISetupService, SetupService>();
 builder.Services.AddSingleton<WindowsServiceDetector>();
 builder.Services.AddSingleton<ISetupInstallationService, SetupInstallationService>();
+builder.Services.AddSingleton<IClassicInstallerService, ClassicInstallerService>();
+builder.Services.AddSingleton<IServerPreferencesSeeder, ServerPreferencesSeeder>();
+builder.Services.AddSingleton<IRavenDbLicenseActivator, RavenDbLicenseActivator>();
+
+// Migrating existing Pro services.
+builder.Services.AddSingleton<WindowsServiceManager>();
+builder.Services.AddSingleton<IDataMigrationService, DataMigrationService>();
+builder.Services.AddSingleton<IServiceTransitionManager, ServiceTransitionOrchestrator>();
 
 // Backup.
 builder.Services.AddSingleton<IServerConfigReader, ServerConfigReader>();

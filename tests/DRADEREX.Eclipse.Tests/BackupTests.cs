@@ -10,6 +10,7 @@ namespace DRADEREX.Eclipse.Tests;
 /// <summary>
 /// Backups against the RavenDB stand-in and Azurite, both started here on free loopback ports.
 /// </summary>
+[Collection(ServerConfigFile.Name)]
 public class BackupTests
 {
     private const string AzuriteAccount = "devstoreaccount1";

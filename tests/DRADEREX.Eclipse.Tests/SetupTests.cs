@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text;
@@ -6,6 +7,7 @@ using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Models.Licensing;
 using DRADEREX.Eclipse.Services;
 using DRADEREX.Eclipse.Services.Licensing;
+using DRADEREX.Eclipse.Services.Setup;
 using DRADEREX.Eclipse.Utilities;
 using Microsoft.Extensions.DependencyInjection;
 using static DRADEREX.Eclipse.Tests.TestWorkloads;
@@ -74,6 +76,45 @@ public class SetupTests
         await client.GetStringAsync("setup/complete");
         Assert.EndsWith("/workloads", (await client.GetAsync("/")).RequestMessage!.RequestUri!.AbsolutePath);
         Assert.DoesNotContain("Setup Wizard", await client.GetStringAsync("workloads"));
+    }
+
+    [Fact]
+    public async Task Classic_first_install_extracts_the_portals_package_and_writes_the_licence_files()
+    {
+        var portalPort = FreePort();
+        var portalData = Directory.CreateTempSubdirectory("portal-").FullName;
+        var packages = Directory.CreateDirectory(Path.Combine(portalData, "packages", "EclipseClassic")).FullName;
+        using (var zip = ZipFile.Open(Path.Combine(packages, "EclipseClassic.5.3.2.zip"), ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("xllink.exe").Open()))
+            writer.Write("xllink");
+        File.WriteAllText(Path.Combine(portalData, "versions.json"), JsonSerializer.Serialize(new
+        {
+            eclipseClassic = new { latest = new { version = "5.3.2", packageUrl = $"http://127.0.0.1:{portalPort}/packages/EclipseClassic/EclipseClassic.5.3.2.zip" } }
+        }));
+        using var portal = StartServer("dotnet", [Path.Combine(RepositoryRoot(), "stubs", "Portal", "bin", "Debug", "net10.0", "Portal.dll"), "--urls", $"http://127.0.0.1:{portalPort}"],
+            new() { ["PORTAL_DATA_DIR"] = portalData }, portalData, $"http://127.0.0.1:{portalPort}/api/versions");
+        using var factory = new SupervisorFactory(new() { ["Supervisor:PortalBaseUrl"] = $"http://127.0.0.1:{portalPort}" });
+        var phases = new List<string>();
+        // The installer's fixed C:\eclipse paths are relative names here, in the working folder.
+        try
+        {
+            await factory.Services.GetRequiredService<IClassicInstallerService>().ApplyInitialUpdateAsync(
+                new LicenseInfo { CompanyName = "Société Mills", SerialNumber = "SN-77" }, new SyncProgress<ClassicInstallProgress>(p => phases.Add(p.Phase)));
+
+            Assert.Equal("xllink", File.ReadAllText(Path.Combine(@"C:\eclipse\", "xllink.exe")));
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            var (parsed, contDat) = VfpHelpers.TryParse(File.ReadAllText(@"C:\eclipse\cont.dat", Encoding.GetEncoding(1252)));
+            Assert.True(parsed);
+            Assert.Equal(("Société Mills", "SN-77"), (contDat!.V4Name.Trim(), contDat.SerialNumber.Trim()));
+            Assert.Contains("CurSKey =" + VfpHelpers.Encrypt("SN-77"), File.ReadAllText(@"C:\eclipse\xlwin.ini"));
+            Assert.Equal(["Downloading", "Extracting", "WritingLicense", "Done"], phases.Distinct());
+        }
+        finally
+        {
+            if (Directory.Exists(@"C:\eclipse\")) Directory.Delete(@"C:\eclipse\", true);
+            File.Delete(@"C:\eclipse\cont.dat");
+            File.Delete(@"C:\eclipse\xlwin.ini");
+        }
     }
 }
 

@@ -116,6 +116,14 @@ public static class TestWorkloads
         return server;
     }
 
+    /// <summary>
+    /// Hands each report on as it is made (unlike <see cref="Progress{T}"/>, which posts).
+    /// </summary>
+    public sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
+    }
+
     private sealed class ServerProcess(Process process) : IDisposable
     {
         public Process Process { get; } = process;

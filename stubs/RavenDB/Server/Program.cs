@@ -7,11 +7,14 @@
 // Data folder layout:
 //   databases/<db>/docs/<escaped lower-case id>.json   one document, with "@metadata" { "@id", "@change-vector", "@last-modified" }
 //   databases/<db>/periodic-backups.json               { "NextTaskId": n, "Tasks": [ { "Configuration": {...}, "Status": {...} | null } ] }
+//   license.json                                       the activated licence
 // Databases exist as soon as something is written to them; reading an unknown one finds nothing.
 //
 // Endpoints:
 //   GET  /build/version                                   { ProductVersion, BuildVersion, FullVersion }
 //   GET  /setup/alive                                     204
+//   GET  /license/status                                  { Id: the activated licence's Id | null }
+//   POST /admin/license/activate                          body: licence JSON with an Id; activates it -> 204, 400 without an Id
 //   PUT  /databases/{db}/docs?id=X                        body: JSON object; stores it -> 201 { Id, ChangeVector }
 //   GET  /databases/{db}/docs?id=X                        the stored document (with @metadata), or 404
 //   PATCH /databases/{db}/docs?id=X[&changeVector=CV]     body: { "Patch": { "Script": "this.A = 1; this.B = 'x';" } }
@@ -50,6 +53,29 @@ app.MapGet("/build/version", () =>
     Results.Json(new { ProductVersion = "6.0", BuildVersion = 60000, FullVersion = "6.0.0-standin" }));
 
 app.MapMethods("/setup/alive", ["GET", "HEAD"], () => Results.NoContent());
+
+var licensePath = Path.Combine(dataDir, "license.json");
+app.MapGet("/license/status", () =>
+    Results.Json(new { Id = File.Exists(licensePath) ? JsonNode.Parse(File.ReadAllText(licensePath))?["Id"]?.GetValue<string>() : null }));
+
+app.MapPost("/admin/license/activate", async (HttpRequest request) =>
+{
+    JsonNode? license;
+    try
+    {
+        license = await JsonNode.ParseAsync(request.Body);
+    }
+    catch (JsonException ex)
+    {
+        return Fail(400, "BadRequestException", $"The licence is not valid JSON: {ex.Message}");
+    }
+
+    if (license?["Id"] is not JsonValue)
+        return Fail(400, "BadRequestException", "The licence has no Id");
+    Store.WriteAtomically(licensePath, license.ToJsonString(Store.FileJson));
+    app.Logger.LogInformation("Activated licence {Id}", license["Id"]);
+    return Results.NoContent();
+});
 
 // Store a document (replacing any document with that id).
 app.MapPut("/databases/{db}/docs", async (string db, string? id, HttpRequest request) =>

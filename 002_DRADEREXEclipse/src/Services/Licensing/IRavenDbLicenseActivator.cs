@@ -25,3 +25,12 @@ public enum RavenLicenseReconcileOutcome
     Skipped,
     Failed
 }
+
+/// <summary>
+/// What one reconcile did, and why.
+/// </summary>
+public class RavenLicenseReconcileResult
+{
+    public RavenLicenseReconcileOutcome Outcome { get; set; }
+    public string Message { get; set; } = string.Empty;
+}

@@ -6,7 +6,8 @@ namespace DRADEREX.Eclipse.Services.Setup;
 
 /// <summary>
 /// Installs the workloads chosen in the setup wizard: registers a definition for each, installs
-/// them through the update service (install only, nothing started), and starts them on request.
+/// them through the update service (install only, nothing started), and starts them on request;
+/// a migration of existing Pro services goes to the service transition manager.
 /// </summary>
 public class SetupInstallationService : ISetupInstallationService
 {
@@ -14,6 +15,7 @@ public class SetupInstallationService : ISetupInstallationService
     private readonly IWorkloadDefaultsService _defaults;
     private readonly IWorkloadUpdateService _updateService;
     private readonly ISupervisorService _supervisorService;
+    private readonly IServiceTransitionManager _transitionManager;
     private readonly ILogger<SetupInstallationService> _logger;
 
     public SetupInstallationService(
@@ -21,12 +23,14 @@ public class SetupInstallationService : ISetupInstallationService
         IWorkloadDefaultsService defaults,
         IWorkloadUpdateService updateService,
         ISupervisorService supervisorService,
+        IServiceTransitionManager transitionManager,
         ILogger<SetupInstallationService> logger)
     {
         _workloadRegistry = workloadRegistry;
         _defaults = defaults;
         _updateService = updateService;
         _supervisorService = supervisorService;
+        _transitionManager = transitionManager;
         _logger = logger;
     }
 
@@ -159,7 +163,7 @@ public class SetupInstallationService : ISetupInstallationService
     }
 
     public Task<MigrationExecutionResult> MigrateServicesAsync(MigrationPlan migrationPlan, IProgress<MigrationProgress>? progress = null, CancellationToken cancellationToken = default) =>
-        throw new NotSupportedException("Migrating existing services is not available yet.");
+        _transitionManager.ExecuteMigration(migrationPlan, progress);
 
     private static WorkloadInstallPhase ToPhase(UpdateStatus status) => status switch
     {

@@ -191,7 +191,7 @@ public class WindowsServiceDetector
     /// <summary>
     /// Parse Windows command line to extract executable path and arguments
     /// </summary>
-    private (string executablePath, string arguments) ParseCommandLine(string commandLine)
+    internal (string executablePath, string arguments) ParseCommandLine(string commandLine)
     {
         commandLine = commandLine.Trim();
         
@@ -244,7 +244,7 @@ public class WindowsServiceDetector
     /// <summary>
     /// Extract service-specific configuration details
     /// </summary>
-    private async Task ExtractServiceSpecificConfiguration(ServiceConfiguration config)
+    internal async Task ExtractServiceSpecificConfiguration(ServiceConfiguration config)
     {
         // Compared in lower case against names with dots; other names get no ServiceType or extra
         // settings.

@@ -121,10 +121,11 @@ public class WindowsServiceManager
                 RedirectStandardError = true
             };
             // ArgumentList passes the service name as one argument; sc.exe requires "start=" and
-            // its value as shown.
+            // its value as two arguments.
             psi.ArgumentList.Add("config");
             psi.ArgumentList.Add(serviceName);
-            psi.ArgumentList.Add("start=disabled");
+            psi.ArgumentList.Add("start=");
+            psi.ArgumentList.Add("disabled");
 
             using var process = Process.Start(psi);
             if (process == null)

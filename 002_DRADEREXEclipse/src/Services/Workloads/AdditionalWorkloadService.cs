@@ -72,7 +72,7 @@ public class AdditionalWorkloadService : IAdditionalWorkloadService
 	/// <summary>Registers the workload from its template if needed, then downloads and installs its package.</summary>
 	public async Task<WorkloadUpdateResult> InstallAsync(
 		string workloadId,
-		IProgress<UpdateStatus>? progress = null,
+		IProgress<WorkloadUpdateProgress>? progress = null,
 		CancellationToken cancellationToken = default)
 	{
 		// The catalog and licence checks apply only on first install. An already-registered

@@ -13,7 +13,7 @@ public interface IAdditionalWorkloadService
     /// Add-on workloads that are registered but no longer covered by the license.
     /// </summary>
     Task<IReadOnlySet<string>> GetUnlicensedRegisteredAsync();
-    Task<WorkloadUpdateResult> InstallAsync(string workloadId, IProgress<UpdateStatus>? progress = null, CancellationToken cancellationToken = default);
+    Task<WorkloadUpdateResult> InstallAsync(string workloadId, IProgress<WorkloadUpdateProgress>? progress = null, CancellationToken cancellationToken = default);
     /// <summary>
     /// A null enableAutoRestart leaves that setting as it is.
     /// </summary>
