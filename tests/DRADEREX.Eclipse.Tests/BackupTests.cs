@@ -16,9 +16,6 @@ public class BackupTests
     private const string AzuriteAccount = "devstoreaccount1";
     private const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
 
-    private static readonly string ServerConfigPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "DRADEREX Controls", "DRADEREX.Eclipse.Server", "ServerConfig.json");
-
     [Fact]
     public async Task Run_now_backs_up_ravendb_and_classic_uploads_new_files_and_removes_old_snapshots()
     {
@@ -37,10 +34,7 @@ public class BackupTests
         File.WriteAllText(Path.Combine(classic, "run.log"), "excluded");
         var backups = Path.Combine(work, "backups");
 
-        var previousServerConfig = File.Exists(ServerConfigPath) ? File.ReadAllText(ServerConfigPath) : null;
-        Directory.CreateDirectory(Path.GetDirectoryName(ServerConfigPath)!);
-        File.WriteAllText(ServerConfigPath, JsonSerializer.Serialize(new { RavenUrl = $"http://127.0.0.1:{ravenPort}", RavenDatabase = "Eclipse" }));
-        try
+        using (ServerConfigFile.Use($"http://127.0.0.1:{ravenPort}"))
         {
             using var factory = new SupervisorFactory(new() { ["Supervisor:Backup:BlobServiceUri"] = $"http://127.0.0.1:{azuritePort}/{{0}}" });
             Directory.CreateDirectory(Path.Combine(factory.Root, "state"));
@@ -84,11 +78,6 @@ public class BackupTests
             Assert.Single(Directory.GetFiles(Path.Combine(backups, "classic", "snapshots")));
             Assert.Equal(5, blobs.GetBlobs().Count());
             Assert.Equal(history, blobs.GetBlobClient(firstUpload.Single(n => n.EndsWith("2025-10.zip"))).GetProperties().Value.LastModified);
-        }
-        finally
-        {
-            if (previousServerConfig == null) File.Delete(ServerConfigPath);
-            else File.WriteAllText(ServerConfigPath, previousServerConfig);
         }
     }
 

@@ -72,7 +72,7 @@ public sealed class ClassicUpdateTests : IDisposable
         Assert.Equal("5.3.2", (await Updates.CheckForUpdateAsync("classic"))!.AvailableVersion);
         var messages = new List<string?>();
 
-        var result = await Updates.UpdateWorkloadAsync("classic", new SyncProgress(p => messages.Add(p.Message)));
+        var result = await Updates.UpdateWorkloadAsync("classic", new SyncProgress<WorkloadUpdateProgress>(p => messages.Add(p.Message)));
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(("5.3.1", "5.3.2"), (result.PreviousVersion, result.NewVersion));
@@ -123,11 +123,6 @@ public sealed class ClassicUpdateTests : IDisposable
             [new CustomAttributeBuilder(typeof(AssemblyFileVersionAttribute).GetConstructor([typeof(string)])!, [version])]);
         assembly.DefineDynamicModule("xllink").DefineType("Xllink").CreateType();
         assembly.Save(path);
-    }
-
-    private sealed class SyncProgress(Action<WorkloadUpdateProgress> report) : IProgress<WorkloadUpdateProgress>
-    {
-        public void Report(WorkloadUpdateProgress value) => report(value);
     }
 }
 

@@ -86,20 +86,6 @@ public class ServerConfigFile
     /// <summary>
     /// Points ServerConfig.json at the RavenDB server at <paramref name="ravenUrl"/>; disposing restores the previous file.
     /// </summary>
-    public static IDisposable Use(string ravenUrl)
-    {
-        var previous = File.Exists(ServerConfigPath) ? File.ReadAllText(ServerConfigPath) : null;
-        Directory.CreateDirectory(Path.GetDirectoryName(ServerConfigPath)!);
-        File.WriteAllText(ServerConfigPath, JsonSerializer.Serialize(new { RavenUrl = ravenUrl, RavenDatabase = "Eclipse" }));
-        return new Restore(() =>
-        {
-            if (previous == null) File.Delete(ServerConfigPath);
-            else File.WriteAllText(ServerConfigPath, previous);
-        });
-    }
-
-    private sealed class Restore(Action restore) : IDisposable
-    {
-        public void Dispose() => restore();
-    }
+    public static IDisposable Use(string ravenUrl) =>
+        ReplaceMachineFile(ServerConfigPath, new { RavenUrl = ravenUrl, RavenDatabase = "Eclipse" });
 }

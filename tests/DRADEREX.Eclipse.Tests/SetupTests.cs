@@ -140,20 +140,6 @@ public class ClassicInstall
     /// <summary>
     /// Points AgentConfig.json at <paramref name="folder"/>; disposing restores the previous file.
     /// </summary>
-    public static IDisposable Use(string folder)
-    {
-        var previous = File.Exists(AgentConfigPath) ? File.ReadAllText(AgentConfigPath) : null;
-        Directory.CreateDirectory(Path.GetDirectoryName(AgentConfigPath)!);
-        File.WriteAllText(AgentConfigPath, JsonSerializer.Serialize(new { EclipseDirectory = folder }));
-        return new Restore(() =>
-        {
-            if (previous == null) File.Delete(AgentConfigPath);
-            else File.WriteAllText(AgentConfigPath, previous);
-        });
-    }
-
-    private sealed class Restore(Action restore) : IDisposable
-    {
-        public void Dispose() => restore();
-    }
+    public static IDisposable Use(string folder) =>
+        ReplaceMachineFile(AgentConfigPath, new { EclipseDirectory = folder });
 }

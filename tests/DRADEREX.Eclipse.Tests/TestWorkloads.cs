@@ -124,6 +124,27 @@ public static class TestWorkloads
         public void Report(T value) => report(value);
     }
 
+    /// <summary>
+    /// Writes <paramref name="content"/> as JSON to a file of this machine's; disposing puts back
+    /// what was there before (or deletes the file).
+    /// </summary>
+    public static IDisposable ReplaceMachineFile(string path, object content)
+    {
+        var previous = File.Exists(path) ? File.ReadAllText(path) : null;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(content));
+        return new Restore(() =>
+        {
+            if (previous == null) File.Delete(path);
+            else File.WriteAllText(path, previous);
+        });
+    }
+
+    private sealed class Restore(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
+    }
+
     private sealed class ServerProcess(Process process) : IDisposable
     {
         public Process Process { get; } = process;

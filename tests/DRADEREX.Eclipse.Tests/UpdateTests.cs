@@ -81,7 +81,7 @@ public class UpdateTests
         var order = new List<string>();
 
         var results = await factory.Services.GetRequiredService<IWorkloadUpdateService>().UpdateMultipleInPlaceAsync(
-            CancellationToken.None, new SyncProgress(p => { if (p.Status == UpdateStatus.Completed) order.Add(p.WorkloadId); }));
+            CancellationToken.None, new SyncProgress<(string WorkloadId, UpdateStatus Status)>(p => { if (p.Status == UpdateStatus.Completed) order.Add(p.WorkloadId); }));
 
         Assert.All(results.Values, r => Assert.True(r.Success, r.ErrorMessage));
         Assert.Equal(["web", "api"], order);
@@ -194,10 +194,5 @@ public class UpdateTests
         await factory.Services.GetRequiredService<IWorkloadRegistry>().UpdateWorkloadStateAsync("sim", s => s.Version = "1.0.0");
         var page = await factory.CreateClient().GetStringAsync("workloads");
         Assert.Contains("Faster <strong>replay</strong>", page);
-    }
-
-    private sealed class SyncProgress(Action<(string WorkloadId, UpdateStatus Status)> report) : IProgress<(string WorkloadId, UpdateStatus Status)>
-    {
-        public void Report((string WorkloadId, UpdateStatus Status) value) => report(value);
     }
 }
