@@ -57,6 +57,17 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task A_plan_reads_the_Eclipse_Pro_server_service_as_a_server()
+    {
+        using var factory = new SupervisorFactory();
+
+        var plan = await factory.Services.GetRequiredService<IServiceTransitionManager>().CreateMigrationPlan(
+            new ExistingProInstallation { Services = { new DetectedService { Name = "DRADEREXEclipseProServer" } } });
+
+        Assert.Equal(("eclipse-server", "Server"), (plan.Workloads[0].WorkloadId, plan.Workloads[0].ServiceConfiguration.ServiceType));
+    }
+
+    [Fact]
     public async Task A_plan_whose_target_disk_lacks_room_stops_with_its_message_and_keeps_the_service()
     {
         using var factory = new SupervisorFactory();

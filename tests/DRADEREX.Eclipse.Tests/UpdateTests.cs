@@ -166,6 +166,51 @@ public class UpdateTests
     }
 
     [Fact]
+    public async Task A_batch_that_fails_its_health_check_rolls_back_an_installed_disabled_workload()
+    {
+        var (port, offPort) = (FreePort(), FreePort());
+        using var factory = CreateFactory(out var feed);
+        Pack(feed, "demo.web", "1.1.0", port);
+        Pack(feed, "demo.off", "1.1.0", offPort);
+        var installed = Pack(Path.Combine(factory.Root, "installed"), "demo.off", "1.0.0", offPort);
+        WriteWorkloads(factory.Root,
+            new { id = "web", updateMode = "Hosted", executablePath = "run.sh", enableAutoRestart = false, packageSource = new { packageId = "demo.web" }, healthCheck = HttpCheck(port) },
+            new { id = "off", enabled = false, updateMode = "Hosted", executablePath = "run.sh", dependsOn = new[] { "web" }, packageSource = new { packageId = "demo.off" } });
+        var registry = factory.Services.GetRequiredService<IWorkloadRegistry>();
+        await WaitUntil(() => registry.GetWorkload("off") != null);
+        var installs = factory.Services.GetRequiredService<IVersionedInstallationManager>();
+        await installs.InstallVersionAsync("off", "1.0.0", installed);
+        await installs.ActivateNextVersionAsync("off");
+
+        var batch = factory.Services.GetRequiredService<IWorkloadUpdateService>().UpdateMultipleInPlaceAsync(CancellationToken.None);
+        // off is installed after web has started and been ready; from then on web fails.
+        await WaitUntil(() => Directory.Exists(Path.Combine(factory.Root, "workloads", "off", "versions", "1.1.0")));
+        File.WriteAllText(Path.Combine(factory.Root, "workloads", "web", "current", "run.sh"), "#!/bin/sh\nexit 3\n");
+        Process.GetProcessById(registry.GetWorkloadState("web").ProcessId!.Value).Kill();
+        var results = await batch;
+
+        Assert.False(results["web"].Success);
+        Assert.False(results["off"].Success, "off was rolled back");
+        Assert.Equal("1.0.0", registry.GetWorkloadState("off").Version);
+        Assert.Equal("1.0.0", await installs.GetCurrentVersionAsync("off"));
+    }
+
+    [Fact]
+    public async Task Detects_no_version_in_a_binary_that_its_pattern_does_not_match()
+    {
+        using var factory = CreateFactory(out _);
+        var binary = Path.Combine(factory.Root, "server.exe");
+        File.WriteAllText(binary, "MZ binary without a version text");
+        var workload = new WorkloadDefinition
+        {
+            Id = "server", UpdateMode = WorkloadUpdateMode.Monitor,
+            VersionDetection = new() { Type = VersionDetectionType.File, FilePath = binary, VersionPattern = @"Version (\d+\.\d+\.\d+)" }
+        };
+
+        Assert.Null(await factory.Services.GetRequiredService<IExternalVersionDetector>().DetectVersionAsync(workload));
+    }
+
+    [Fact]
     public async Task Installs_a_portal_package_and_shows_its_release_notes()
     {
         var (port, portalPort) = (FreePort(), FreePort());

@@ -67,8 +67,8 @@ public class ExternalVersionDetector : IExternalVersionDetector
             }
 
             // Text that is not a semantic version, such as a file-date token, is returned
-            // unchanged rather than dropped.
-            return raw;
+            // unchanged rather than dropped; empty text is no version.
+            return string.IsNullOrWhiteSpace(raw) ? null : raw;
         }
         catch (Exception ex)
         {
@@ -130,9 +130,9 @@ public class ExternalVersionDetector : IExternalVersionDetector
             }
         }
 
-        // When a pattern is set but does not match, the whole trimmed file content is returned
-        // instead of null.
-        return content.Trim();
+        // When a pattern is set but does not match, the whole trimmed content of a text file is
+        // returned instead of null; a binary holds no such text version.
+        return extension == ".exe" || extension == ".dll" ? null : content.Trim();
     }
 
     private string? DetectFromRegistry(VersionDetectionConfig config)
@@ -217,8 +217,16 @@ public class ExternalVersionDetector : IExternalVersionDetector
             var outputTask = process.StandardOutput.ReadToEndAsync();
             var errorTask = process.StandardError.ReadToEndAsync();
             // Both pipes are already draining, so waiting here cannot stall on a full output
-            // buffer. Cancellation stops the wait but leaves the process running.
-            await process.WaitForExitAsync(cancellationToken);
+            // buffer. Cancellation stops the wait and ends the process.
+            try
+            {
+                await process.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                process.Kill(entireProcessTree: true);
+                throw;
+            }
 
             var output = await outputTask;
             var error = await errorTask;

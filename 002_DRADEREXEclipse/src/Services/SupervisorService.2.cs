@@ -302,8 +302,9 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
                                     workload.Id, healthCheck.HttpEndpoint, ex.Message);
                             }
                         }
-                        catch (TaskCanceledException)
+                        catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
                         {
+                            // A shutdown's cancellation is no timeout: it goes on to end the check.
                             result.IsHealthy = false;
                             result.ErrorMessage = "Health check request timed out";
                             

@@ -248,11 +248,12 @@ namespace DRADEREX.Eclipse.Services
                                 await _workloadRegistry.UpdateWorkloadStateAsync(workload.Id, state =>
                                 {
                                     // A missing or unhealthy dependency yields Stopped, not
-                                    // Failed, and the telemetry activity is neither ended nor
-                                    // given a status on these returns.
+                                    // Failed, and ends the telemetry activity as an error.
                                     state.Status = WorkloadStatus.Stopped;
                                     state.LastError = $"Dependency {dependencyId} is not running";
                                 }, cancellationToken);
+                                activity?.SetStatus(ActivityStatusCode.Error, $"Dependency {dependencyId} is not running");
+                                activity?.Dispose();
                                 await _eventBroadcaster.BroadcastWorkloadStatusChanged(workload.Id, WorkloadStatus.Stopped);
                                 return;
                             }
@@ -273,6 +274,8 @@ namespace DRADEREX.Eclipse.Services
                                     state.Status = WorkloadStatus.Stopped;
                                     state.LastError = $"Dependency {dependencyId} did not reach {workload.MinimumDependencyHealth} health status within timeout";
                                 }, cancellationToken);
+                                activity?.SetStatus(ActivityStatusCode.Error, $"Dependency {dependencyId} did not reach {workload.MinimumDependencyHealth} health status within timeout");
+                                activity?.Dispose();
                                 await _eventBroadcaster.BroadcastWorkloadStatusChanged(workload.Id, WorkloadStatus.Stopped);
                                 return;
                             }
@@ -315,7 +318,7 @@ namespace DRADEREX.Eclipse.Services
                     await StartMonitoringForWorkload(workload, cancellationToken);
 
                     // Logged only after monitoring has started, so a monitoring start that throws
-                    // is reported as a failed start even though the process runs.
+                    // is reported as a failed start, and the process it launched is ended.
                     _logger.LogInformation("Successfully started workload {WorkloadId} with PID {ProcessId}",
                         workload.Id, result.ProcessId);
 
@@ -355,14 +358,19 @@ namespace DRADEREX.Eclipse.Services
                 catch (Exception ex)
                 {
                     // Also catches failures after the Running broadcast, such as a failed
-                    // monitoring start or cancelled version delay, moving a running process to
-                    // Failed.
+                    // monitoring start or cancelled version delay, ending the launched process and
+                    // moving the workload to Failed.
                     _logger.LogError(ex, "Failed to start workload {WorkloadId}", workload.Id);
                     _telemetryService.RecordException(activity, ex);
                     activity?.SetStatus(ActivityStatusCode.Error, ex.Message);
                     activity?.Dispose();
 
-                    // Clean up on failure
+                    // Clean up on failure; a process launched before the failure is ended, so none
+                    // runs untracked.
+                    if (_workloadRegistry.GetWorkloadState(workload.Id).ProcessId is int launched && _processManager.IsProcessRunning(launched))
+                    {
+                        await _processManager.StopProcessAsync(workload, CancellationToken.None);
+                    }
                     await _workloadRegistry.UpdateWorkloadStateAsync(workload.Id, state =>
                     {
                         state.Status = WorkloadStatus.Failed;

@@ -734,11 +734,21 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     try
                     {
                         var rollbackWorkload = _workloadRegistry.GetWorkload(rollbackId);
-                        await _installationManager.RollbackAsync(rollbackId);
+                        var rollback = await _installationManager.RollbackAsync(rollbackId);
 
                         if (!string.IsNullOrEmpty(previousPath) && !string.IsNullOrEmpty(rollbackWorkload.ServiceName))
                         {
                             await ProcessManager.UpdateServiceBinaryPathAsync(rollbackWorkload.ServiceName, previousPath);
+                        }
+
+                        // A rolled-back workload no longer has its new version: its result fails
+                        // and the state records the version it went back to.
+                        if (rollback.Success)
+                        {
+                            results[rollbackId].Success = false;
+                            results[rollbackId].ErrorMessage = "Rolled back due to health check failures after batch update";
+                            results[rollbackId].CompletedAt = DateTime.UtcNow;
+                            await _workloadRegistry.UpdateWorkloadStateAsync(rollbackId, s => s.Version = rollback.RolledBackToVersion, cancellationToken);
                         }
 
                         progress?.Report((rollbackId, UpdateStatus.RollingBack));

@@ -227,7 +227,14 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             }
 
             // Cleanup old versions (keep 1 previous for rollback)
-            await _installationManager.CleanupOldVersionsAsync(workload.Id, keepVersions: 1);
+            try
+            {
+                await _installationManager.CleanupOldVersionsAsync(workload.Id, keepVersions: 1);
+            }
+            catch
+            {
+                // Ignore cleanup errors: the new version runs and has been verified
+            }
 
             // The context is disposed on each exit from the try or catch, except the early
             // no-update return, where none was created.

@@ -203,7 +203,7 @@ namespace DRADEREX.Eclipse.Components.Pages
         /// Only updates a workload already in the list; status changes for unknown IDs are logged
         /// but add no row.
         /// </summary>
-        private void OnWorkloadStatusChanged(string workloadId, WorkloadStatus status)
+        private void OnWorkloadStatusChanged(string workloadId, WorkloadStatus status) => InvokeAsync(() =>
         {
             LogEvent("StatusChange", $"{workloadId} -> {status}");
             
@@ -215,30 +215,31 @@ namespace DRADEREX.Eclipse.Components.Pages
                 workload.LastUpdated = DateTime.Now;
             }
             
-            // Notification events may be raised off the renderer's synchronization context, so the
-            // re-render is marshalled through InvokeAsync. The returned task is not awaited, so
-            // render errors here do not reach this handler.
-            InvokeAsync(StateHasChanged);
-        }
+            // Notification events may be raised off the renderer's synchronization context, so
+            // each handler's work on the lists and its re-render are marshalled through
+            // InvokeAsync. The returned task is not awaited, so render errors here do not reach
+            // the notifier.
+            StateHasChanged();
+        });
         
-        private void OnHealthCheckStatusChanged(string workloadId, HealthStatus healthStatus)
+        private void OnHealthCheckStatusChanged(string workloadId, HealthStatus healthStatus) => InvokeAsync(() =>
         {
             LogEvent("HealthChange", $"{workloadId} -> {healthStatus}");
-            InvokeAsync(StateHasChanged);
-        }
+            StateHasChanged();
+        });
         
-        private void OnWorkloadRestarted(string workloadId, int restartCount)
+        private void OnWorkloadRestarted(string workloadId, int restartCount) => InvokeAsync(() =>
         {
             LogEvent("Restart", $"{workloadId} restarted (count: {restartCount})");
-            InvokeAsync(StateHasChanged);
-        }
+            StateHasChanged();
+        });
 
         /// <summary>
         /// Full state update: refreshes an existing row or appends a new one, so workloads can
         /// appear without pressing Load Workloads. LastUpdated is the local receive time, not a
         /// time from the state.
         /// </summary>
-        private void OnWorkloadStateUpdated(WorkloadState workloadState)
+        private void OnWorkloadStateUpdated(WorkloadState workloadState) => InvokeAsync(() =>
         {
             LogEvent("StateUpdate", "Full update for " + workloadState.WorkloadId);
             
@@ -264,8 +265,8 @@ namespace DRADEREX.Eclipse.Components.Pages
                 });
             }
             
-            InvokeAsync(StateHasChanged);
-        }
+            StateHasChanged();
+        });
 
         /// <summary>
         /// Rebuilds the list from the registry. It runs on the renderer context (from OnInitialized

@@ -268,13 +268,21 @@ public class RavenDbBackupManager : IRavenDbBackupManager, IAsyncDisposable
             var info = new DirectoryInfo(folder);
             var acl = info.GetAccessControl();
             var sid = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
+            // Any account may create its backups in the folder itself; what it creates there is
+            // open to its creator alone, so no other user can read or delete those backups.
             var rule = new FileSystemAccessRule(
                 sid,
-                FileSystemRights.CreateFiles | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes | FileSystemRights.Delete | FileSystemRights.ListDirectory | FileSystemRights.ReadAttributes | FileSystemRights.ReadExtendedAttributes | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize | FileSystemRights.ExecuteFile,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                FileSystemRights.CreateFiles | FileSystemRights.AppendData | FileSystemRights.WriteExtendedAttributes | FileSystemRights.WriteAttributes | FileSystemRights.ListDirectory | FileSystemRights.ReadAttributes | FileSystemRights.ReadExtendedAttributes | FileSystemRights.ReadPermissions | FileSystemRights.Synchronize | FileSystemRights.ExecuteFile,
+                InheritanceFlags.None,
                 PropagationFlags.None,
                 AccessControlType.Allow);
             acl.ModifyAccessRule(AccessControlModification.Add, rule, out _);
+            acl.AddAccessRule(new FileSystemAccessRule(
+                new SecurityIdentifier(WellKnownSidType.CreatorOwnerSid, null),
+                FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit,
+                PropagationFlags.InheritOnly,
+                AccessControlType.Allow));
             info.SetAccessControl(acl);
         }
         catch (Exception ex)

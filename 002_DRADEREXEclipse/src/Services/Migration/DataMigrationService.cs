@@ -157,7 +157,7 @@ namespace DRADEREX.Eclipse.Services.Migration
             if (OperatingSystem.IsWindows())
             {
                 // Use robocopy for efficient Windows backup
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo = new ProcessStartInfo
                     {

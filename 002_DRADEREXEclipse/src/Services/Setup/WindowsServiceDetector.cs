@@ -17,14 +17,14 @@ public class WindowsServiceDetector
     private readonly string[] _eclipseProServiceNames = { "RavenDB", "DRADEREXEclipseProServer", "DRADEREXEclipseProAgent" };
     /// <summary>
     /// Tried in order and the first match wins, so "--config" is preferred over "--configFile",
-    /// "/config:" and "-c". Quotes are optional, and an unquoted value runs to the end of the
-    /// argument string because spaces are not excluded.
+    /// "/config:" and "-c". Quotes are optional: a quoted value runs to its closing quote, an
+    /// unquoted one to the next space.
     /// </summary>
     private readonly string[] _configFilePatterns = { 
-        @"--config\s+""?([^""]+)""?", 
-        @"--configFile\s+""?([^""]+)""?", 
-        @"/config:""?([^""]+)""?",
-        @"-c\s+""?([^""]+)""?"
+        @"--config\s+""?((?<="")[^""]+|[^""\s]+)""?", 
+        @"--configFile\s+""?((?<="")[^""]+|[^""\s]+)""?", 
+        @"/config:""?((?<="")[^""]+|[^""\s]+)""?",
+        @"-c\s+""?((?<="")[^""]+|[^""\s]+)""?"
     };
 
     public WindowsServiceDetector(ILogger<WindowsServiceDetector> logger)
@@ -103,8 +103,9 @@ public class WindowsServiceDetector
                 var imagePath = key.GetValue("ImagePath")?.ToString();
                 if (!string.IsNullOrEmpty(imagePath))
                 {
-                    // Remove surrounding quotes
-                    var path = imagePath.Trim('"');
+                    // A quoted executable is taken from between its quotes, without the arguments
+                    // that follow it.
+                    var path = imagePath.StartsWith('"') ? ParseCommandLine(imagePath).executablePath : imagePath;
                     return path;
                 }
             }
@@ -246,17 +247,17 @@ public class WindowsServiceDetector
     /// </summary>
     internal async Task ExtractServiceSpecificConfiguration(ServiceConfiguration config)
     {
-        // Compared in lower case against names with dots; other names get no ServiceType or extra
-        // settings.
+        // Compared in lower case against the detected service names; other names get no
+        // ServiceType or extra settings.
         switch (config.ServiceName.ToLower())
         {
             case "ravendb":
                 await ExtractRavenDbConfiguration(config);
                 break;
-            case "draderex.eclipse.server":
+            case "draderexeclipseproserver":
                 await ExtractEclipseServerConfiguration(config);
                 break;
-            case "draderex.eclipse.agent":
+            case "draderexeclipseproagent":
                 await ExtractEclipseAgentConfiguration(config);
                 break;
         }
@@ -270,7 +271,7 @@ public class WindowsServiceDetector
         config.ServiceType = "RavenDB";
 
         // Parse RavenDB arguments
-        var urlMatch = Regex.Match(config.Arguments ?? "", @"--ServerUrl\s+""?([^""]+)""?", RegexOptions.IgnoreCase);
+        var urlMatch = Regex.Match(config.Arguments ?? "", @"--ServerUrl\s+""?((?<="")[^""]+|[^""\s]+)""?", RegexOptions.IgnoreCase);
         if (urlMatch.Success)
         {
             config.ExtractedSettings["ServerUrl"] = urlMatch.Groups[1].Value;
@@ -283,7 +284,7 @@ public class WindowsServiceDetector
             }
         }
 
-        var dataDir = Regex.Match(config.Arguments ?? "", @"--DataDir\s+""?([^""]+)""?", RegexOptions.IgnoreCase);
+        var dataDir = Regex.Match(config.Arguments ?? "", @"--DataDir\s+""?((?<="")[^""]+|[^""\s]+)""?", RegexOptions.IgnoreCase);
         if (dataDir.Success)
         {
             config.DataDirectory = dataDir.Groups[1].Value;

@@ -22,6 +22,11 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
     /// not reentrant, so code holding it must not call the public load or save methods.
     /// </summary>
     private readonly SemaphoreSlim _fileLock = new(1, 1);
+    /// <summary>
+    /// One permit around each load-change-save of a single definition, so two of them cannot
+    /// both load the same list and each save away the other's change.
+    /// </summary>
+    private readonly SemaphoreSlim _updateLock = new(1, 1);
     private readonly IWorkloadDefaultsService _defaultsService;
 
     public WorkloadDefinitionService(
@@ -224,8 +229,11 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
     /// </summary>
     public async Task SaveWorkloadDefinitionAsync(WorkloadDefinition definition)
     {
-        // Load and save each take the lock separately, so the lock is free between these two
-        // calls.
+        // Load and save each take the file lock separately, so the file lock is free between
+        // these two calls; the update lock holds the pair together.
+        await _updateLock.WaitAsync();
+        try
+        {
         var definitions = await LoadWorkloadDefinitionsAsync();
             
         // Replace or add the definition
@@ -235,6 +243,11 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
         definitions.Add(definition);
 
         await SaveWorkloadDefinitionsAsync(definitions);
+        }
+        finally
+        {
+            _updateLock.Release();
+        }
     }
 
     /// <summary>
@@ -242,6 +255,9 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
     /// </summary>
     public async Task RemoveWorkloadDefinitionAsync(string workloadId)
     {
+        await _updateLock.WaitAsync();
+        try
+        {
         var definitions = await LoadWorkloadDefinitionsAsync();
         // Removing zero entries skips the save, so the file is left untouched.
         var removed = definitions.RemoveAll(d => d.Id == workloadId);
@@ -250,6 +266,11 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
         {
             await SaveWorkloadDefinitionsAsync(definitions);
             _logger.LogInformation("Removed workload definition {WorkloadId}", workloadId);
+        }
+        }
+        finally
+        {
+            _updateLock.Release();
         }
     }
 

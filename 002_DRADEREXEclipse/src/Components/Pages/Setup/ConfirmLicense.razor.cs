@@ -114,8 +114,8 @@ public class ConfirmLicense : ComponentBase
         catch (Exception ex)
         {
             Logger.LogError(ex, "Error validating Classic license");
-            // The error text appears only when licenseInfo is still null. If the failure happens
-            // after licenseInfo was built, the page shows the license card without this message.
+            // The error text appears alone when licenseInfo is still null, and under the license
+            // card when the failure happens after licenseInfo was built.
             errorMessage = "An error occurred while validating your license. Please try again.";
         }
         finally
@@ -211,8 +211,8 @@ public class ConfirmLicense : ComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         // Sequence numbers are fixed per source position and stay unique across this method and
-        // its helpers, which the render diff relies on. Numbers skipped here, 8 to 84 and 88 to
-        // 128, are used by BuildCardContent and BuildCardActions. A new element needs an unused
+        // its helpers, which the render diff relies on. Numbers skipped here, 8 to 84, 129 to 135
+        // and 88 to 128, are used by BuildCardContent and BuildCardActions. A new element needs an unused
         // number rather than a renumbering.
         builder.OpenComponent<MudContainer>(0);
         builder.AddComponentParameter(1, "MaxWidth", MaxWidth.ExtraLarge);
@@ -244,7 +244,7 @@ public class ConfirmLicense : ComponentBase
         builder.CloseComponent();
 
         // Only one branch shows, in this order: loading, then the license card, then the error.
-        // The error alert is shown only when no license was built.
+        // With a license built, an error shows under its card.
         if (isLoading)
         {
             builder.OpenComponent<MudProgressLinear>(13);
@@ -315,6 +315,11 @@ public class ConfirmLicense : ComponentBase
             builder.AddComponentParameter(75, "Class", "mb-4");
             builder.AddAttribute(76, "ChildContent", Text(77, "How would you like to proceed with this license?"));
             builder.CloseComponent();
+
+            if (!string.IsNullOrEmpty(errorMessage))
+            {
+                AddAlert(builder, 129, Severity.Error, Text(135, errorMessage));
+            }
         }
         else if (!string.IsNullOrEmpty(errorMessage))
         {

@@ -269,6 +269,9 @@ public class Workloads : ComponentBase
             
             // Store workload definitions
             workloadDefinitions = workloads.Workloads;
+            // A workload that the licence requires is flagged Required, so it gets no switch and
+            // cannot be dropped from the setup.
+            workloadDefinitions.ForEach(w => w.Required |= workloads.RequiredWorkloadIds.Contains(w.Id));
 
             // Initialize workload configurations from API workloads
             workloadConfigs = workloadDefinitions.Select(w => new WorkloadConfiguration
