@@ -84,4 +84,20 @@ public class MigrationTests
         Assert.False(Directory.Exists(plan.Workloads[0].TargetDataPath));
         Assert.Null(factory.Services.GetRequiredService<IWorkloadRegistry>().GetWorkload("ravendb"));
     }
+
+    [Fact]
+    public async Task A_migration_that_fails_verification_keeps_what_its_target_already_held()
+    {
+        using var factory = new SupervisorFactory();
+        var data = RegisterService(factory.Root, "/bin/true");
+        File.WriteAllText(Path.Combine(data, "Raven.voron.dat"), "documents");
+        var plan = await factory.Services.GetRequiredService<IServiceTransitionManager>().CreateMigrationPlan(ProInstallation);
+        var kept = Path.Combine(Directory.CreateDirectory(plan.Workloads[0].TargetDataPath).FullName, "kept.txt");
+        File.WriteAllText(kept, "earlier");
+
+        var result = await factory.Services.GetRequiredService<ISetupInstallationService>().MigrateServicesAsync(plan);
+
+        Assert.Equal("Data integrity verification failed", Assert.Single(result.FailedMigrations).Error);
+        Assert.Equal("earlier", File.ReadAllText(kept));
+    }
 }

@@ -84,6 +84,21 @@ public class SupervisionTests
         Assert.Contains("mon", page);
     }
 
+    [Fact]
+    public async Task A_definition_is_not_saved_over_a_workloads_file_that_cannot_be_read()
+    {
+        using var factory = new SupervisorFactory();
+        WriteWorkloads(factory.Root, new { id = "mon", updateMode = "Monitor" }, new { id = "other", updateMode = "Monitor" });
+        var registry = factory.Services.GetRequiredService<IWorkloadRegistry>();
+        await WaitUntil(() => registry.GetWorkload("other") != null);
+        var file = Path.Combine(factory.Root, "state", "workloads.json");
+        File.WriteAllText(file, "[{");
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            factory.Services.GetRequiredService<ISupervisorService>().SetAutoRestartEnabledAsync("mon", false, CancellationToken.None));
+        Assert.Equal("[{", File.ReadAllText(file));
+    }
+
     private static object Hosted(string id, int port, params string[] dependsOn) => new
     {
         id,

@@ -21,6 +21,8 @@ public class SupervisorApiTests
             var saved = await client.PutAsJsonAsync("api/supervisor/channel", new { channel = "refs/heads/main" });
             Assert.Equal("main", (await saved.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("channel").GetString());
             await WaitUntil(() => client.GetFromJsonAsync<JsonElement>("api/supervisor/channel").Result.GetProperty("channel").GetString() == "main", 10);
+            var branch = await client.PutAsJsonAsync("api/supervisor/channel", new { channel = "feature/x" });
+            Assert.Equal("feature/x", (await branch.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("channel").GetString());
             Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync("api/supervisor/channel", new { channel = "not a branch!" })).StatusCode);
         }
         finally

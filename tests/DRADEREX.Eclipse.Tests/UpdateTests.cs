@@ -54,6 +54,14 @@ public class UpdateTests
         Pack(feed, "demo.web", "1.2.0", port, broken: true);
         var check = await updates.CheckForUpdateAsync("web");
         Assert.Equal("1.2.0", check!.AvailableVersion);
+        using var cancel = new CancellationTokenSource();
+        var cancelled = await updates.UpdateWorkloadAsync("web", new SyncProgress<WorkloadUpdateProgress>(p =>
+        {
+            if (p.Status == UpdateStatus.Installing) cancel.Cancel();
+        }), cancel.Token);
+        Assert.False(cancelled.Success);
+        await WaitUntil(() => registry.GetWorkloadState("web").Status == WorkloadStatus.Running);
+        Assert.Equal("1.1.0", registry.GetWorkloadState("web").Version);
         var broken = await updates.UpdateWorkloadAsync("web");
 
         Assert.False(broken.Success);

@@ -109,19 +109,20 @@ public class SupervisorController : ControllerBase
 
         // Validate channel name - should be a valid git branch name
         var channel = channelUpdate.Channel;
-        // Only the last segment is kept: "refs/heads/main" becomes "main" and "feature/x" becomes
-        // "x". A trailing slash leaves an empty string, which the regex rejects.
-        if (channel.Contains('/'))
+        // "refs/heads/main" becomes "main"; other slashes belong to the branch name, as in
+        // "feature/x".
+        if (channel.StartsWith("refs/heads/"))
         {
             // Extract branch name from refs/heads/main style input
-            channel = channel.Substring(channel.LastIndexOf('/') + 1);
+            channel = channel.Substring("refs/heads/".Length);
         }
 
-        // Basic validation - alphanumeric, hyphens, underscores, and dots (for "9.2.26042" style tags/branches)
-        if (channel.Length > 100 || !System.Text.RegularExpressions.Regex.IsMatch(channel, @"^[a-zA-Z0-9._-]+$"))
+        // Basic validation - alphanumeric, hyphens, underscores, and dots (for "9.2.26042" style tags/branches),
+        // in segments joined by single slashes
+        if (channel.Length > 100 || !System.Text.RegularExpressions.Regex.IsMatch(channel, @"^[a-zA-Z0-9._-]+(/[a-zA-Z0-9._-]+)*$"))
         {
             // The length and character checks run on the stripped name, not the raw input.
-            return BadRequest(new { error = "Invalid channel name. Must be a valid git branch name (alphanumeric, dots, dashes, and underscores only)" });
+            return BadRequest(new { error = "Invalid channel name. Must be a valid git branch name (alphanumeric, dots, dashes, and underscores, with slashes between segments)" });
         }
 
         _logger.LogInformation("Setting global channel to {Channel}", channel);

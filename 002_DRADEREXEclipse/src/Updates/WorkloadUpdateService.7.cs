@@ -29,6 +29,9 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         // Marks the point after which rollback is refused; it is set just before the first start
         // of the new version, not after the start succeeds.
         var streamingStarted = false;
+        // Set once the new version is activated; a failure before that leaves the running version
+        // in place, so there is nothing to roll back.
+        var activated = false;
         // Starts empty so the finally block has nothing to restart when the method returns before
         // the service is stopped.
         IReadOnlyList<string> dependentsToRestart = Array.Empty<string>();
@@ -251,6 +254,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             {
                 throw new InvalidOperationException($"Version activation failed: {activationResult.ErrorMessage}");
             }
+            activated = true;
 
             await LogUpdateStepAsync(workloadId, "Installation complete");
 
@@ -357,7 +361,17 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             // A failure after streaming started means the new binaries are already running.
             // Rollback would stop the new (possibly healthy) process and restart the old
             // version, so the update must never be treated as a failed install.
-            if (CanAutoRollback(streamingStarted))
+            if (!activated)
+            {
+                // The installed version is unchanged; the workload is started again if the update
+                // stopped it.
+                await LogUpdateStepAsync(workloadId, $"Error: {ex.Message}");
+                if (_workloadRegistry.GetWorkload(workloadId)?.Enabled ?? false)
+                {
+                    await TryStartAfterSkippedRollbackAsync(workloadId);
+                }
+            }
+            else if (CanAutoRollback(streamingStarted))
             {
                 await LogUpdateStepAsync(workloadId, $"Error: {ex.Message}. Rolling back...");
                 await ReportProgressAsync(workloadId, UpdateStatus.RollingBack, progress);
@@ -376,7 +390,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                         // Update state to reflect rollback
                         var rollbackState = await _stateRepository.LoadWorkloadStateAsync(workloadId) ?? new WorkloadState { WorkloadId = workloadId };
                         rollbackState.Version = rollbackResult.RolledBackToVersion;
-                        await _stateRepository.SaveWorkloadStateAsync(rollbackState, cancellationToken);
+                        await _stateRepository.SaveWorkloadStateAsync(rollbackState, CancellationToken.None);
 
                         // Never start a disabled workload (e.g. found ⇒ ran ⇒ failed ⇒ rolled back path)
                         if (_workloadRegistry.GetWorkload(workloadId)?.Enabled ?? true)

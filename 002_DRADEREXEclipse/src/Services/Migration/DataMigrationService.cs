@@ -72,6 +72,8 @@ namespace DRADEREX.Eclipse.Services.Migration
                     PercentComplete = 20
                 });
 
+                // A target that already held data is kept if the migration fails.
+                var targetExisted = Directory.Exists(targetPath);
                 Directory.CreateDirectory(targetPath);
                 await CopyDirectoryWithProgress(
                     sourcePath, targetPath, sourceSize,
@@ -107,8 +109,12 @@ namespace DRADEREX.Eclipse.Services.Migration
                     // Cleanup failed migration
                     try
                     {
-                        // Only the target is removed. The backup and the source stay in place.
-                        Directory.Delete(targetPath, true);
+                        // Only a target that this migration created is removed. The backup and the
+                        // source stay in place.
+                        if (!targetExisted)
+                        {
+                            Directory.Delete(targetPath, true);
+                        }
                     }
                     catch (Exception cleanupEx)
                     {

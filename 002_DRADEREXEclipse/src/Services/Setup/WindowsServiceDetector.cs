@@ -158,21 +158,19 @@ public class WindowsServiceDetector
             // Extract configuration file path from arguments
             config.ConfigFilePath = ExtractConfigFilePath(arguments);
 
-            // Extract environment variables from service registry
-            var environmentKey = key.OpenSubKey("Environment");
-            if (environmentKey != null)
+            // Extract environment variables from service registry: the "Environment" multi-string
+            // value holds NAME=value entries
+            if (key.GetValue("Environment") is string[] environment)
             {
-                using (environmentKey)
+                foreach (var entry in environment)
                 {
-                    foreach (var valueName in environmentKey.GetValueNames())
+                    var separator = entry.IndexOf('=');
+                    var value = separator > 0 ? entry[(separator + 1)..] : "";
+                    if (!string.IsNullOrEmpty(value))
                     {
-                        var value = environmentKey.GetValue(valueName)?.ToString();
-                        if (!string.IsNullOrEmpty(value))
-                        {
-                            // Empty values are dropped; duplicate names cannot occur because
-                            // registry value names are unique within a key.
-                            config.EnvironmentVariables[valueName] = value;
-                        }
+                        // Empty values and entries without a name are dropped; a later entry with
+                        // the same name wins.
+                        config.EnvironmentVariables[entry[..separator]] = value;
                     }
                 }
             }

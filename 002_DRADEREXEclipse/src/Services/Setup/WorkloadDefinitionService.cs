@@ -27,6 +27,10 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
     /// both load the same list and each save away the other's change.
     /// </summary>
     private readonly SemaphoreSlim _updateLock = new(1, 1);
+
+    // Set when the last load could not read or parse the file, so a single save does not write
+    // over the definitions that the load could not see.
+    private bool _loadFailed;
     private readonly IWorkloadDefaultsService _defaultsService;
 
     public WorkloadDefinitionService(
@@ -126,6 +130,7 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
         await _fileLock.WaitAsync();
         try
         {
+            _loadFailed = false;
             // A missing file is a normal first-run state and yields an empty list, not an error.
             if (!File.Exists(_workloadsFilePath))
             {
@@ -213,9 +218,10 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
         }
         catch (Exception ex)
         {
-            // Any read or parse failure is logged and reported as an empty list, so callers cannot
-            // tell a corrupt file from a missing one.
+            // Any read or parse failure is logged and reported as an empty list; only a single save
+            // tells a corrupt file from a missing one, through _loadFailed.
             _logger.LogError(ex, "Failed to load workload definitions");
+            _loadFailed = true;
             return new List<WorkloadDefinition>();
         }
         finally
@@ -235,6 +241,10 @@ public class WorkloadDefinitionService : IWorkloadDefinitionService
         try
         {
         var definitions = await LoadWorkloadDefinitionsAsync();
+        if (_loadFailed)
+        {
+            throw new InvalidOperationException($"Workload definitions in {_workloadsFilePath} could not be read; {definition.Id} was not saved");
+        }
             
         // Replace or add the definition
         definitions.RemoveAll(d => d.Id == definition.Id);
