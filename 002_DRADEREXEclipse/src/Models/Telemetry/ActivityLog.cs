@@ -1,9 +1,7 @@
-using DRADEREX.Eclipse.Models.Licensing;
-
 namespace DRADEREX.Eclipse.Models.Telemetry;
 
 /// <summary>
-/// Represents an activity log tracking an operation (migration or update).
+/// Represents an activity log tracking an operation (install or update).
 /// </summary>
 public class ActivityLog
 {
