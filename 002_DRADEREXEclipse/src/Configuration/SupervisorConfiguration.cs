@@ -14,7 +14,7 @@ namespace DRADEREX.Eclipse.Configuration
         public int WorkloadRestartDelaySeconds { get; set; } = 5;
 
         /// <summary>
-        /// Defaults to zero; its meaning depends on how the restart logic reads it.
+        /// 0 means no limit, unless RestartConfiguration.MaxRestartAttempts sets one.
         /// </summary>
         public int MaxRestartAttempts { get; set; } = 0;
 

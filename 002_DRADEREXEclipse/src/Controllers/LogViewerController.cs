@@ -1,4 +1,3 @@
-using DRADEREX.Eclipse.Authorization;
 using DRADEREX.Eclipse.Services;
 using DRADEREX.Eclipse.Models.LogViewer;
 using Microsoft.AspNetCore.Authorization;

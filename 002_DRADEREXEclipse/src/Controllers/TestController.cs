@@ -56,7 +56,7 @@ public class TestController : ControllerBase
         {
             Message = "Telemetry test completed",
             ActivityCreated = testActivity != null,
-            ActivityId = testActivity?.Id?.ToString()
+            ActivityId = testActivity?.Id
         });
     }
 

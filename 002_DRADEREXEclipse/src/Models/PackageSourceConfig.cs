@@ -1,5 +1,3 @@
-using DRADEREX.Eclipse.Models.Licensing;
-
 namespace DRADEREX.Eclipse.Models;
 
 public class PackageSourceConfig

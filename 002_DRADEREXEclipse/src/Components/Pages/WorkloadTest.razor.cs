@@ -325,7 +325,7 @@ namespace DRADEREX.Eclipse.Components.Pages
                 try
                 {
                     LogEvent("Debug", "Calling SupervisorService.StartWorkloadAsync...");
-                    await SupervisorService.StartWorkloadAsync(firstWorkload.WorkloadId, default);
+                    await SupervisorService.StartWorkloadAsync(firstWorkload.WorkloadId);
                     
                     LogEvent("Success", "Start command completed for " + firstWorkload.WorkloadId);
                     
@@ -362,9 +362,7 @@ namespace DRADEREX.Eclipse.Components.Pages
                 
                 try
                 {
-                    // The false argument and the default cancellation token are passed straight
-                    // through to the supervisor.
-                    await SupervisorService.StopWorkloadAsync(runningWorkload.WorkloadId, false, default);
+                    await SupervisorService.StopWorkloadAsync(runningWorkload.WorkloadId, false);
                     LogEvent("Success", "Stop command sent for " + runningWorkload.WorkloadId);
                 }
                 catch (Exception ex)

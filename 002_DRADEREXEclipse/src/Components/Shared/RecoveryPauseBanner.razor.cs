@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Logging;
 using MudBlazor;
-using Severity = MudBlazor.Severity;
 
 namespace DRADEREX.Eclipse.Components.Shared
 {

@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Services.Licensing;
 using Markdig;

@@ -288,19 +288,17 @@ public class Welcome : ComponentBase
             // If Pro services detected, go to migration page
             if (proDetected)
             {
-                // The two false arguments keep navigation client-side and push a history entry
-                // instead of replacing the current one.
-                Navigation.NavigateTo("/setup/migration", false, false);
+                Navigation.NavigateTo("/setup/migration");
             }
             // If only Classic detected, go to license confirmation
             else if (classicDetected)
             {
-                Navigation.NavigateTo("/setup/confirm-license", false, false);
+                Navigation.NavigateTo("/setup/confirm-license");
             }
             // Otherwise, go to clean install flow
             else
             {
-                Navigation.NavigateTo("/setup/clean-install", false, false);
+                Navigation.NavigateTo("/setup/clean-install");
             }
         }
         catch (Exception ex)

@@ -167,8 +167,8 @@ public class Workloads : ComponentBase
             if (workload.Required)
             {
                 titleBuilder.OpenComponent<MudChip<string>>(41);
-                titleBuilder.AddComponentParameter(42, "Size", (Size?)Size.Small);
-                titleBuilder.AddComponentParameter(43, "Color", (Color?)Color.Primary);
+                titleBuilder.AddComponentParameter(42, "Size", Size.Small);
+                titleBuilder.AddComponentParameter(43, "Color", Color.Primary);
                 titleBuilder.AddAttribute(44, "ChildContent", (RenderFragment)(chipBuilder =>
                     chipBuilder.AddContent(45, "Required")));
                 titleBuilder.CloseComponent();
