@@ -333,8 +333,7 @@ public class ExternalVersionDetector : IExternalVersionDetector
                 _logger.LogDebug("Using default RavenDB URL for version detection: {BaseUrl}", ravenDbBaseUrl);
             }
 
-            var version = await _ravenDbVersionChecker.GetVersionAsync(ravenDbBaseUrl, cancellationToken);
-            return version;
+            return await _ravenDbVersionChecker.GetVersionAsync(ravenDbBaseUrl, cancellationToken);
         }
 
         // For eclipse-agent and eclipse-server, try to query HTTP endpoints first, then fall back to exe file detection

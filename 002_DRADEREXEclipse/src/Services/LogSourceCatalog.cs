@@ -239,13 +239,10 @@ public class LogSourceCatalog : ILogSourceCatalog
 
         if (_classicDetector.IsClassicInstalled())
         {
-            // Read only after IsClassicInstalled returned true, which the null-forgiving operator
-            // relies on.
-            var installPath = _classicDetector.InstallPath!;
             defs.Add(new LogSourceDefinition(
                 Key: "eclipse-classic",
                 DisplayName: "Eclipse Classic",
-                Directory: installPath,
+                Directory: _classicDetector.InstallPath,
                 Patterns: new[] { "error.txt", "Debug-*.txt" }));
         }
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using DRADEREX.Eclipse.Configuration;
 using Microsoft.Extensions.Options;
 

@@ -1,14 +1,11 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Net.Http;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DRADEREX.Eclipse.Models;
-using DRADEREX.Eclipse.Services.Telemetry;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
@@ -162,15 +159,10 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
                                     {
                                         var jsonContent = await response.Content.ReadAsStringAsync(cancellationToken);
                                         
-                                        var jsonOptions = new System.Text.Json.JsonSerializerOptions
-                                        {
-                                            PropertyNameCaseInsensitive = true
-                                        };
-                                        
                                         // Any parse or shape error here falls to the catch below,
                                         // which reports Healthy. A successful response therefore
                                         // never becomes unhealthy because of an unreadable body.
-                                        using var doc = System.Text.Json.JsonDocument.Parse(jsonContent);
+                                        using var doc = JsonDocument.Parse(jsonContent);
                                         var root = doc.RootElement;
                                         
                                         if (root.TryGetProperty("status", out var statusElement))
@@ -273,9 +265,8 @@ public partial class SupervisorService : BackgroundService, ISupervisorService
                                 result.IsHealthy = false;
                                 result.HealthStatus = "Unhealthy";
                                 result.ErrorMessage = $"Service not available: {socketEx.Message}";
-                                // The log level comes from the workload id and the error message,
-                                // presumably so repeated identical failures can be logged more
-                                // quietly.
+                                // The log level comes from the workload id and the error message:
+                                // Warning the first time a message is seen, Debug while it repeats.
                                 _logger.Log(GetHealthCheckFailureLogLevel(workload.Id, result.ErrorMessage),
                                     "Health check connection failed for workload {WorkloadId} at {Endpoint}: {Message}",
                                     workload.Id, healthCheck.HttpEndpoint, socketEx.Message);

@@ -3,8 +3,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics;
 using System.ServiceProcess;
-using System.Collections.Concurrent;
-using System.Text.Json;
 
 namespace DRADEREX.Eclipse.Services
 {
@@ -199,7 +197,7 @@ namespace DRADEREX.Eclipse.Services
                         _ = Task.Run(async () => await StartMonitoringForWorkload(workload, monitoringToken));
                         
                         // If service is already running, we're done
-                        if (string.IsNullOrEmpty(workload.ServiceName) || workload.ServiceName != null && IsWindowsServiceRunning(workload.ServiceName))
+                        if (IsWindowsServiceRunning(workload.ServiceName))
                         {
                             // Reached when the service is already Running; otherwise execution
                             // falls through and launches the workload process below, since only

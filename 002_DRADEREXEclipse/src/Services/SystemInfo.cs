@@ -1,5 +1,3 @@
-using DRADEREX.Eclipse.Models;
-
 namespace DRADEREX.Eclipse.Services;
 
 /// <summary>

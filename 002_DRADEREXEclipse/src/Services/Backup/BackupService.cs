@@ -16,7 +16,7 @@ public class BackupService : IBackupService
 
     private readonly ILogger<BackupService> _logger;
     private readonly string _directory;
-    private readonly SemaphoreSlim _fileLock = new(1, 1);
+    private readonly SemaphoreSlim _initializeLock = new(1, 1);
     private bool _initialized;
 
     public BackupService(ILogger<BackupService> logger, IOptions<SupervisorConfiguration> configuration)
@@ -37,7 +37,7 @@ public class BackupService : IBackupService
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
     {
         if (_initialized) return;
-        await _fileLock.WaitAsync(cancellationToken);
+        await _initializeLock.WaitAsync(cancellationToken);
         try
         {
             if (_initialized) return;
@@ -47,7 +47,7 @@ public class BackupService : IBackupService
         }
         finally
         {
-            _fileLock.Release();
+            _initializeLock.Release();
         }
     }
 

@@ -1,5 +1,3 @@
-using DRADEREX.Eclipse.Models.Licensing;
-
 namespace DRADEREX.Eclipse.Services.Backup;
 
 /// <summary>

@@ -219,14 +219,7 @@ public class RavenDbBackupManager : IRavenDbBackupManager, IAsyncDisposable
                 _logger.LogWarning(ex, "Error polling RavenDB backup status; will retry");
             }
 
-            try
-            {
-                await Task.Delay(pollInterval, cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
+            await Task.Delay(pollInterval, cancellationToken);
         }
 
         _logger.LogWarning(

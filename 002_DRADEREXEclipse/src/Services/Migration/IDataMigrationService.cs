@@ -1,7 +1,5 @@
 using System;
-using System.Security.Cryptography;
 using System.Threading.Tasks;
-using Microsoft.Extensions.Logging;
 
 namespace DRADEREX.Eclipse.Services.Migration
 {

@@ -8,7 +8,7 @@ namespace DRADEREX.Eclipse.Services.Migration;
 public interface IServiceTransitionManager
 {
     /// <summary>
-    /// Creates a migration plan for existing RavenDB Pro installation
+    /// Creates a migration plan for an existing Eclipse Pro installation
     /// </summary>
     Task<MigrationPlan> CreateMigrationPlan(ExistingProInstallation existingInstallation);
 
@@ -18,7 +18,7 @@ public interface IServiceTransitionManager
     Task<MigrationExecutionResult> ExecuteMigration(MigrationPlan plan, IProgress<MigrationProgress>? progress = null);
 
     /// <summary>
-    /// Transitions from Pro service name to DRADEREX service name
+    /// Takes over an existing Pro service as a workload
     /// </summary>
     Task<ServiceTransitionResult> TransitionService(ServiceTransitionRequest request);
 }

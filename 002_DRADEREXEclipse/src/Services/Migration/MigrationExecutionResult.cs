@@ -1,10 +1,10 @@
 namespace DRADEREX.Eclipse.Services.Migration;
 
+/// <summary>
+/// Lists both outcomes so a partial run can report which workloads moved and which failed.
+/// </summary>
 public class MigrationExecutionResult
 {
-    /// <summary>
-    /// Lists both outcomes so a partial run can report which workloads moved and which failed.
-    /// </summary>
     public bool Success { get; set; }
     public List<WorkloadMigration> SuccessfulMigrations { get; set; } = new();
     public List<FailedMigration> FailedMigrations { get; set; } = new();

@@ -6,8 +6,7 @@ public class MigrationPlan
 {
     public List<WorkloadMigration> Workloads { get; set; } = new();
     /// <summary>
-    /// Defaults leave the old Windows services installed but disabled; removal only happens when a
-    /// caller opts in.
+    /// Defaults leave the old Windows services installed but disabled.
     /// </summary>
     public bool RemoveWindowsServices { get; set; } = false;
     public bool DisableWindowsServices { get; set; } = true;

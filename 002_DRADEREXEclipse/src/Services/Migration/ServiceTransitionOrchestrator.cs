@@ -1,9 +1,7 @@
-using System.ServiceProcess;
 using DRADEREX.Eclipse.Configuration;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Services.Execution;
 using DRADEREX.Eclipse.Services.Setup;
-using DRADEREX.Eclipse.Utilities;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -141,10 +139,10 @@ public class ServiceTransitionOrchestrator : IServiceTransitionManager
             workload.WasServiceStopped = stopped;
             if (stopped && workload.RequiresDataMigration)
             {
-                var data = await _dataMigrationService.MigrateWorkloadData(workload.WorkloadId, workload.SourceDataPath, workload.TargetDataPath, progress);
-                workload.BackupPath = data.BackupPath!;
-                error = data.Error;
-                if (data.Success && !await _processManager.UpdateServiceBinaryPathAsync(workload.ServiceName,
+                var migrationResult = await _dataMigrationService.MigrateWorkloadData(workload.WorkloadId, workload.SourceDataPath, workload.TargetDataPath, progress);
+                workload.BackupPath = migrationResult.BackupPath!;
+                error = migrationResult.Error;
+                if (migrationResult.Success && !await _processManager.UpdateServiceBinaryPathAsync(workload.ServiceName,
                         workload.ServiceConfiguration.FullCommandLine!.Replace(workload.SourceDataPath, workload.TargetDataPath)))
                     error = $"Could not point {workload.ServiceName} at {workload.TargetDataPath}";
             }

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Text;
-using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Models.Licensing;
 using DRADEREX.Eclipse.Models.Telemetry;
 using DRADEREX.Eclipse.Services.Licensing;

@@ -1,8 +1,8 @@
 namespace DRADEREX.Eclipse.Services.Setup;
 
 /// <summary>
-/// Sets RavenDB-level server preferences. Used by the classic install
-/// completion flow to hide the in-product agent alerts.
+/// Sets RavenDB-level server preferences. Used by the install flow of a
+/// plant without Eclipse Classic to hide the in-product agent alerts.
 /// </summary>
 public interface IServerPreferencesSeeder
 {

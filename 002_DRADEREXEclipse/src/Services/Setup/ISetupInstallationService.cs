@@ -16,7 +16,7 @@ public interface ISetupInstallationService
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Creates service definitions for installed workloads after they are imported
+    /// Creates workload definitions for the chosen workloads before they are installed
     /// </summary>
     Task<bool> CreateWorkloadDefinitionsAsync(List<WorkloadConfiguration> workloads);
 
@@ -36,7 +36,7 @@ public interface ISetupInstallationService
     Dictionary<string, WorkloadInstallResult> LastInstallResults { get; }
 
     /// <summary>
-    /// Migrates existing RavenDB pro service to DRADEREX service (if detected)
+    /// Migrates the existing Pro services of the plan to workloads
     /// </summary>
     Task<MigrationExecutionResult> MigrateServicesAsync(MigrationPlan migrationPlan, IProgress<MigrationProgress>? progress = null, CancellationToken cancellationToken = default);
 }

@@ -16,7 +16,7 @@ public enum SetupStep
     License,
     
     /// <summary>
-    /// Installation type selection (new, upgrade, fresh)
+    /// Installation type selection (clean, Classic only, migration)
     /// </summary>
     InstallationType,
     

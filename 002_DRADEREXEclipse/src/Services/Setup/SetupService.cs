@@ -6,14 +6,12 @@ using Microsoft.Extensions.Options;
 namespace DRADEREX.Eclipse.Services.Setup;
 
 /// <summary>
-/// Service for managing the initial setup process
+/// Service for managing the initial setup process.
+/// Holds setup progress in a JSON state file plus a separate marker file; the marker alone is
+/// enough for IsSetupCompleteAsync to report complete.
 /// </summary>
 public class SetupService : ISetupService
 {
-    /// <summary>
-    /// Holds setup progress in a JSON state file plus a separate marker file; the marker alone is
-    /// enough for IsSetupCompleteAsync to report complete.
-    /// </summary>
     private readonly ILogger<SetupService> _logger;
     private readonly SupervisorConfiguration _config;
     private readonly ILicenseService _licenseService;
@@ -67,7 +65,7 @@ public class SetupService : ISetupService
         }
 
         // Auto-complete only while still on the Welcome step
-        if (state.CurrentStep == SetupStep.Welcome || state.CurrentStep == SetupStep.Welcome)
+        if (state.CurrentStep == SetupStep.Welcome)
         {
             // Auto-completion needs both "eclipse-server" and "eclipse-agent" workloads, and every
             // registered workload out of Monitor mode; one Monitor workload keeps setup open.

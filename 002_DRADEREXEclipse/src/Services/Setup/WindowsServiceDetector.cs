@@ -1,6 +1,5 @@
 using System.IO;
 using Microsoft.Win32;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace DRADEREX.Eclipse.Services.Setup;
@@ -33,7 +32,7 @@ public class WindowsServiceDetector
     }
 
     /// <summary>
-    /// Detect if any Eclipse Pro services are running on this system
+    /// Detect if any Eclipse Pro services are installed on this system
     /// </summary>
     public ExistingProInstallation DetectProServices()
     {
@@ -105,8 +104,7 @@ public class WindowsServiceDetector
                 {
                     // A quoted executable is taken from between its quotes, without the arguments
                     // that follow it.
-                    var path = imagePath.StartsWith('"') ? ParseCommandLine(imagePath).executablePath : imagePath;
-                    return path;
+                    return imagePath.StartsWith('"') ? ParseCommandLine(imagePath).executablePath : imagePath;
                 }
             }
         }

@@ -11,9 +11,6 @@ namespace DRADEREX.Eclipse.Services.Setup;
 /// </summary>
 public class WorkloadDefinitionService : IWorkloadDefinitionService
 {
-    /// <summary>
-    /// Lock, file path and defaults service are set once in the constructor and never reassigned.
-    /// </summary>
     private readonly ILogger<WorkloadDefinitionService> _logger;
     private readonly string _stateDirectory;
     private readonly string _workloadsFilePath;

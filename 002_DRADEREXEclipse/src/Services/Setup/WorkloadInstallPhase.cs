@@ -1,13 +1,11 @@
 namespace DRADEREX.Eclipse.Services.Setup;
 
 /// <summary>
-/// Installation phases for a workload
+/// Installation phases for a workload.
+/// Order follows a workload install; Complete and Failed are the end states.
 /// </summary>
 public enum WorkloadInstallPhase
 {
-    /// <summary>
-    /// Order follows a workload install; Complete and Failed are the end states.
-    /// </summary>
     Pending,
     Downloading,
     Extracting,

@@ -1,12 +1,12 @@
 namespace DRADEREX.Eclipse.Services.Telemetry;
 
 /// <summary>
-/// Reads server configuration from RavenDB settings.json files
+/// Reads the Eclipse Server configuration from its ServerConfig.json
 /// </summary>
 public interface IServerConfigReader
 {
     /// <summary>
-    /// Read server configuration from settings.json files
+    /// Read the server configuration from ServerConfig.json
     /// </summary>
     Task<ServerConfigData> ReadServerConfigAsync();
 }

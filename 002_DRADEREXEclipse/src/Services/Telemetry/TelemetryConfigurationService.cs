@@ -65,11 +65,9 @@ public class TelemetryConfigurationService : ITelemetryConfigurationService
                 using var reader = new StreamReader(stream);
                 var jsonContent = reader.ReadToEnd();
 
-                // The null options mean property names must match the class names exactly, since
+                // The default options mean property names must match the class names exactly, since
                 // matching is case-sensitive by default.
-                var config = System.Text.Json.JsonSerializer.Deserialize<TelemetryEmbeddedConfig>(
-                    jsonContent,
-                    (System.Text.Json.JsonSerializerOptions?)null);
+                var config = JsonSerializer.Deserialize<TelemetryEmbeddedConfig>(jsonContent);
 
                 _connectionString = config?.AzureMonitorConnectionString;
                 _raygunApiKey = config?.RaygunApiKey;
