@@ -3,7 +3,7 @@ using System;
 namespace DRADEREX.Eclipse.Updates
 {
     /// <summary>
-    /// Process-global published state for "how many distinct products have an update waiting".
+    /// Process-global published state for "how many workloads have an update waiting".
     /// Raises <see cref="Changed"/> whenever the count changes.
     /// </summary>
     public class UpdateAvailabilityState : IUpdateAvailabilityState

@@ -1,12 +1,5 @@
-using System.IO.Compression;
-using System.Text.Json;
 using DRADEREX.Eclipse.Models;
-using DRADEREX.Eclipse.Services;
-using DRADEREX.Eclipse.Services.Telemetry;
-using Microsoft.AspNetCore.SignalR;
-using Microsoft.Extensions.Options;
 using DRADEREX.Eclipse.Models.Telemetry;
-using DRADEREX.Eclipse.Hubs;
 
 namespace DRADEREX.Eclipse.Updates;
 
@@ -28,7 +21,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         System.Diagnostics.Activity? telemetryActivity = null;
         // Marks the point after which rollback is refused; it is set just before the first start
         // of the new version, not after the start succeeds.
-        var streamingStarted = false;
+        var newVersionStarted = false;
         // Set once the new version is activated; a failure before that leaves the running version
         // in place, so there is nothing to roll back.
         var activated = false;
@@ -60,11 +53,10 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                 return result;
             }
 
-            // Check if this is an Eclipse Classic update (dotnet tool)
+            // Eclipse Classic: updated through the Classic update helper
             if (workload.Type == WorkloadType.EclipseClassic)
             {
-                var eclipseResult = await UpdateEclipseClassicWorkloadAsync(workload, progress, cancellationToken);
-                return eclipseResult;
+                return await UpdateEclipseClassicWorkloadAsync(workload, progress, cancellationToken);
             }
 
             // Monitor mode: externally updated, never update via supervisor
@@ -76,7 +68,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                 return result;
             }
 
-            // Managed mode: direct-download + fixed path (e.g. the supervisor updating ITSELF from GitHub releases)
+            // Managed mode: direct-download + fixed path
             if (workload.UpdateMode == WorkloadUpdateMode.Managed && !string.IsNullOrEmpty(workload.FixedInstallPath))
             {
                 if (string.IsNullOrEmpty(workload.ServiceName))
@@ -85,8 +77,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     result.ErrorMessage = "Direct-download workload has no ServiceName configured";
                     return result;
                 }
-                var directResult = await UpdateDirectDownloadWorkloadAsync(workload, progress, cancellationToken);
-                return directResult;
+                return await UpdateDirectDownloadWorkloadAsync(workload, progress, cancellationToken);
             }
 
             // Managed mode: full service workload manager, but existing MSI install dirs (no FixedInstallPath)
@@ -101,15 +92,13 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                 return await UpdateManagedWorkloadAsync(workload, progress, cancellationToken);
             }
 
-            // Regular service workload update (Managed-full path)
+            // Hosted mode: a process the Supervisor runs and updates
             _logger.LogInformation("Starting update for workload {WorkloadId}", workloadId);
             await LogUpdateStepAsync(workloadId, $"Starting update for {workloadId}");
 
-            var state = _workloadRegistry.GetWorkloadState(workloadId);
             // The default channel is used only as a telemetry tag here; the update check does not
             // receive it.
             var preferredChannel = Configuration.DefaultChannel;
-            var previousVersion = state?.Version ?? "unknown";
 
             // Step 1: Check for updates
             await ReportProgressAsync(workloadId, UpdateStatus.Checking, progress);
@@ -224,8 +213,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             _telemetryService.TrackUpdateProgress(telemetryActivity, workloadId, "stopping", 25);
             // The returned dependents are stored before waiting for the process to exit, so they
             // are still restarted if the wait throws or is cancelled.
-            var stoppedDependents = await SupervisorService.StopWorkloadForUpdateAsync(workloadId, cancellationToken);
-            dependentsToRestart = stoppedDependents;
+            dependentsToRestart = await SupervisorService.StopWorkloadForUpdateAsync(workloadId, cancellationToken);
             // Installation must not begin until the process has exited, otherwise files of the
             // running version could still be in use.
             await WaitForProcessToStopAsync(workloadId, cancellationToken);
@@ -296,7 +284,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             // Step 6: Start the service with new version.
             // Past this point the new binaries are live; any later failure restarts the OLD
             // version, so auto-rollback is unsafe in those states.
-            streamingStarted = true;
+            newVersionStarted = true;
             await LogUpdateStepAsync(workloadId, $"Starting {workloadId}...");
             await ReportProgressAsync(workloadId, UpdateStatus.Starting, progress);
             _telemetryService.TrackUpdateProgress(telemetryActivity, workloadId, "starting", 75);
@@ -358,7 +346,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             result.ErrorMessage = ex.Message;
             result.CompletedAt = DateTime.UtcNow;
 
-            // A failure after streaming started means the new binaries are already running.
+            // A failure after the new version started means the new binaries are already running.
             // Rollback would stop the new (possibly healthy) process and restart the old
             // version, so the update must never be treated as a failed install.
             if (!activated)
@@ -371,7 +359,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     await TryStartAfterSkippedRollbackAsync(workloadId);
                 }
             }
-            else if (CanAutoRollback(streamingStarted))
+            else if (CanAutoRollback(newVersionStarted))
             {
                 await LogUpdateStepAsync(workloadId, $"Error: {ex.Message}. Rolling back...");
                 await ReportProgressAsync(workloadId, UpdateStatus.RollingBack, progress);

@@ -109,7 +109,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     CreateDownloadProgress(workload.Id, $"Downloading {workload.Id}"),
                     cancellationToken);
 
-                // This path is handed to InstallWorkloadInPlaceAsync later so the package is not
+                // This path is handed to InstallVersionedWorkloadAsync later so the package is not
                 // downloaded twice.
                 downloadedPackages[workload.Id] = packagePath;
 
@@ -266,12 +266,12 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             }
             else
             {
-                (success, previousVersionPath, installedVersion, errorMessage) = await InstallWorkloadInPlaceAsync(
+                (success, previousVersionPath, installedVersion, errorMessage) = await InstallVersionedWorkloadAsync(
                     workload,
                     update.PackageInfo!,
                     update.AvailableVersion!,
                     cancellationToken,
-                    downloadedPackages.TryGetValue(workloadId, out var pre) ? pre : null);
+                    downloadedPackages.TryGetValue(workloadId, out var preDownloadedPath) ? preDownloadedPath : null);
             }
 
             // The result records the install outcome. It may still be overwritten by the early

@@ -1,8 +1,5 @@
-using System.ServiceProcess;
-using DRADEREX.Eclipse.Configuration;
 using DRADEREX.Eclipse.Models;
 using DRADEREX.Eclipse.Models.Telemetry;
-using DRADEREX.Eclipse.Services.Telemetry;
 using Microsoft.Extensions.Logging;
 
 namespace DRADEREX.Eclipse.Updates;
@@ -33,15 +30,13 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
         // The flag is set after the binary path update and before post-install steps, so a failure
         // in post-install, start or verification counts as past the point of no return. Moving the
         // assignment changes which failures roll back.
-        var serviceStartConfirmed = false;  // True once the service binary path points at the new version.
+        var serviceBinaryUpdated = false;  // True once the service binary path points at the new version.
 
         try
         {
             _logger.LogInformation("Starting Managed mode update for workload {WorkloadId}", workload.Id);
             await LogUpdateStepAsync(workload.Id, $"Starting managed service update for {workload.Id}");
 
-            // Get current workload state
-            var workloadState = _workloadRegistry.GetWorkloadState(workload.Id);
             var channel = Configuration.DefaultChannel;
 
             // Step 1: Check for updates
@@ -114,7 +109,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                 throw new InvalidOperationException($"Installation failed: {installResult.ErrorMessage}");
             }
 
-            await LogUpdateStepAsync(workload.Id, $"Installation complete");
+            await LogUpdateStepAsync(workload.Id, "Installation complete");
             var expectedBinaryName = GetExecutableNameForWorkloadType(workload.Type);
             newBinaryPath = Path.Combine(installResult.InstallationPath, expectedBinaryName);
 
@@ -155,7 +150,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
             _telemetryService.TrackUpdateProgress(telemetryContext, workload.Id, "post_install", 70);
             // Run post-install steps
-            serviceStartConfirmed = true;
+            serviceBinaryUpdated = true;
             await RunPostInstallStepsAsync(workload.Type, installResult.InstallationPath, workload.Id);
 
             // Step 6: Start service with new version
@@ -219,7 +214,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             {
                 // The package is only deleted after a successful start; on failure it stays in the
                 // downloads folder.
-                System.IO.File.Delete(downloadedPackage);
+                File.Delete(downloadedPackage);
             }
             catch
             {
@@ -254,7 +249,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
             // Check if binary activation already succeeded — if so, do NOT rollback
             // Rollback only applies to failures before the new binary was activated
-            if (!CanAutoRollback(serviceStartConfirmed))
+            if (!CanAutoRollback(serviceBinaryUpdated))
             {
                 await LogUpdateStepAsync(workload.Id, $"Error: {ex.Message}");
                 await LogRollbackSkippedAsync(workload.Id, result.NewVersion, ex.Message);

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using DRADEREX.Eclipse.Models;
 using Microsoft.Extensions.Logging;
 
@@ -27,8 +26,8 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
         WorkloadDefinition? workload = null;
         string? serviceBinaryPathBeforeInstall = null;
-        var skipAutoRollback = false;
-        IReadOnlyList<string> dependentServices = Array.Empty<string>();
+        var newVersionActivated = false;
+        IReadOnlyList<string> dependentsToRestart = Array.Empty<string>();
         try
         {
             workload = _workloadRegistry.GetWorkload(workloadId);
@@ -67,6 +66,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
             await LogUpdateStepAsync(workloadId, "Starting force redeploy...");
 
+            // Step 1: Resolve the version to redeploy
             var versionToRedeploy = await ResolveVersionForRedeployAsync(workload, workloadId, cancellationToken);
 
             // An empty or "unknown" result stops the redeploy before anything is downloaded or
@@ -120,15 +120,15 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             var downloadDir = Path.Combine(Configuration.WorkloadsDirectory, ".downloads");
             Directory.CreateDirectory(downloadDir);
 
-            var packagePath = await _nuGetClient.DownloadPackageAsync(packageInfo, downloadDir, this.CreateDownloadProgress(workloadId, "Downloading package for redeploy"), cancellationToken);
+            var packagePath = await _nuGetClient.DownloadPackageAsync(packageInfo, downloadDir, CreateDownloadProgress(workloadId, "Downloading package for redeploy"), cancellationToken);
 
             // Step 5: Stop the workload
             await ReportProgressAsync(workloadId, UpdateStatus.Stopping, progress);
             await LogUpdateStepAsync(workloadId, $"Stopping {workloadId}...");
 
-            // Stopping may also stop services that depend on the workload. Their names are kept so
+            // Stopping may also stop services that depend on the workload. Their ids are kept so
             // the finally block can restart them even if a later step fails.
-            dependentServices = await SupervisorService.StopWorkloadForUpdateAsync(workloadId, cancellationToken);
+            dependentsToRestart = await SupervisorService.StopWorkloadForUpdateAsync(workloadId, cancellationToken);
             // Wait for a full stop before installing, so files in use are not overwritten while a
             // process still holds them.
             if (!string.IsNullOrEmpty(workload.ServiceName))
@@ -140,7 +140,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
             // Step 6: Force install the version (overwrite existing directory)
             await ReportProgressAsync(workloadId, UpdateStatus.Installing, progress);
-            await LogUpdateStepAsync(workloadId, $"Installing fresh copy...");
+            await LogUpdateStepAsync(workloadId, "Installing fresh copy...");
 
             var installResult = await _installationManager.InstallVersionAsync(
                 workloadId, versionToRedeploy, packagePath, cancellationToken);
@@ -160,7 +160,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     $"Installation verification failed: {expectedExe} not found at {installResult.InstallationPath}");
             }
 
-            // Step 8: Activate the new version (move next -> current)
+            // Step 7: Activate the new version (move next -> current)
             var activateResult = await _installationManager.ActivateNextVersionAsync(workloadId);
             if (!activateResult.Success)
             {
@@ -168,10 +168,9 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     $"Version activation failed: {activateResult.ErrorMessage}");
             }
 
-            // Step 9: Managed service - update ImagePath before starting
+            // Step 8: Managed service - update ImagePath before starting
             if (workload.UpdateMode == WorkloadUpdateMode.Managed && !string.IsNullOrEmpty(workload.ServiceName))
             {
-                var newBinaryPath = Path.Combine(installResult.InstallationPath!, expectedExe);
                 // The old binary path is captured only for managed services. The catch block
                 // restores it only when this value is non-empty, so a workload without a service
                 // never gets its path rewritten.
@@ -179,7 +178,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
                 var binPathUpdated = await ProcessManager.UpdateServiceBinaryPathAsync(
                     workload.ServiceName,
-                    newBinaryPath);
+                    binaryPath);
 
                 if (!binPathUpdated)
                 {
@@ -189,9 +188,9 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
             // Set this BEFORE post-install/start - once we activate the new version,
             // rollback would destroy the upgrade if the new version is broken
-            skipAutoRollback = true;
+            newVersionActivated = true;
 
-            // Step 10: Run post-install steps
+            // Step 9: Run post-install steps
             await RunPostInstallStepsAsync(workload.Type, installResult.InstallationPath!, workloadId);
 
             // Step 10: Start the workload and verify
@@ -252,7 +251,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
 
             // Once the new copy has been activated, a rollback would replace it with the previous
             // one. Instead, the failure is logged and the current copy is started.
-            if (!CanAutoRollback(skipAutoRollback))
+            if (!CanAutoRollback(newVersionActivated))
             {
                 await LogUpdateStepAsync(workloadId, $"Error: {ex.Message}");
                 await LogRollbackSkippedAsync(workloadId, result.NewVersion, ex.Message);
@@ -301,9 +300,6 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
                     }
                     catch { /* Best effort */ }
                 }
-
-                // Clearing the reference here has no effect on the result that is returned.
-                workload = null;
             }
             catch (Exception rollbackEx)
             {
@@ -318,7 +314,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
             // This runs on every exit path, including early returns, failures and rollback. If the
             // workload was never stopped, the list is still the empty array, so nothing is
             // restarted.
-            await RestartStoppedDependentsAsync(dependentServices);
+            await RestartStoppedDependentsAsync(dependentsToRestart);
         }
     }
 }

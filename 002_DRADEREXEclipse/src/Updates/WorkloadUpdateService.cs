@@ -512,7 +512,7 @@ public partial class WorkloadUpdateService : IWorkloadUpdateService
     /// downloaded now), activates it and repoints a service at it. Returns the service's previous
     /// binary path for a rollback.
     /// </summary>
-    private async Task<(bool Success, string? PreviousVersionPath, string? InstalledVersion, string? ErrorMessage)> InstallWorkloadInPlaceAsync(
+    private async Task<(bool Success, string? PreviousVersionPath, string? InstalledVersion, string? ErrorMessage)> InstallVersionedWorkloadAsync(
         WorkloadDefinition workload,
         NuGetPackageInfo package,
         string version,
