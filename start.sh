@@ -2,7 +2,7 @@
 # Starts the Supervisor with the stand-ins it needs off Windows (see README.md, "Stand-ins").
 set -euo pipefail
 cd "$(dirname "$0")"
-data="$PWD/002_DRADEREXEclipse/src/data"
+data="$PWD/src/DRADEREX.Eclipse/data"
 programData="/usr/share/DRADEREX Controls"
 pids=()
 # Stops every stand-in with the Supervisor; Azurite may let the first TERM pass, so it is sent twice.
@@ -43,8 +43,8 @@ tools/azurite/node_modules/.bin/azurite-blob --blobHost 127.0.0.1 --blobPort 100
 pids+=($!)
 
 mkdir -p "$data/feed"
-dotnet build -v q 002_DRADEREXEclipse/src/DRADEREX.Eclipse.csproj >/dev/null
+dotnet build -v q src/DRADEREX.Eclipse/DRADEREX.Eclipse.csproj >/dev/null
 # Run from the project folder, where its settings and data/ live; stopping this script stops it.
-(cd 002_DRADEREXEclipse/src && exec dotnet bin/Debug/net10.0/DRADEREX.Eclipse.dll "$@") &
+(cd src/DRADEREX.Eclipse && exec dotnet bin/Debug/net10.0/DRADEREX.Eclipse.dll "$@") &
 pids+=($!)
 wait "${pids[-1]}"
