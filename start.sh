@@ -16,7 +16,7 @@ export PATH="$PWD/stubs/ServiceControl:$PATH"
 dotnet build -v q stubs/Portal/Portal.csproj >/dev/null
 dotnet build -v q stubs/RavenDB/Server/RavenServer.csproj >/dev/null
 dotnet build -v q stubs/ClassicSupervisor/ClassicSupervisor.csproj >/dev/null
-dotnet build -v q 001_DRADEREXEclipseClassicUpdateHelp/src/DRADEREX.Eclipse.ClassicUpdateHelper.csproj >/dev/null
+dotnet build -v q src/DRADEREX.Eclipse.ClassicUpdateHelper/DRADEREX.Eclipse.ClassicUpdateHelper.csproj >/dev/null
 
 # The DRADEREX portal stand-in (Supervisor:PortalBaseUrl).
 PORTAL_DATA_DIR="${PORTAL_DATA_DIR:-$data/portal}" \

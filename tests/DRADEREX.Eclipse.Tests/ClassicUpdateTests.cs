@@ -47,7 +47,7 @@ public sealed class ClassicUpdateTests : IDisposable
         _factory = new SupervisorFactory(new()
         {
             ["Supervisor:PortalBaseUrl"] = portalUrl,
-            ["Supervisor:ClassicUpdateHelperPath"] = Path.Combine(RepositoryRoot(), "001_DRADEREXEclipseClassicUpdateHelp", "src", "bin", "Debug", "net10.0", "DRADEREX.Eclipse.ClassicUpdateHelper"),
+            ["Supervisor:ClassicUpdateHelperPath"] = Path.Combine(RepositoryRoot(), "src", "DRADEREX.Eclipse.ClassicUpdateHelper", "bin", "Debug", "net10.0", "DRADEREX.Eclipse.ClassicUpdateHelper"),
         });
         WriteWorkloads(_factory.Root, new { id = "classic", type = "EclipseClassic", updateMode = "Managed", enabled = false });
 
